@@ -23,7 +23,7 @@ public static class LootTable
                 float wChance = spot.Tier switch { 0 => 0.30f, 1 => 0.42f, _ => 0.60f };
                 if (r < wChance) add(PickupKind.Weapon, RollWeapon(spot.Tier, ref rng), 1, p);
                 else if (r < wChance + (1 - wChance) * 0.6f) add(PickupKind.Plate, WeaponId.Katana, (byte)(spot.Tier == 2 ? 2 : 1), p);
-                else add(PickupKind.Medkit, WeaponId.Katana, 1, p);
+                else add(PickupKind.Bandage, WeaponId.Katana, 1, p);
             }
         }
     }

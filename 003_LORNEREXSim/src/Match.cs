@@ -7,7 +7,7 @@ public sealed class Match
     public readonly WorldMap World;
     public readonly MatchOptions Options;
 
-    public readonly PlayerSlot[] Players = new PlayerSlot[SimConfig.MaxPlayers];
+    public readonly PlayerSlot[] Players = new PlayerSlot[SimConst.MaxPlayers];
     public readonly List<Squad> Squads = new();
     public readonly List<Pickup> Pickups = new();
     public readonly List<GameEvent> Events = new();
@@ -23,7 +23,7 @@ public sealed class Match
     /// <summary>Tick the live phase started.</summary>
     public uint LiveStartTick { get; private set; }
     public float LiveDuration => (Phase is MatchPhase.Live or MatchPhase.Ended)
-        ? (Tick - LiveStartTick) * SimConfig.Dt : 0f;
+        ? (Tick - LiveStartTick) * SimConst.Dt : 0f;
 
     internal SimRng _rng;
     /// <summary>
@@ -34,7 +34,7 @@ public sealed class Match
 
     // Body history per tick for swing rewind. Ring of HistoryLen ticks.
     public const int HistoryLen = 32;
-    private readonly BodyPose[] _history = new BodyPose[HistoryLen * SimConfig.MaxPlayers];
+    private readonly BodyPose[] _history = new BodyPose[HistoryLen * SimConst.MaxPlayers];
     private readonly uint[] _historyTick = new uint[HistoryLen];
 
     // One shared brain scratch for all bots; the simulation is single-threaded
@@ -205,11 +205,11 @@ public sealed class Match
         Tick++;
 
         // Warmup bot fill: top up so the floor always has something to fight.
-        if ((Options.Mode == MatchMode.Sandbox && Phase == MatchPhase.Warmup) ||
+        if ((Options.Mode == MatchMode.BattleRoyale && Phase == MatchPhase.Warmup) ||
             (Options.Mode == MatchMode.Arena && Phase is MatchPhase.Warmup or MatchPhase.Ended))
             MaintainBots();
 
-        RunBots(SimConfig.Dt);
+        RunBots(SimConst.Dt);
 
         // Player iteration order rotates each tick so no one always resolves first.
         int n = Players.Length;
@@ -218,13 +218,13 @@ public sealed class Match
         {
             var slot = Players[(k + _processOffset) % n];
             if (slot == null) continue;
-            ProcessInputs(slot, SimConfig.Dt);
+            ProcessInputs(slot, SimConst.Dt);
         }
 
-        UpdateRevives(SimConfig.Dt);
-        UpdateBleedAndZone(SimConfig.Dt);
-        UpdateRespawns(SimConfig.Dt);
-        UpdatePhase(SimConfig.Dt);
+        UpdateRevives(SimConst.Dt);
+        UpdateBleedAndZone(SimConst.Dt);
+        UpdateRespawns(SimConst.Dt);
+        UpdatePhase(SimConst.Dt);
 
         RecordHistory();
     }
@@ -276,7 +276,7 @@ public sealed class Match
             if (res.ItemCompleted != ItemKind.None)
             {
                 Stats.ItemsUsed++;
-                Emit(EventKind.Item, slot.Id, value: 0, extra: (byte)res.ItemCompleted);
+                Emit(EventKind.ItemUsed, slot.Id, value: 0, extra: (byte)res.ItemCompleted);
             }
 
             ResolveSwing(slot, in pre, in res, cmd.ViewTick);
@@ -309,7 +309,7 @@ public sealed class Match
         // never written. The current tick is not recorded until the end of Step, so it always
         // falls through to the live pose.
         if (_historyTick[slot] == tick && tick != Tick)
-            return _history[slot * SimConfig.MaxPlayers + id];
+            return _history[slot * SimConst.MaxPlayers + id];
 
         var s = Players[id]!.State;
         return new BodyPose(s.Pos, s.Yaw, s.Life);
@@ -477,7 +477,7 @@ public sealed class Match
             ref var vs = ref victim.State;
             // A kick breaks guard and parry alike, costing 25 stamina with a 0.9 s stagger. A body
             // mid-release keeps swinging but is still pushed and damaged.
-            bool breaks = vs.Action is ActionState.Guard or ActionState.Parry;
+            bool breaks = vs.Action is ActionState.Parry;
 
             Stats.Kicks++;
             a.Stats.Kicks++;
@@ -511,7 +511,7 @@ public sealed class Match
             // Points nearly on top of each other have no defined direction, so they count as
             // inside the cone.
             if (d.X * d.X + d.Z * d.Z < 1e-4f) return true;
-            return MathF.Abs(SimMath.AngleDiff(SimMath.YawOf(d), yaw)) <= coneDeg * SimConfig.Deg;
+            return MathF.Abs(SimMath.AngleDiff(SimMath.YawOf(d), yaw)) <= coneDeg * SimMath.Deg2Rad;
         }
 
         // ---- damage / death state machine
@@ -570,7 +570,7 @@ public sealed class Match
 
             if (v.TtkStartTick != 0)
             {
-                Stats.TtkSum += (Tick - v.TtkStartTick) * SimConfig.Dt;
+                Stats.TtkSum += (Tick - v.TtkStartTick) * SimConst.Dt;
                 Stats.TtkCount++;
                 v.TtkStartTick = 0;
             }
@@ -645,7 +645,7 @@ public sealed class Match
             // Placement counts the squads still holding a living or downed member. With three
             // squads left before this one is out, it places 4th.
             sq.Placement = AliveSquadCount() + 1;
-            Emit(EventKind.SquadOut, squadId, value: sq.Placement);
+            Emit(EventKind.SquadEliminated, squadId, value: sq.Placement);
         }
 
         public int AliveSquadCount()
@@ -681,7 +681,7 @@ public sealed class Match
 
         private void UpdateRevives(float dt)
         {
-            Span<bool> beingRevived = stackalloc bool[SimConfig.MaxPlayers];
+            Span<bool> beingRevived = stackalloc bool[SimConst.MaxPlayers];
 
             // Per-tick flags are cleared here; the lasting ones are kept.
             foreach (var s in Players)
@@ -839,7 +839,7 @@ public sealed class Match
         {
             Phase = phase;
             PhaseTimer = timer;
-            Emit(EventKind.MatchPhase, value: timer, extra: (byte)phase);
+            Emit(EventKind.PhaseChanged, value: timer, extra: (byte)phase);
         }
 
         private void StartLive()
@@ -903,7 +903,7 @@ public sealed class Match
         /// </summary>
         internal void MaintainBots()
         {
-            int floor = Math.Min(Options.FillBotsTo, SimConfig.MaxPlayers);
+            int floor = Math.Min(Options.FillBotsTo, SimConst.MaxPlayers);
             int total = Players.Count(p => p != null);
 
             // Bots leave, from the last slot down, while the room is over the floor.
@@ -1010,7 +1010,7 @@ public sealed class Match
         private void SpawnLoot()
         {
             Pickups.Clear();
-            Emit(EventKind.LootCleared);
+            Emit(EventKind.PickupsReset);
             LootTable.Spawn(World, ref _rng, (kind, weapon, count, pos) => AddPickup(kind, weapon, count, pos));
         }
 
@@ -1040,7 +1040,7 @@ public sealed class Match
             var p = Pickups[id];
             p.Active = false;
             Pickups[id] = p;
-            Emit(EventKind.PickupTaken, id);
+            Emit(EventKind.PickupRemoved, id);
         }
 
         private void TryPickup(PlayerSlot slot)
@@ -1161,7 +1161,7 @@ public sealed class Match
         {
             int slot = (int)(Tick % HistoryLen);
             _historyTick[slot] = Tick;
-            int baseIdx = slot * SimConfig.MaxPlayers;
+            int baseIdx = slot * SimConst.MaxPlayers;
             for (int i = 0; i < Players.Length; ++i)
             {
                 var p = Players[i];
@@ -1295,7 +1295,7 @@ public sealed class Match
         {
             Round++;
             Pickups.Clear();
-            Emit(EventKind.LootCleared);
+            Emit(EventKind.PickupsReset);
 
             var squads = Squads.Where(s => s.Members.Count > 0).ToList();
             float rot = _rng.Range(0, MathF.PI * 2);

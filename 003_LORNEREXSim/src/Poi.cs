@@ -2,9 +2,6 @@ using System.Numerics;
 
 namespace LORNEREX.Sim;
 
-/// <summary>Kind of point of interest.</summary>
-public enum PoiKind { Town, BaseBuild, SafeHouse }
-
 /// <summary>A named place on the map.</summary>
 public sealed record Poi(string Name, PoiKind Kind, Vector3 Center, float Radius);
 

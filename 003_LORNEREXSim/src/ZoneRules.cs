@@ -105,7 +105,7 @@ public static class ZoneRules
     {
         // Only the wait and shrink times scale. Radii and damage stay the same. With timeScale
         // 0.5, a 75 s wait becomes 37.5 s.
-        return phases.Select(p => { p.Wait *= timeScale; p.Shrink *= timeScale; return p; }).ToArray();
+        return phases.Select(p => p with { Wait = p.Wait * timeScale, Shrink = p.Shrink * timeScale }).ToArray();
     }
 
     public static readonly ZonePhase[] DefaultPhases =
