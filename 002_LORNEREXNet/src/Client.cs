@@ -403,14 +403,14 @@ public sealed class GameClient
             var ev = Protocol.ReadEvent(ref r);
 
             // Maintain client-side pickup mirror; the slot index is ev.A.
-            if (ev.Kind == EventKind.ItemsRespawned) Pickups.Clear();
-            else if (ev.Kind == EventKind.ItemSpawned)
+            if (ev.Kind == EventKind.PickupsReset) Pickups.Clear();
+            else if (ev.Kind == EventKind.PickupSpawned)
             {
                 (var kind, var weapon, byte amount) = Match.UnpackPickup(ev.B);
                 while (Pickups.Count <= ev.A) Pickups.Add(new Pickup {Id = (ushort)Pickups.Count});
                 Pickups[ev.A] = new Pickup { Id = (ushort)ev.A, Kind = kind, Weapon = weapon, Count = amount, Pos = ev.Pos, Active = true };
             }
-            else if (ev.Kind == EventKind.ItemPicked && ev.A < Pickups.Count)
+            else if (ev.Kind == EventKind.PickupRemoved && ev.A < Pickups.Count)
             { var p = Pickups[ev.A]; p.Active = false; Pickups[ev.A] = p; }
 
             Events.Enqueue(ev);

@@ -148,7 +148,7 @@ public sealed class GameServer
         {                                       // marker first
             // The marker goes first so the client can tell the full set is arriving rather than a
             // single incremental spawn.
-            var marker = new GameEvent { Kind = EventKind.PickupSetComplete, Tick = Match.Tick };
+            var marker = new GameEvent { Kind = EventKind.PickupsReset, Tick = Match.Tick };
             Protocol.WriteEvent(_ev, marker);
             count++;
         }
@@ -232,8 +232,8 @@ public sealed class GameServer
     }
 
     private static bool IsLocalCombatEvent(EventKind k) =>
-        k is EventKind.Shot or EventKind.Hit or EventKind.Kill or EventKind.Impact
-            or EventKind.ItemUsed or EventKind.PickupTaken or EventKind.Downed or EventKind.Revived;
+        k is EventKind.Hit or EventKind.Killed or EventKind.Glance
+            or EventKind.ItemUsed or EventKind.PickedUp or EventKind.Downed or EventKind.Revived;
 
     private void SendEvents()
     {
@@ -243,7 +243,7 @@ public sealed class GameServer
         // culling.
         if (OnEvent != null) foreach (GameEvent e in events) OnEvent(e);
         foreach (GameEvent e in events)     // roster change on connect/disconnect
-            if (e.Kind is EventKind.PlayerConnected or EventKind.PlayerDisconnected)
+            if (e.Kind is EventKind.PlayerJoined or EventKind.PlayerLeft)
                 _rosterDirty = true;
 
         float evR2 = Options.EventRadius * Options.EventRadius;
@@ -257,15 +257,15 @@ public sealed class GameServer
             int count = 0;
             foreach (GameEvent e in events)
             {
-                if (e.Kind is EventKind.PlayerConnected or EventKind.PlayerDisconnected)
+                if (e.Kind is EventKind.PlayerJoined or EventKind.PlayerLeft)
                     continue;          // roster broadcast instead
                 if (IsLocalCombatEvent(e.Kind))
                 {
                     // A client always gets combat events where it is one of the two participants,
                     // whatever the distance.
                     bool mine = e.A == c.PlayerId || e.B == c.PlayerId;
-                    // Impacts and item uses only go to the players involved.
-                    if (!mine && e.Kind is EventKind.Impact or EventKind.ItemUsed) continue;
+                    // Blade-on-world glances and item uses only go to the players involved.
+                    if (!mine && e.Kind is EventKind.Glance or EventKind.ItemUsed) continue;
                     // Other combat events go only to clients whose viewer point is within the
                     // event radius; non-combat events go to everyone.
                     if (!mine && Vector3.DistanceSquared(e.Pos, at) > evR2) continue;
@@ -291,12 +291,12 @@ public sealed class GameServer
         PlayerSlot self = Match.Players[c.PlayerId];
         // An empty slot yields the origin as the viewer point.
         if (self == null) return Vector3.Zero;
-        if (self.State.Life != Life.Down)
+        if (self.State.Life != Life.Downed)
             return self.State.Pos;
         foreach (int mate in Match.Squads[self.Squad].Members)
         {
             PlayerSlot p = Match.Players[mate];
-            if (p != null && p.State.Life != Life.Down)
+            if (p != null && p.State.Life == Life.Alive)
                 return p.State.Pos;
         }
         return self.State.Pos;
@@ -314,7 +314,7 @@ public sealed class GameServer
             AlivePlayers = Match.AlivePlayerCount(), WinnerSquad = Match.WinnerSquad,
             LiveTime = Match.LiveDuration,
         };
-        if (Match.Options.Mode == MatchMode.Pres)
+        if (Match.Options.Mode == MatchMode.Arena)
         {
             info.Round = Match.Round;
             info.RoundsToWin = Match.Options.RoundsToWin;

@@ -33,10 +33,10 @@ public sealed class LiteNetServerTransport : IServerTransport
         if (simLatencyMs > 0)
         {
             _net.SimulateLatency = true;
-            // Min and max latency are half the requested figure, so a 100 ms setting gives 50 to
-            // 60 ms one way.
-            _net.SimulationMinLatency = simLatencyMs / 2;
-            _net.SimulationMaxLatency = simLatencyMs / 2 + 10;
+            // LiteNetLib takes round-trip figures and delays each direction by half of them, so a
+            // 100 ms setting gives 50 to 60 ms one way.
+            _net.SimulationMinLatency = simLatencyMs;
+            _net.SimulationMaxLatency = simLatencyMs + 20;
         }
         if (simLossPercent > 0)
         {
@@ -144,8 +144,8 @@ public sealed class LiteNetClientTransport : IClientTransport
         if (simLatencyMs > 0)
         {
             _net.SimulateLatency = true;
-            _net.SimulationMinLatency = simLatencyMs / 2;
-            _net.SimulationMaxLatency = simLatencyMs / 2 + 10;
+            _net.SimulationMinLatency = simLatencyMs;
+            _net.SimulationMaxLatency = simLatencyMs + 20;
         }
         if (simLossPercent > 0)
         {

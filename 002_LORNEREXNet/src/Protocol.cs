@@ -18,6 +18,8 @@ public static class Protocol
     /// <summary>Last N input commands are redundantly included so a single lost
     /// packet does not lose a command (and the prediction stays in step).</summary>
     public const int InputRedundancy = 4;
+    public const int TickRate = SimConst.TickRate;
+    public const float TickDt = SimConst.Dt;
 
     // ---------------------------------------------------------------- hello ---
     public static byte[] WriteHello(Hello h)
@@ -267,3 +269,9 @@ public struct MatchInfo
     /// <summary>Wins and points per squad; at most 8 entries are sent.</summary>
     public (int Wins, int Points)[] Scores;
 }
+
+/// <summary>What a client says about itself when it connects.</summary>
+public readonly record struct Hello(string Name, string Squad, bool IsBot);
+
+/// <summary>One player of the roster the server broadcasts on joins and leaves.</summary>
+public readonly record struct RosterEntry(int Id, int Squad, bool IsBot, string Name);

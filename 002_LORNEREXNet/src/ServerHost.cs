@@ -13,6 +13,8 @@ public sealed class ServerHost : IDisposable
     private readonly Thread _thread;
     private volatile bool _running;
     private readonly object _lock = new();
+    /// <summary>Set by StartUdp, which creates the transport and so must close it.</summary>
+    private IServerTransport? _transport;
     public long Overruns { get; private set; }
     public long Errors { get; private set; }
     /// <summary>Optional per-tick hook run under the lock.</summary>
@@ -28,7 +30,7 @@ public sealed class ServerHost : IDisposable
     {
         var transport = new LiteNetServerTransport(128, simLatencyMs, simLossPercent);
         transport.Start(port);
-        var host = new ServerHost(new GameServer(transport, match, options));
+        var host = new ServerHost(new GameServer(transport, match, options)) { _transport = transport };
         host.Start();
         return host;
     }
@@ -91,5 +93,7 @@ public sealed class ServerHost : IDisposable
         _running = false;
         // Join waits at most one second, so Dispose can return while a long tick is still running.
         if (_thread.IsAlive) _thread.Join(1000);
+        // Closing the socket frees the port, so the same process can host on it again.
+        _transport?.Dispose();
     }
 }

@@ -52,17 +52,18 @@ public sealed class Telemetry : IDisposable
     public void Event(Match m, in GameEvent e)
     {
         // Tally kills and downs by the attacker's weapon.
-        if (e.Kind is EventKind.Kill or EventKind.Downed && e.A >= 0 && m.Players[e.A] is { } pl)
+        if (e.Kind is EventKind.Killed or EventKind.Downed && e.A >= 0 && m.Players[e.A] is { } pl)
         {
             var w = pl.State.Weapon;
             var prev = _weaponKills.GetValueOrDefault(w);
-            _weaponKills[w] = e.Kind == EventKind.Kill
+            _weaponKills[w] = e.Kind == EventKind.Killed
                 ? (prev.Kills + 1, prev.Downed) : (prev.Kills, prev.Downed + 1);
         }
-        // Only these event kinds are written; other kinds still feed the weapon tally above when
-        // they are kills or downs.
-        if (e.Kind is EventKind.Kill or EventKind.Downed or EventKind.Revived or EventKind.BledOut
-                   or EventKind.KickBroken or EventKind.GuardBroken or EventKind.SquadEliminated)
+        // Only these event kinds are written (a kick that breaks a guard is a Kick with Extra 1);
+        // other kinds still feed the weapon tally above when they are kills or downs.
+        if (e.Kind is EventKind.Killed or EventKind.Downed or EventKind.Revived or EventKind.BledOut
+                   or EventKind.GuardBreak or EventKind.SquadEliminated
+            || e.Kind == EventKind.Kick && e.Extra == 1)
             Write(new { kind = "event", tick = e.Tick, type = e.Kind.ToString(), a = e.A, b = e.B,
                         value = e.Value, extra = e.Extra });
     }

@@ -26,7 +26,7 @@ public enum EventKind : byte
     /// </summary>
     Hit, Parry, GuardBreak, Glance, Kick, Feint, Downed, Killed, Revived,
     SquadEliminated, PickupSpawned, PickupRemoved, PickedUp, ItemUsed, PhaseChanged,
-    ZonePhase, MatchWon, PlayerJoined, PlayerLeft, PickupsReset, RoundWon
+    ZonePhase, MatchWon, PlayerJoined, PlayerLeft, PickupsReset, RoundWon, BledOut
 }
 
 public enum HitZone : byte { None, Head, Torso, Legs }
