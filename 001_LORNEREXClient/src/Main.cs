@@ -94,7 +94,7 @@ public partial class Main : Node
         _menu.AddChild(center);
 
         var panel = new PanelContainer();
-        panel.AddThemeStyleboxOverride("panel", Ui.Panel(new Color(Ui.Paper, 0.97f), Ui.Sumi, margin: 28));
+        panel.AddThemeStyleboxOverride("panel", Ui.Panel(new Color(Ui.Paper, 0.97f), Ui.Sumi, pad: 28));
         panel.Theme = Ui.PaperTheme();
         center.AddChild(panel);
 
@@ -102,7 +102,7 @@ public partial class Main : Node
         box.AddThemeConstantOverride("separation", 10);
         panel.AddChild(box);
 
-        var title = Ui.Label("BB — Sengoku Royale", 46, Ui.Sumi, bold: true);
+        var title = Ui.Label("BB — Sengoku Royale", 46, Ui.Sumi, title: true);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         box.AddChild(title);
         var sub = Ui.Label("squads of four · steel · a shrinking province", 16, Ui.Vermilion);

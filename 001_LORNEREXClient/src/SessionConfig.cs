@@ -28,7 +28,7 @@ public sealed class SessionConfig
         // several are given. Sandbox and yard default to 3 bots, other modes to 59.
         var c = new SessionConfig
         {
-            Mode = a.Has("connect") ? SessionMode.Connect : a.Has("sandbox") ? SessionMode.Sandbox : a.Has("yard") ? SessionMode.Yard : SessionMode.Host,
+            Mode = a.Has("connect") ? SessionMode.Join : a.Has("sandbox") ? SessionMode.Sandbox : a.Has("yard") ? SessionMode.Yard : SessionMode.Host,
             Port = a.Int("port", 7777), Name = a.Get("name", "Knight"), Squad = a.Get("squad", "alpha"),
             Seed = a.Int("seed", 1337), Bots = a.Int("bots", (a.Has("sandbox") || a.Has("yard")) ? 3 : 59),
             Warmup = a.Float("warmup", 30f), ZoneScale = a.Float("zone-scale", 1f),

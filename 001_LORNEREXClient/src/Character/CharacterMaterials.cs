@@ -64,7 +64,7 @@ internal static class CharacterMaterials
         {
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
             VertexColorUseAsAlbedo = true,
-            BillboardMode = BaseMaterial3D.BillboardModeEnum.ParticleBillboard,
+            BillboardMode = BaseMaterial3D.BillboardModeEnum.Particles,
             BillboardKeepScale = true,
             Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
             BlendMode = blend,

@@ -59,10 +59,10 @@ internal static class CharacterMeshes
     /// Min/max weapon Y (local, hilt at 0) including hilt fittings.
     private static (float Min, float Max) WeaponExtent(WeaponId id) => id switch
     {
-        WeaponId.Tanto => (-0.17f, Weapons.Get(id).Length),
-        WeaponId.Shoto => (-0.29f, Weapons.Get(id).Length),
-        WeaponId.Katana => (-0.36f, Weapons.Get(id).Length),
-        WeaponId.Naginata => (-0.55f, Weapons.Get(id).Length),
+        WeaponId.Wakizashi => (-0.17f, Weapons.Get(id).Length),
+        WeaponId.Katana => (-0.29f, Weapons.Get(id).Length),
+        WeaponId.Nodachi => (-0.36f, Weapons.Get(id).Length),
+        WeaponId.Yari => (-0.55f, Weapons.Get(id).Length),
         _ => (-0.30f, Weapons.Get(id).Length),
     };
 
@@ -274,19 +274,19 @@ internal static class CharacterMeshes
         float L = Weapons.Get(id).Length;
         switch (id)
         {
-            case WeaponId.Tanto:
+            case WeaponId.Wakizashi:
                 Tsuka(b, xf, 0.15f, 0.035f);
                 CurvedBlade(b, xf, 0.03f, L, 0.016f, 0.020f);
                 break;
-            case WeaponId.Shoto:
+            case WeaponId.Katana:
                 Tsuka(b, xf, 0.27f, 0.042f);
                 CurvedBlade(b, xf, 0.03f, L, 0.017f, 0.030f);
                 break;
-            case WeaponId.Katana:
+            case WeaponId.Nodachi:
                 Tsuka(b, xf, 0.34f, 0.048f);
                 CurvedBlade(b, xf, 0.03f, L, 0.019f, 0.045f);
                 break;
-            case WeaponId.Naginata:
+            case WeaponId.Yari:
                 // long wooden shaft, iron butt cap, lacquer and brass fittings, blade
                 b.Cylinder(xf, -0.55f, L - 0.24f, 0.017f, 0.016f, 6, Pal.DarkWood, true);
                 b.Cylinder(xf, -0.55f, -0.50f, 0.020f, 0.020f, 6, Pal.Iron, true);
@@ -374,7 +374,7 @@ public static class PickupVisuals
     public static Color ColorFor(in Pickup p) => p.Kind switch
     {
         PickupKind.Weapon => TierColor(Weapons.Get(p.Weapon).Tier),
-        PickupKind.Armor => new Color(0.45f, 0.85f, 1f),   // shimmering blue shield
+        PickupKind.Plate => new Color(0.45f, 0.85f, 1f),   // shimmering blue shield
         _ => new Color(0.45f, 1f, 0.55f),                  // green heal
     };
 
@@ -384,7 +384,7 @@ public static class PickupVisuals
         Mesh body = p.Kind switch
         {
             PickupKind.Weapon => CharacterMeshes.PickupWeapon(p.Weapon),
-            PickupKind.Armor => CharacterMeshes.Plate,
+            PickupKind.Plate => CharacterMeshes.Plate,
             _ => CharacterMeshes.Bandage,
         };
         var color = ColorFor(p);

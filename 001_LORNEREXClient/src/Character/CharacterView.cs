@@ -122,7 +122,7 @@ public partial class CharacterView : Node3D
         // Every third player id wears the Jingasa head mesh; negative ids keep the plain head.
         _head.Mesh = playerId >= 0 && playerId % 3 == 2 ? CharacterMeshes.Jingasa : CharacterMeshes.Head;
         if (playerId >= 0) Name = $"Player{playerId}";  // scene tree readability in the editor and profiler
-        var ownBanner = relation == Relation.Friendly && !ShowOwnBanner;
+        var ownBanner = relation != Relation.Enemy && !ShowOwnBanner;
         _lodDirty = true;
         // Visibility is reapplied only after the first LOD is picked; before that, Apply sets it.
         if (_lod != Lod.Unset) ApplyLod(_lod);
@@ -163,8 +163,8 @@ public partial class CharacterView : Node3D
         var view = new CharacterView();
         parent.AddChild(view);
         view.Setup(9999, Relation.Enemy, 1);
-        var ps = PlayerState.Spawn(Conv.ToSim(at), 0, WeaponId.Ashigaru);
-        ps.Action = ActionState.Attacking;
+        var ps = PlayerState.Spawn(Conv.ToSim(at), 0, WeaponId.Katana);
+        ps.Action = ActionState.Release;
         ps.ActionDur = 0.3f;
         ps.ActionTime = 0.15f;
         view.Apply(in ps, 1f / 60f);
@@ -172,7 +172,7 @@ public partial class CharacterView : Node3D
         {
             Id = 0,
             Kind = PickupKind.Weapon,
-            Weapon = WeaponId.Daikyu,
+            Weapon = WeaponId.Nodachi,
             Pos = Conv.ToSim(at + new Vector3(1, 0, 0)),
             Active = true,
         };
@@ -307,7 +307,7 @@ public partial class CharacterView : Node3D
         _lodDirty = false;
         var hq = lod == Lod.Hq;
         _hq?.SetActive(hq);
-        var ownBanner = Relation == Relation.Friendly && !ShowOwnBanner;
+        var ownBanner = Relation != Relation.Enemy && !ShowOwnBanner;
         foreach (var p in _body)
         {
             var armPart = p == _uArmR || p == _fArmR || p == _uArmL || p == _fArmL;
@@ -335,7 +335,7 @@ public partial class CharacterView : Node3D
         var speed = new Vector2(s.Vel.X, s.Vel.Z).Length();
 
         var twist = 0f;
-        if (s.Life == Life.Alive && s.Action is ActionState.Windup or ActionState.Attacking or ActionState.Recovery)
+        if (s.Life == Life.Alive && s.Action is ActionState.Windup or ActionState.Release or ActionState.Recovery)
         {
             var toHilt = hilt - (Position + new Vector3(0, 0.88f, 0));
             // Twist turns the torso 35% of the horizontal angle to the hilt, held within ±0.55
@@ -346,14 +346,14 @@ public partial class CharacterView : Node3D
         _twist = Mathf.Lerp(_twist, twist, 1f - F.Exp(-14f * dt));
 
         var lean = -0.05f - F.Min(speed, 7f) * 0.012f + Math.Clamp(s.Pitch * 0.12f, -0.12f, 0.08f);
-        if (s.Action == ActionState.Attacking && s.Attack != AttackType.Slash) lean -= 0.14f;
+        if (s.Action == ActionState.Release && s.Attack != AttackType.Slash) lean -= 0.14f;
         if (s.Action == ActionState.Stagger)
         {
             // Zero duration counts as finished, so no division by zero.
             var t = s.ActionDur > 0f ? SimMath.Clamp01(s.ActionTime / s.ActionDur) : 1f;
-            lean += ((s.Flags & PlayerFlags.HardHit) != 0 ? 0.4f : 0.25f) * (1f - t);
+            lean += ((s.Flags & PlayerFlags.GuardBroken) != 0 ? 0.4f : 0.25f) * (1f - t);
         }
-        if ((s.Flags & PlayerFlags.Crouching) != 0) lean -= 0.2f;
+        if ((s.Flags & PlayerFlags.Reviving) != 0) lean -= 0.2f;
         _lean = lean;
 
         var kick = 0f;
@@ -378,7 +378,8 @@ public partial class CharacterView : Node3D
         var vel = new Vector3(s.Vel.X, 0, s.Vel.Z);
         var speed = vel.Length();
         var sprint = (s.Flags & PlayerFlags.Sprinting) != 0;
-        var crouch = (s.Flags & PlayerFlags.Crouching) != 0;
+        // The sim has no crouch; a reviver kneels by the downed mate.
+        var crouch = (s.Flags & PlayerFlags.Reviving) != 0;
 
         // Gait phase advances by stride length, which grows with speed.
         var strideLen = 0.55f + speed * 0.09f;
@@ -392,7 +393,7 @@ public partial class CharacterView : Node3D
 
         var hipY = 0.88f - F.Abs(F.Sin(_gait)) * 0.035f * F.Min(1f, speed / 3f) * _moveAmt;
         if (crouch) hipY = 0.58f;
-        else if (s.Action == ActionState.Guard) hipY -= 0.05f;
+        else if (s.Action == ActionState.Parry) hipY -= 0.05f;
 
         var pelvis = origin + new Vector3(0, hipY, 0);
         var torsoBasis = new Basis(Vector3.Up, s.Yaw + _twist) * new Basis(Vector3.Right, _lean);
@@ -409,13 +410,13 @@ public partial class CharacterView : Node3D
         var (mainOffset, offOffset, twoHanded) = Grip(s.Weapon);
         var handR = hilt + along * mainOffset;
         const float armReach = 0.6f;
-        var freeHand = !twoHanded || s.Action == ActionState.Guard;
+        var freeHand = !twoHanded || s.Action == ActionState.Parry;
         var handL = hilt + along * offOffset;
         // Let go of the haft when the off hand would have to stretch too far.
         if (!freeHand && handL.DistanceTo(shoulderL) > armReach * 1.3f) freeHand = true;
         if (freeHand)
         {
-            if (s.Action == ActionState.Guard)
+            if (s.Action == ActionState.Parry)
             {
                 handL = pelvis + torsoBasis * new Vector3(-0.02f, 0.38f, -0.24f);
             }
@@ -468,9 +469,9 @@ public partial class CharacterView : Node3D
     private static (float Main, float Off, bool TwoHanded) Grip(WeaponId id) => id switch
     {
         WeaponId.Wakizashi => (-0.06f, 0f, false),
-        WeaponId.Ashigaru => (-0.05f, -0.21f, true),
-        WeaponId.Daikyu => (-0.05f, -0.29f, true),
-        WeaponId.Naginata => (0f, -0.42f, true),
+        WeaponId.Katana => (-0.05f, -0.21f, true),
+        WeaponId.Nodachi => (-0.05f, -0.29f, true),
+        WeaponId.Yari => (0f, -0.42f, true),
         _ => (0.06f, -0.2f, true),
     };
 
@@ -639,8 +640,8 @@ public partial class CharacterView : Node3D
 
     private void UpdateGlowAndTrail(in PlayerState s, Vector3 hilt, Vector3 tip, float dt)
     {
-        var charged = (s.Flags & PlayerFlags.Charged) != 0;
-        var baseColor = (s.Flags & PlayerFlags.Heavy) != 0 ? new Color(1f, 0.82f, 0.25f) : new Color(1f, 0.48f, 0.12f);
+        var charged = (s.Flags & PlayerFlags.Riposte) != 0;
+        var baseColor = (s.Flags & PlayerFlags.Combo) != 0 ? new Color(1f, 0.82f, 0.25f) : new Color(1f, 0.48f, 0.12f);
         var color = charged ? new Color(0.35f, 0.9f, 1f) : baseColor;
         var strength = 0f;
         switch (s.Action)
@@ -649,7 +650,7 @@ public partial class CharacterView : Node3D
                 var t = s.ActionDur > 0f ? SimMath.Clamp01(s.ActionTime / s.ActionDur) : 1f;
                 strength = 0.15f + t * t * 1.6f;
                 break;
-            case ActionState.Attacking:
+            case ActionState.Release:
                 strength = 1.9f;
                 break;
             case ActionState.Parry:
@@ -680,7 +681,7 @@ public partial class CharacterView : Node3D
         }
         _trailCount = kept;
 
-        if (s.Action == ActionState.Attacking && !_downed)
+        if (s.Action == ActionState.Release && !_downed)
         {
             // When full, the oldest sample is shifted out so the newest can be appended; samples
             // stay ordered oldest first.

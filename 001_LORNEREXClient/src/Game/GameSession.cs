@@ -113,7 +113,7 @@ public partial class GameSession : Node3D
             {
                 // Sandbox adds its sparring bots explicitly, named Sparring1 through SparringN.
                 for (int i = 0; i < Config.Bots; i++)
-                    match.AddPlayer($"Sparring{i + 1}", bot: true);
+                    match.AddPlayer($"Sparring{i + 1}", null!, isBot: true);
             }
             try { Host = ServerHost.StartUdp(match, Config.Port, simLatencyMs: Config.SimLatencyMs, simLossPercent: Config.SimLossPercent); }
             catch (Exception e)
@@ -219,14 +219,14 @@ public partial class GameSession : Node3D
         Hud.Visible = true;
         Hud.OnWorldReady(map);
         if (Config.Autoplay) Godot.Input.MouseMode = Godot.Input.MouseModeEnum.Hidden;
-        else Input.Capture();
+        else Input.Capture(true);
     }
 
     private void ApplyTurnCap(in PlayerState s)
     {
-        if (Config.Autoplay || s.Action != ActionState.Parrying) return;
-        // While parrying, the input yaw may lead the predicted yaw by at most this many radians,
-        // in either direction.
+        if (Config.Autoplay || s.Action != ActionState.Release) return;
+        // During a release the sim turns at most 330°/s (one tick's worth here), so the input yaw
+        // may lead the predicted yaw by at most this many radians, in either direction.
         float cap = 0.09599311f;
         float d = SimMath.AngleDiff(Input.Yaw, s.Yaw);
         // Clamps to the edge of the allowed arc on the side the player is turning toward.
@@ -346,7 +346,7 @@ public partial class GameSession : Node3D
         while (Client.Events.TryDequeue(out var e))
         {
             _audio?.OnEvent(in e);
-            if (e.Kind is EventKind.Impact or EventKind.ParryFail or EventKind.Block or EventKind.Heal or EventKind.ThrowHandoff)
+            if (e.Kind is EventKind.Hit or EventKind.GuardBreak or EventKind.Parry or EventKind.ItemUsed)
                 Vfx.Spawn(_vfxRoot, e.Kind, e.Pos.ToGodot(), Godot.Vector3.Up);
             Hud.OnEvent(in e);
         }

@@ -65,11 +65,11 @@ public partial class PlayerInput : Node
             else
                 _latched |= mb.ButtonIndex switch
                 {
-                    MouseButton.Left => Buttons.Fire,
-                    MouseButton.Right => Buttons.Alt,      // LMB=Fire, RMB=Alt, MMB/wheel=weapon controls.
-                    MouseButton.Middle => Buttons.SwapWeapon,
-                    MouseButton.WheelUp => Buttons.Reload,
-                    MouseButton.WheelDown => Buttons.SwapWeapon,
+                    MouseButton.Left => Buttons.Slash,
+                    MouseButton.Right => Buttons.Parry,      // LMB=slash, RMB=parry, MMB/wheel=stab/overhead.
+                    MouseButton.Middle => Buttons.Stab,
+                    MouseButton.WheelUp => Buttons.Overhead,
+                    MouseButton.WheelDown => Buttons.Stab,
                     _ => 0,
                 };
         }
@@ -80,12 +80,12 @@ public partial class PlayerInput : Node
             _latched |= k.PhysicalKeycode switch
             {
                 Key.Space => Buttons.Jump,
-                Key.Key4 => Buttons.Ability1,
-                Key.Key5 or Key.H => Buttons.Ability2,
+                Key.Key4 => Buttons.UsePlate,
+                Key.Key5 or Key.H => Buttons.UseBandage,
                 Key.E => Buttons.Interact,
-                Key.F => Buttons.Melee,
-                Key.Q => Buttons.Quickswitch,
-                Key.R => Buttons.Reload,
+                Key.F => Buttons.Kick,
+                Key.Q => Buttons.Feint,
+                Key.R => Buttons.Overhead,
                 _ => 0,
             };
         }
@@ -117,18 +117,18 @@ public partial class PlayerInput : Node
         if (Input.IsPhysicalKeyPressed(Key.Shift)) b |= Buttons.Sprint;
         if (Input.IsPhysicalKeyPressed(Key.Space)) b |= Buttons.Jump;
         if (Input.IsPhysicalKeyPressed(Key.E))     b |= Buttons.Interact;
-        if (Input.IsPhysicalKeyPressed(Key.Ctrl))  b |= Buttons.Dash;
+        if (Input.IsPhysicalKeyPressed(Key.Ctrl))  b |= Buttons.Crouch;
         // While spectating, LMB is consumed as a next-POV request, so held mouse buttons must not
         // reach the command either.
-        if (!Spectating)   // Alive: mouse held → fire / alt / weapon swap.
+        if (!Spectating)   // Alive: mouse held → slash / parry / stab.
         {
-            if (Input.IsMouseButtonPressed(MouseButton.Left))   b |= Buttons.Fire;
-            if (Input.IsMouseButtonPressed(MouseButton.Right))  b |= Buttons.Alt;
-            if (Input.IsMouseButtonPressed(MouseButton.Middle)) b |= Buttons.SwapWeapon;
+            if (Input.IsMouseButtonPressed(MouseButton.Left))   b |= Buttons.Slash;
+            if (Input.IsMouseButtonPressed(MouseButton.Right))  b |= Buttons.Parry;
+            if (Input.IsMouseButtonPressed(MouseButton.Middle)) b |= Buttons.Stab;
         }
-        if (Input.IsPhysicalKeyPressed(Key.R)) b |= Buttons.Reload;
-        if (Input.IsPhysicalKeyPressed(Key.Q)) b |= Buttons.Quickswitch;
-        if (Input.IsPhysicalKeyPressed(Key.F))  b |= Buttons.Melee;
+        if (Input.IsPhysicalKeyPressed(Key.R)) b |= Buttons.Overhead;
+        if (Input.IsPhysicalKeyPressed(Key.Q)) b |= Buttons.Feint;
+        if (Input.IsPhysicalKeyPressed(Key.F))  b |= Buttons.Kick;
         // Polled state covers held keys; the latch adds presses that began and ended between two
         // samples.
         cmd.Buttons = b | _latched;

@@ -169,11 +169,11 @@ void fragment() {
         string an = _s.NameOf(e.A), dn = _s.NameOf(e.B);
         switch (e.Kind)
         {
-            case EventKind.Damage:
+            case EventKind.Hit:
                 if (e.A == me) _center.HitMarker(e.Extra == 1, _s.RelationOf(e.B) == Relation.Squad);
                 if (e.B == me) _center.DamageFrom(AttackerPos(e));
                 break;
-            case EventKind.Parried:
+            case EventKind.Parry:
                 if (e.B == me) _center.Feedback("PARRIED — riposte!", Ui.Gold);
                 else if (e.A == me) _center.Feedback("Parried by " + dn, new Color(1f, 0.6f, 0.3f));
                 break;
@@ -181,7 +181,7 @@ void fragment() {
                 if (e.B == me) _center.Feedback("GUARD BROKEN — out of stamina", Ui.EnemyColor);
                 else if (e.A == me) _center.Feedback("Guard broken!", Ui.Gold);
                 break;
-            case EventKind.WeaponBlocked:
+            case EventKind.Glance:
                 if (e.A == me) _center.Feedback("Your blade struck the wall", Ui.Dim);
                 break;
             case EventKind.Kick:
@@ -217,10 +217,10 @@ void fragment() {
                 if (e.A == squad) _placement = (int)e.Value;
                 _feed.Add($"Squad eliminated — #{(int)e.Value}", e.A == squad ? Ui.EnemyColor : Ui.Dim);
                 break;
-            case EventKind.ZoneWarning:
+            case EventKind.ZonePhase:
                 _center.Feedback(e.Value == 0 ? "The zone is forming" : "The zone has moved", new Color(1f, 0.55f, 0.25f));
                 break;
-            case EventKind.PickupCollected:
+            case EventKind.ItemUsed:
                 if (e.A == me) _center.Feedback(e.Extra == 1 ? "+50 armor" : "+40 health", Ui.Armor);
                 break;
         }
@@ -235,7 +235,7 @@ void fragment() {
 
     Color FeedColor(int a, int b)
     {
-        Relation ra = a >= 0 ? _s.RelationOf(a) : Relation.Neutral, rb = _s.RelationOf(b);
+        Relation ra = a >= 0 ? _s.RelationOf(a) : Relation.Enemy, rb = _s.RelationOf(b);  // no attacker: the victim alone picks the colour
         if (rb != Relation.Enemy) return Ui.EnemyColor;
         if (ra != Relation.Enemy) return Ui.SquadColor;
         return Ui.Ink;
@@ -249,7 +249,7 @@ void fragment() {
         PlayerState me = _s.LocalDisplayed;
 
         // The placement belongs to one match and is cleared when a new match number appears.
-        // Otherwise the previous round's result would show in the next Results phase.
+        // Otherwise the previous round's result would show in the next Ended phase.
         if (c.MatchInfo.MatchNumber != _lastMatchNumber) { _lastMatchNumber = c.MatchInfo.MatchNumber; _placement = 0; }
 
         bool showScoreboard = Godot.Input.IsPhysicalKeyPressed(Key.Tab) && !_pause.Visible;
@@ -260,9 +260,10 @@ void fragment() {
         UpdatePhase(c, me);
         UpdatePrompt(me);
 
-        bool injured = (me.Flags & PlayerFlags.Damaged) != 0;
-        // While the Damaged flag is set, strength pulses between 0.35 and 0.85. The sine input
-        // advances one radian every 180 ms, so one full pulse takes about 1.13 s.
+        bool injured = (me.Flags & PlayerFlags.OutOfZone) != 0;
+        // While the OutOfZone flag is set (the zone is hurting us), strength pulses between 0.35
+        // and 0.85. The sine input advances one radian every 180 ms, so one full pulse takes about
+        // 1.13 s.
         float want = injured ? 0.6f + 0.25f * Mathf.Sin(Time.GetTicksMsec() / 180f) : 0f;
         // Below 40 health the tint ramps up linearly. At 20 health it is (1 − 0.5) × 0.5 = 0.25,
         // and at 0 health it is 0.5. At 40 health or more it is 0. A downed player gets a fixed
@@ -273,7 +274,7 @@ void fragment() {
         // together.
         _vignetteMat.SetShaderParameter("strength", Mathf.Max(want, downedA));
 
-        _status.Visible = me.Life != Life.Eliminated;
+        _status.Visible = me.Life != Life.Dead;
         if (_net.Visible) _net.Text = NetText();
 
         _status.QueueRedraw();
@@ -293,7 +294,7 @@ void fragment() {
         var m = c.MatchInfo;
         string line1 = "", line2 = "";
         // Yard mode uses its own banner text for every phase and skips the rest of this method.
-        if (c.Mode == MatchMode.Yard) { YardPhase(c, me); return; }
+        if (c.Mode == MatchMode.Arena) { YardPhase(c, me); return; }
         switch (m.Phase)
         {
             case MatchPhase.Warmup:
@@ -307,13 +308,13 @@ void fragment() {
                 else if (z.Phase >= ZoneRules.DefaultPhases.Length) line1 = "FINAL ZONE";
                 else line1 = z.Shrinking ? $"ZONE {z.Phase + 1} — SHRINKING {Ui.Time(z.Timer)}" : $"ZONE {z.Phase + 1} — closes in {Ui.Time(z.Timer)}";
                 line2 = $"{m.AlivePlayers} alive · {m.AliveSquads} squads";
-                if (me.Life == Life.Eliminated)
+                if (me.Life == Life.Dead)
                 {
                     int t = _s.Rig.SpectateTarget;
                     line2 += t >= 0 ? $" · eliminated — spectating {_s.NameOf(t)} (LMB: next)" : " · eliminated";
                 }
                 break;
-            case MatchPhase.Results:
+            case MatchPhase.Ended:
                 // A negative WinnerSquad means no squad won. It is checked first so it cannot
                 // match the local squad id.
                 line1 = m.WinnerSquad >= 0 && m.WinnerSquad == c.SquadId ? "VICTORY — your squad stands alone!"
@@ -346,7 +347,7 @@ void fragment() {
                 var z = c.Zone;
                 l1 = $"ROUND {m.Round}   {score}";
                 l2 = !z.Active ? "" : z.Shrinking ? $"the yard closes in — " + Ui.Time(z.Timer) : $"yard shrinks in {Ui.Time(z.Timer)}";
-                if (me.Life == Life.Eliminated)
+                if (me.Life == Life.Dead)
                 {
                     int t = _s.Rig.SpectateTarget;
                     l2 = t >= 0 ? $"you fell — watching {_s.NameOf(t)} (LMB: next)" : "you fell";
@@ -405,7 +406,7 @@ void fragment() {
             return;
         }
         // Pickups are not offered while the player is in the middle of any action.
-        if (me.Action != ActionState.None) return;
+        if (me.Action != ActionState.Idle) return;
         // Distances are compared squared to avoid a square root. A threshold of 2.6 m becomes
         // 6.76.
         Pickup best = default; float bestD = 2.6f * 2.6f; bool found = false;
@@ -425,7 +426,7 @@ void fragment() {
     public static string Describe(in Pickup p) => p.Kind switch
     {
         PickupKind.Weapon => Weapons.Get(p.Weapon).Name,
-        PickupKind.Armor => p.Count > 1 ? $"{p.Count} armor plates" : "armor plate",
+        PickupKind.Plate => p.Count > 1 ? $"{p.Count} armor plates" : "armor plate",
         _ => p.Count > 1 ? $"{p.Count} bandages" : "bandage",
     };
 

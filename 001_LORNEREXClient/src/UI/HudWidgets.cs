@@ -85,8 +85,8 @@ public partial class MapView : Control
         // buildings: small marks, so named places are readable on the map
         foreach (var bx in map.Boxes)
         {
-            // Props are left off so only structures mark named places.
-            if (bx.Kind == BoxKind.Prop) continue;
+            // Props (rocks, crates, lanterns) are left off so only structures mark named places.
+            if (bx.Kind is BoxKind.Rock or BoxKind.Crate or BoxKind.Lantern) continue;
             int c = (int)((bx.Center.X + 1024f) / 2048f * TexSize), r = (int)((bx.Center.Z + 1024f) / 2048f * TexSize);
             if (c < 0 || r < 0 || c >= TexSize || r >= TexSize) continue;
             img.SetPixel(c, r, new Color(0.62f, 0.20f, 0.15f, 1f));
@@ -158,7 +158,7 @@ public partial class MapView : Control
         {
             if (_s.RelationOf(e.Id) != Relation.Squad || e.Render.Life == Life.Dead) continue;
             var p = toScreen(e.Render.Pos.X, e.Render.Pos.Z);
-            DrawCircle(p, _big ? 5 : 4, e.Render.Life == Life.Down ? Ui.Vermilion : Ui.Indigo);
+            DrawCircle(p, _big ? 5 : 4, e.Render.Life == Life.Downed ? Ui.Vermilion : Ui.Indigo);
             DrawArc(p, _big ? 5 : 4, 0f, Mathf.Tau, 12, Colors.Black);
         }
         // me: an arrow along the facing direction

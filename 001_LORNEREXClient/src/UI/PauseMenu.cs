@@ -20,7 +20,7 @@ public partial class PauseMenu : CenterContainer
         AddChild(panel);
         var vb = new VBoxContainer(); vb.AddThemeConstantOverride("separation", 10); vb.CustomMinimumSize = new Vector2(360, 0);
         panel.AddChild(vb);
-        vb.AddChild(Ui.Label("PAUSED", 30, Ui.Vermilion, bold: true));
+        vb.AddChild(Ui.Label("PAUSED", 30, Ui.Vermilion, title: true));
 
         vb.AddChild(Ui.Label("Mouse sensitivity"));
         var sens = new HSlider { MinValue = 0.0005, MaxValue = 0.006, Step = 0.0001, Value = _s.Input.Sensitivity };

@@ -19,12 +19,12 @@ public partial class StatusPanel : HudWidget
         // applies, an open riposte window is shown.
         var state = me.Action switch
         {
-            Sim.ActionState.Attacking => me.Attack.ToString().ToLowerInvariant()
+            Sim.ActionState.Windup => me.Attack.ToString().ToLowerInvariant()
                 + ((me.Flags & Sim.PlayerFlags.Riposte) != 0 ? " (riposte)" : (me.Flags & Sim.PlayerFlags.Combo) != 0 ? " (combo)" : ""),
-            Sim.ActionState.Swinging => "swing!", Sim.ActionState.Parrying => "parry",
-            Sim.ActionState.Stunned => (me.Flags & Sim.PlayerFlags.GuardBroken) != 0 ? "guard broken" : "staggered",
-            Sim.ActionState.UsingItem => me.UsingItem == Sim.ItemKind.ArmorPlate ? "plating…" : "bandaging…",
-            Sim.ActionState.Kicking => "kick",
+            Sim.ActionState.Release => "swing!", Sim.ActionState.Parry => "parry",
+            Sim.ActionState.Stagger => (me.Flags & Sim.PlayerFlags.GuardBroken) != 0 ? "guard broken" : "staggered",
+            Sim.ActionState.UseItem => me.UsingItem == Sim.ItemKind.Plate ? "plating…" : "bandaging…",
+            Sim.ActionState.Kick => "kick",
             _ => me.RiposteWindow > 0 ? "riposte ready" : ""
         };
         Ink(new Vector2(0, 30), state, 16, Ui.SumiDim, HorizontalAlignment.Right, W - 14);
@@ -42,6 +42,6 @@ public partial class StatusPanel : HudWidget
         // Rounding up keeps a fractional remainder such as 0.3 showing as 1, not 0.
         Text(new Vector2(x + 6, y0 + 16 + 15), $"{Mathf.CeilToInt(me.Health)}", 15, Ui.Paper);
         Bar(new Rect2(x, y0 + 40, barW, 8), me.Stamina / 100f, me.Stamina < 20 ? Ui.Vermilion : Ui.Stamina);
-        Ink(new Vector2(x, y0 + 74), $"[4] Armor plates {me.Plates}     [5] Bandages {me.Bandages}");
+        Ink(new Vector2(x, y0 + 74), $"[4] Armor plates {me.Plates}     [5] Bandages {me.Bandages}", 14);
     }
 }

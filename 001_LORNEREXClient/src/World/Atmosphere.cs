@@ -188,7 +188,7 @@ public partial class Atmosphere : Node3D
                 break;
             case WorldView.QualityLevel.Medium:
                 Sun.ShadowEnabled = true;
-                Sun.DirectionalShadowMode = DirectionalLight3D.ShadowMode.ParallelTwoSplits;
+                Sun.DirectionalShadowMode = DirectionalLight3D.ShadowMode.Parallel2Splits;
                 Sun.DirectionalShadowMaxDistance = 90f;
                 // The split values are fractions of DirectionalShadowMaxDistance. For example,
                 // 0.25 × 90 means the first split ends at 22.5 units.
@@ -203,7 +203,7 @@ public partial class Atmosphere : Node3D
                 break;
             case WorldView.QualityLevel.High:
                 Sun.ShadowEnabled = true;
-                Sun.DirectionalShadowMode = DirectionalLight3D.ShadowMode.ParallelFourSplits;
+                Sun.DirectionalShadowMode = DirectionalLight3D.ShadowMode.Parallel4Splits;
                 Sun.DirectionalShadowMaxDistance = 150f;
                 // With a range of 150, the splits end at 12, 33 and 75 units, with the last
                 // cascade running to 150.

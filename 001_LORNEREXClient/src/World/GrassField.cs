@@ -148,7 +148,7 @@ public partial class GrassField : MultiMeshInstance3D
             if (_kind == Kind.Fern)
             {
                 // Shade-loving undergrowth: only in forest interiors on living ground, with patches.
-                if (forestAtGrass < 0.35f || surface <= Surface.Tidal || surface == Surface.Rock) continue;
+                if (forestAtGrass < 0.35f || surface <= Surface.Sand || surface == Surface.Rock) continue;
                 // Fern density rises with forest weight. At weight 1, 90% of cells are kept. At
                 // 0.35, about 31% are kept.
                 if (hash > forestAtGrass * 0.9f) continue;

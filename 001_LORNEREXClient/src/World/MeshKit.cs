@@ -97,7 +97,7 @@ public sealed class FlatMeshBuilder
     }
 
     /// <summary>Icosphere blob (the lowpoly-tree canopy look). Deterministic from seed.</summary>
-    public void Blob(Godot.Vector3 center, Godot.Vector3 radii, int subdiv, Godot.Color color, int seed, float jitter, Godot.Color? altColor = null)
+    public void Blob(Godot.Vector3 center, Godot.Vector3 radii, int subdiv, Godot.Color color, int seed, float jitter = 0f, Godot.Color? altColor = null)
     {
         // The radial jitter is hashed from the unit-sphere point, so vertices shared between faces
         // move together and the blob stays closed.

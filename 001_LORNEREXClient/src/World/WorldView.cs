@@ -94,7 +94,7 @@ public partial class WorldView : Node3D
         }
         var tTrees = Lap();
         _grass = new GrassField();
-        _grass.Init(map, palette, Realistic ? GrassField.Kind.RealGrass : GrassField.Kind.Grass);
+        _grass.Init(map, palette, Realistic ? GrassField.Kind.CardGrass : GrassField.Kind.StylizedGrass);
         AddChild(_grass);
         if (Realistic)
         {

@@ -129,13 +129,13 @@ public partial class HqCharacter : Node3D
 
         // hand positions along the blade axis
         Vector3 bladeAxis = (tip - hilt).Normalized();
-        bool dead = s.Life == Life.Down;
+        bool dead = s.Life == Life.Downed;
         // A downed body turns off arm IK and zeroes twist, lean and head pitch, leaving the down
         // animation in charge.
         _pose.ArmsIk = !dead;
         _pose.HandR = hilt + bladeAxis * grip.R;
-        // While in the HurtR action the left hand is kept off the grip.
-        _pose.LeftOnGrip = grip.LeftOnGrip && s.Action != ActionState.HurtR;
+        // While staggered the left hand is kept off the grip.
+        _pose.LeftOnGrip = grip.LeftOnGrip && s.Action != ActionState.Stagger;
         _pose.HandL = hilt + bladeAxis * grip.L;
 
         Vector3 chest = feet + new Vector3(0, 1.15f, 0);
@@ -167,7 +167,8 @@ public partial class HqCharacter : Node3D
         _anim.Set(PLocoTs, LocoTimeScale(_loco));
 
         Approach(ref _down, dead ? 1 : 0, advance, 6f);
-        Approach(ref _kneel, !dead && (s.Flags & PlayerFlags.Crouching) != 0 ? 1 : 0, advance, 5f);
+        // A reviver kneels by the downed mate (the sim has no crouch).
+        Approach(ref _kneel, !dead && (s.Flags & PlayerFlags.Reviving) != 0 ? 1 : 0, advance, 5f);
         Approach(ref _air, !dead && !s.Grounded ? 1 : 0, advance, 10f);
         _anim.Set(PDown, _down);
         _anim.Set(PKneel, _kneel);
