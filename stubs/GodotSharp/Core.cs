@@ -166,7 +166,7 @@ public readonly struct Variant : IEquatable<Variant>
 
     public static explicit operator double(Variant from) => Convert.ToDouble(from.Obj ?? 0, CultureInfo.InvariantCulture);
     public static explicit operator int(Variant from) => from.Obj is string s ? int.Parse(s, CultureInfo.InvariantCulture) : Convert.ToInt32(from.Obj ?? 0, CultureInfo.InvariantCulture);
-    public static explicit operator string(Variant from) => from.ToString();
+    public static explicit operator string(Variant from) => from.Obj == null ? null! : from.ToString();
 
     internal object? ConvertTo(Type type)
     {

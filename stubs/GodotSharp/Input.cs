@@ -5,8 +5,8 @@ public enum Key : long
 {
     None = 0,
     Space = 32,
-    Key0 = 48, Key1 = 49, Key4 = 52, Key5 = 53, Key9 = 57,
-    A = 65, D = 68, E = 69, F = 70, H = 72, M = 77, Q = 81, R = 82, S = 83, V = 86, W = 87,
+    Key0 = 48, Key1 = 49, Key2 = 50, Key3 = 51, Key4 = 52, Key5 = 53, Key6 = 54, Key7 = 55, Key8 = 56, Key9 = 57,
+    A = 65, D = 68, E = 69, F = 70, G = 71, H = 72, M = 77, Q = 81, R = 82, S = 83, V = 86, W = 87,
     Escape = 4194305,
     Tab = 4194306,
     Shift = 4194325,

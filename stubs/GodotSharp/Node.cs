@@ -129,7 +129,7 @@ public class Node : GodotObject
     {
         Tree = tree;
         OnEnterTree();
-        tree.RaiseNodeAdded(this);
+        GD.Guard(() => tree.RaiseNodeAdded(this));
         foreach (var c in _children.ToArray())
             if (c._parent == this && c.Tree == null) c.EnterTree(tree);
         if (!_ready && Tree != null)
@@ -155,7 +155,8 @@ public class Node : GodotObject
     internal void PropagateProcess(double delta)
     {
         if (Freed || Tree == null || ProcessMode == ProcessModeEnum.Disabled) return;
-        GD.Guard(() => _Process(delta));
+        try { _Process(delta); }
+        catch (Exception e) { Console.Error.WriteLine($"ERROR: {e}"); }
         foreach (var c in _children.ToArray())
             if (c._parent == this) c.PropagateProcess(delta);
     }

@@ -316,7 +316,7 @@ internal static class Program
             Label l => $" text=\"{l.Text}\"",
             Button b => $" text=\"{b.Text}\"",
             LineEdit e => $" text=\"{e.Text}\"",
-            Godot.Range r => $" value={r.Value.ToString(CultureInfo.InvariantCulture)}",
+            Godot.Range r => $" value={r.Value.ToString("G15", CultureInfo.InvariantCulture)}",
             _ => "",
         };
         Console.WriteLine(line);
