@@ -300,7 +300,7 @@ public partial class AudioDirector : Node3D
             {
                 Play3D(TellId(s.Attack), head, relGain - 3); // predicted earlier, confirmed later
             }
-            if (s.Action == ActionState.Active && (p.Action != ActionState.Active || newAttack))
+            if (s.Action == ActionState.Release && (p.Action != ActionState.Release || newAttack))
                 Play3D(WhooshId(s.Weapon, s.Attack), head, relGain, WhooshPitch(s));
             // Leaving windup for idle or parry without a new attack serial means the swing was
             // cancelled.
@@ -308,10 +308,10 @@ public partial class AudioDirector : Node3D
                 Play3D("feint", head, relGain); // windup cancelled into idle or parry = feint
             if (s.Action == ActionState.Parry && p.Action != ActionState.Parry)
                 Play3D("parry.guard", head, relGain - 2);
-            if (s.Action == ActionState.KickActive && (p.Action != ActionState.KickActive || newAttack))
+            if (s.Action == ActionState.Kick && (p.Action != ActionState.Kick || newAttack))
                 Play3D("whoosh.kick", head, relGain);
-            if (s.Action == ActionState.ItemUse && p.Action != ActionState.ItemUse)
-                Play3D(s.UsingItem == ItemKind.Armor ? "item.plate.start" : "item.bandage.start", head, isLocal ? 0f : -4f);
+            if (s.Action == ActionState.UseItem && p.Action != ActionState.UseItem)
+                Play3D(s.UsingItem == ItemKind.Plate ? "item.plate.start" : "item.bandage.start", head, isLocal ? 0f : -4f);
             if (p.Grounded && !s.Grounded && s.Vel.Y > 2f)
                 Play3D("jump", feet, isLocal ? 0f : -3f);
             // Landing loudness grows 1.2 dB per unit of fall speed over 4.5, capped at 6 dB;
@@ -363,8 +363,8 @@ public partial class AudioDirector : Node3D
 
     private static string WhooshId(WeaponId w, AttackType a)
     {
-        if (a == AttackType.Stab) return w == WeaponId.Axe || w == WeaponId.Greatsword ? "whoosh.medium" : "whoosh.stab";
-        return w switch { WeaponId.Dagger => "whoosh.light", WeaponId.Axe or WeaponId.Greatsword => "whoosh.heavy", _ => "whoosh.medium" };
+        if (a == AttackType.Stab) return w == WeaponId.Kanabo || w == WeaponId.Nodachi ? "whoosh.medium" : "whoosh.stab";
+        return w switch { WeaponId.Wakizashi => "whoosh.light", WeaponId.Kanabo or WeaponId.Nodachi => "whoosh.heavy", _ => "whoosh.medium" };
     }
 
     private static float WhooshPitch(in PlayerState s)
@@ -383,7 +383,7 @@ public partial class AudioDirector : Node3D
         int n = map.QueryBoxes(pos.X, pos.Z, pos.X, pos.Z, buf);
         for (int i = 0; i < n; i++)
         {
-            ref readonly var b = ref map.Boxes[buf[i]];
+            ref readonly var b = ref System.Runtime.InteropServices.CollectionsMarshal.AsSpan(map.Boxes)[buf[i]];
             // Only a box whose top is within 0.12 of the feet counts as the surface stood on.
             if (MathF.Abs(b.MaxY - pos.Y) > 0.12f) continue;
             var l = b.ToLocal(pos);
@@ -391,7 +391,7 @@ public partial class AudioDirector : Node3D
             if (MathF.Abs(l.X) > b.Half.X || MathF.Abs(l.Z) > b.Half.Z) continue;
             return b.Kind switch
             {
-                BoxKind.Wood or BoxKind.Bench or BoxKind.Pole or BoxKind.Log or BoxKind.Fence => "step.wood",
+                BoxKind.Crate or BoxKind.Stair or BoxKind.Roof or BoxKind.Fence => "step.wood",
                 _ => "step.stone",
             };
         }
@@ -416,7 +416,7 @@ public partial class AudioDirector : Node3D
         {
             // Only the first box found decides the material.
             var k = map.Boxes[tb[0]].Kind;
-            return k == BoxKind.Stone || k == BoxKind.Wall || k == BoxKind.Rock || k == BoxKind.Lantern || k == BoxKind.Statue
+            return k == BoxKind.StoneBase || k == BoxKind.Wall || k == BoxKind.Rock || k == BoxKind.Lantern || k == BoxKind.Pillar
                 ? "glance.stone" : "glance.wood";
         }
         return "glance.stone";
@@ -447,13 +447,13 @@ public partial class AudioDirector : Node3D
             case EventKind.Parry:
                 Play3D("parry", p, gain);
                 break;
-            case EventKind.ParryBroken:
+            case EventKind.GuardBreak:
                 Play3D("guardbreak", p, gain);
                 break;
             case EventKind.Glance:
                 Play3D(GlanceSurface(e.Pos), p, gain);
                 break;
-            case EventKind.KickLand:
+            case EventKind.Kick:
                 Play3D("kick.thud", p, gain);
                 Play3D("kick.body", p, gain - 2);
                 // A kick flagged with Extra 1 adds a loud, lowered guard impact on top of the
@@ -464,21 +464,21 @@ public partial class AudioDirector : Node3D
                 if (e.A == me && e.B != me) Play2D("ui.down");
                 else if (e.B != me && InSquad(e.B, mySq)) Play2D("ui.squad_alert", 0f);
                 break;
-            case EventKind.Died:
+            case EventKind.Killed:
                 if (e.A == me && e.B != me) Play2D("ui.kill");
                 else if (e.B != me && InSquad(e.B, mySq)) Play2D("ui.squad_alert", -3f);
                 break;
             case EventKind.Revived:
                 if (mine || InSquad(e.B, mySq)) Play2D("ui.revived");
                 break;
-            case EventKind.PickupTaken:
+            case EventKind.PickedUp:
                 // Pickup index is range-checked before use, as the event may name a slot that does
                 // not exist.
                 if (e.B < 0 || e.B >= c.Pickups.Count) break;
-                string id = c.Pickups[e.B].Kind switch { PickupKind.Weapon => "pickup.weapon", PickupKind.Armor => "pickup.plate", _ => "pickup.bandage" };
+                string id = c.Pickups[e.B].Kind switch { PickupKind.Weapon => "pickup.weapon", PickupKind.Plate => "pickup.plate", _ => "pickup.bandage" };
                 Play3D(id, p + new Vector3(0, 1f, 0), e.A == me ? 2f : -4f);
                 break;
-            case EventKind.ItemDone:
+            case EventKind.ItemUsed:
                 if (!_s.TryGetState(e.A, out var us)) break;
                 Play3D(e.Extra == 1 ? "item.plate.done" : "item.bandage.done", Conv.ToGodot(us.Pos) + new Vector3(0, 1.2f, 0),
                     e.A == me ? 0f : -4f);
@@ -490,7 +490,7 @@ public partial class AudioDirector : Node3D
                 _playedEnd = true;
                 Play2D("ui.eliminated");
                 break;
-            case EventKind.MatchEnd:
+            case EventKind.MatchWon:
                 if (e.A == mySq && !_playedEnd) { _playedEnd = true; Play2D("ui.victory"); }
                 break;
         }
@@ -576,7 +576,7 @@ public partial class AudioDirector : Node3D
         if (m.Phase != _lastPhase)
         {
             // Entering play resets the end flag for the next match's result sound.
-            if (m.Phase == MatchPhase.Play) { Play2D("ui.taiko_big"); Play2D("ui.zone_warning", -6f); _playedEnd = false; }
+            if (m.Phase == MatchPhase.Live) { Play2D("ui.taiko_big"); Play2D("ui.zone_warning", -6f); _playedEnd = false; }
             if (m.Phase == MatchPhase.Ended && !_playedEnd)
             {
                 _playedEnd = true;
@@ -585,8 +585,75 @@ public partial class AudioDirector : Node3D
                 Play2D(m.WinnerSquad == c.SquadId && c.SquadId >= 0 ? "ui.victory" : "ui.eliminated");
             }
             if (m.Phase == MatchPhase.Ended) UiSounds.SetEndScreenMusic(true);
-            if (m.Phase == MatchPhase.Lobby) UiSounds.SetEndScreenMusic(false);
+            if (m.Phase == MatchPhase.Warmup) UiSounds.SetEndScreenMusic(false);
             _lastPhase = m.Phase;
+        }
+    }
+
+    /// <summary>
+    /// Ambience around the listener. Once a second a scan measures how much sea surrounds it and
+    /// how high it is, and collects the bamboo stems and the temple within earshot; between scans
+    /// the wind and water loops fade toward that and the one-shots fire at random intervals.
+    /// </summary>
+    private void UpdateAmbience(float dt)
+    {
+        var map = _s.Map;
+        if (map == null) return;
+        var at = Conv.ToSim(_listener);
+        if (_time >= _nextAmbienceScan)
+        {
+            _nextAmbienceScan = _time + 1.0;
+            // Coast is the share of twelve points on a 40 m ring that lie below sea level, so the
+            // surf swells as the shore closes in rather than switching on at the waterline.
+            int wet = 0;
+            for (int k = 0; k < 12; k++)
+            {
+                float a = k * MathF.Tau / 12f;
+                if (map.TerrainHeight(at.X + MathF.Cos(a) * 40f, at.Z + MathF.Sin(a) * 40f) < WorldMap.WaterLevel) wet++;
+            }
+            _coast = wet / 12f;
+            // Wind runs from -4 dB at sea level to +4 dB at 80 m and above: exposed heights are
+            // windier.
+            _windGain = Math.Clamp(at.Y / 80f, 0f, 1f) * 8f - 4f;
+            _bamboo.Clear();
+            // 30 m is the bamboo cues' audible range.
+            Span<int> tb = stackalloc int[64];
+            int n = map.QueryTrees(at.X - 30f, at.Z - 30f, at.X + 30f, at.Z + 30f, tb);
+            for (int i = 0; i < n; i++)
+                if (map.Trees[tb[i]].Kind == TreeKinds.Bamboo) _bamboo.Add(map.Trees[tb[i]].Pos);
+            // The nearest temple within the bell's 600 m range rings; farther ones stay silent.
+            _temple = null;
+            float best = 600f * 600f;
+            foreach (var poi in map.Pois)
+            {
+                float d2 = SimMath.HorizontalDistanceSq(poi.Center, at);
+                if (poi.Kind == PoiKind.Temple && d2 < best) { best = d2; _temple = poi; }
+            }
+        }
+        SetLoop(_wind, true, _windGain, dt);
+        // Water is 12 dB down with a single wet sample's worth of coast, full with sea all round.
+        SetLoop(_water, _coast > 0f, (_coast - 1f) * 12f, dt);
+        if (_time >= _nextBird)
+        {
+            _nextBird = _time + 5 + _rng.NextDouble() * 10;
+            // Birds sing from the treetops somewhere around the listener, not out at sea.
+            if (_coast < 0.5f)
+            {
+                float a = (float)(_rng.NextDouble() * MathF.Tau);
+                Play3D("amb.birds", _listener + new Vector3(MathF.Cos(a) * 20f, 8f, MathF.Sin(a) * 20f));
+            }
+        }
+        if (_bamboo.Count > 0 && _time >= _nextBamboo)
+        {
+            _nextBamboo = _time + 2 + _rng.NextDouble() * 5;
+            // The knock or creak comes from one random stem, 3 m up where the culms touch.
+            var stem = Conv.ToGodot(_bamboo[_rng.Next(_bamboo.Count)]) + new Vector3(0, 3f, 0);
+            Play3D(_rng.Next(2) == 0 ? "amb.bamboo.knock" : "amb.bamboo.creak", stem);
+        }
+        if (_temple != null && _time >= _nextBell)
+        {
+            _nextBell = _time + 45 + _rng.NextDouble() * 30;
+            Play3D("amb.temple_bell", Conv.ToGodot(_temple.Center) + new Vector3(0, 6f, 0));
         }
     }
 

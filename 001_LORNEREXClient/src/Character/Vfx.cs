@@ -21,14 +21,18 @@ public static class Vfx
     // before the first real hit.
     public static void Prewarm(Node parent, Vector3 at)
     {
-        // Prewarm uses 9 of the 48 slots, because three of these kinds spawn two bursts. Step
-        // shares FallStart's branch.
-        foreach (var k in new EventKind[] { EventKind.EnemyAttack, EventKind.PlayerAttack, EventKind.Parried,
-                                            EventKind.Glance, EventKind.Landed, EventKind.FallStart })
+        // Prewarm uses 8 of the 48 slots, because three of these bursts come in pairs. Hit is
+        // spawned twice, once for each look.
+        Spawn(parent, EventKind.Hit, at, Vector3.Up, struckLocal: true);
+        foreach (var k in new EventKind[] { EventKind.Hit, EventKind.Parry, EventKind.Glance, EventKind.Downed })
             Spawn(parent, k, at, Vector3.Up);
     }
 
-    public static void Spawn(Node parent, EventKind kind, Vector3 pos, Vector3 normal)
+    /// <summary>
+    /// <paramref name="struckLocal"/> picks the Hit look: blood when the local player is the one
+    /// struck, sparks for every other hit.
+    /// </summary>
+    public static void Spawn(Node parent, EventKind kind, Vector3 pos, Vector3 normal, bool struckLocal = false)
     {
         if (parent == null || !parent.IsInsideTree()) return;
         // Guards Normalized() against a zero vector.
@@ -37,17 +41,17 @@ public static class Vfx
 
         switch (kind)
         {
-            case EventKind.EnemyAttack: // struck player — blood : toward the player, out of the wound
+            case EventKind.Hit when struckLocal: // struck player — blood : toward the player, out of the wound
                 Burst(parent, pos, normal, 16, 0.45f, 40f, 1.5f, 3.8f, 9f, 0.04f, 0.09f,
                       Ramp("blood", new(0.75f, 0.05f, 0.04f, 1f), new(0.35f, 0, 0, 1)), mix: true);
                 break;
-            case EventKind.PlayerAttack: // struck the enemy — orange/red sparks plus a white flash
+            case EventKind.Hit: // struck the enemy — orange/red sparks plus a white flash
                 Burst(parent, pos, normal, 26, 0.30f, 80f, 3.0f, 6.5f, 6f, 0.025f, 0.055f,
                       Ramp("spark", new(1, 1, 0.85f, 1), new(1f, 0.55f, 0.1f, 1)));
                 Burst(parent, pos, normal, 1, 0.09f, 0f, 0f, 0f, 0f, 0.5f, 0.5f,
                       Ramp("flash", new(1, 1, 1, 1), new(0.7f, 0.85f, 1f, 1)), alphaStart: 1f);
                 break;
-            case EventKind.Parried: // shield ate the hit (either side) : big hot flash + radial spark ring
+            case EventKind.Parry: // shield ate the hit (either side) : big hot flash + radial spark ring
                 Burst(parent, pos, normal, 44, 0.45f, 100f, 3.0f, 7.5f, 7f, 0.03f, 0.07f,
                       Ramp("spark", new(1, 1, 0.85f, 1), new(1f, 0.55f, 0.1f, 1)));
                 Burst(parent, pos, normal, 1, 0.14f, 0f, 0f, 0f, 0f, 0.8f, 0.8f,
@@ -61,12 +65,7 @@ public static class Vfx
                 Burst(parent, pos, normal, 6, 0.60f, 60f, 0.3f, 0.8f, -0.5f, 0.12f, 0.22f,
                       Ramp("dust", new(0.6f, 0.55f, 0.48f, 1), new(0.5f, 0.45f, 0.4f, 1)), alphaStart: 0.35f, mix: true);
                 break;
-            case EventKind.Landed:
-                Burst(parent, pos + new Vector3(0, -0.6f, 0), Vector3.Up, 10, 0.6f, 70f, 0.4f, 1.2f, -0.3f, 0.15f, 0.3f,
-                      Ramp("dust", new(0.6f, 0.55f, 0.48f, 1), new(0.5f, 0.45f, 0.4f, 1)), alphaStart: 0.35f, mix: true);
-                break;
-            case EventKind.FallStart:
-            case EventKind.Step:
+            case EventKind.Downed: // a player collapses : dust kicked up at the feet
                 Burst(parent, pos + new Vector3(0, 0.15f, 0), Vector3.Up, 16, 0.9f, 80f, 0.4f, 1.4f, -0.2f, 0.2f, 0.4f,
                       Ramp("dust", new(0.6f, 0.55f, 0.48f, 1), new(0.5f, 0.45f, 0.4f, 1)), alphaStart: 0.35f, mix: true);
                 break;

@@ -27,6 +27,110 @@ public partial class BoxRenderer : Node3D
             inst.CastShadow = on ? GeometryInstance3D.ShadowCastingSetting.On : GeometryInstance3D.ShadowCastingSetting.Off;
     }
 
+    /// <summary>
+    /// Builds every box of the map once: each kind picks a mesh and a material, and the instances
+    /// are batched into one MultiMesh per (mesh, material) pair. The realistic look lays the PBR
+    /// materials over the flat grammar and takes lanterns and kasagi from kit.glb where it has them.
+    /// </summary>
+    public void Build(WorldMap map, bool realistic)
+    {
+        Realistic = realistic;
+        // The PBR set covers only part of Mat, so it overrides the flat set instead of replacing
+        // it: tents, fences, banners and vertex-coloured meshes keep their flat materials.
+        _materials = CreateMaterials();
+        if (realistic)
+            foreach (var (mat, m) in CreatePbrMaterials()) _materials[mat] = m;
+        _cube ??= WorldMeshes.Cube();
+        var hips = new Mesh[RidgeVariants.Length];
+        var hipsPagoda = new Mesh[RidgeVariants.Length];
+        for (int k = 0; k < RidgeVariants.Length; k++)
+        {
+            hips[k] = WorldMeshes.HipRoof(RidgeVariants[k]);
+            // Pagoda eaves sweep up harder at the corners than hall roofs.
+            hipsPagoda[k] = WorldMeshes.HipRoof(RidgeVariants[k], cornerLift: 0.3f);
+        }
+        Mesh[] rocks = [WorldMeshes.Rock(1), WorldMeshes.Rock(2), WorldMeshes.Rock(3), WorldMeshes.Rock(4)];
+        Mesh batteredX = WorldMeshes.BatteredCube(taperX: true), batteredZ = WorldMeshes.BatteredCube(taperX: false);
+        Mesh tent = WorldMeshes.Prism(-0.5f, 0.5f), post = WorldMeshes.Cylinder(12), barrel = WorldMeshes.Cylinder(10), bale = WorldMeshes.CylinderX(10);
+        // Kit meshes carry their own surface materials, so they go in under Mat.Kit, which has no
+        // override; without them the vertex-coloured WorldMeshes stand in.
+        Mesh kitLantern = realistic ? Kit("lantern") : null, kitKasagi = realistic ? Kit("kasagi") : null;
+        Mesh lantern = kitLantern ?? WorldMeshes.Lantern(), kasagi = kitKasagi ?? WorldMeshes.Kasagi();
+        Span<int> ids = stackalloc int[256];
+        for (int i = 0; i < map.Boxes.Count; i++)
+        {
+            Box b = map.Boxes[i];
+            Vector3 pos = GdConv.ToGd(b.Center), size = GdConv.ToGd(b.Half) * 2f;
+            float h = Hash(i);
+            // The per-box hash rides in the alpha so the shaders can vary each instance.
+            Color custom = new(1, 1, 1, h);
+            switch (b.Kind)
+            {
+                case BoxKind.Wall: Add(_cube, Mat.Plaster, pos, b.Yaw, size, custom); break;
+                case BoxKind.Tower: Add(_cube, Mat.Tower, pos, b.Yaw, size, custom); break;
+                case BoxKind.Pagoda: Add(_cube, Mat.PagodaBody, pos, b.Yaw, size, custom); break;
+                case BoxKind.Stair: Add(_cube, Mat.Flagstone, pos, b.Yaw, size, custom); break;
+                case BoxKind.Fence: Add(_cube, Mat.BambooFence, pos, b.Yaw, size, custom); break;
+                case BoxKind.Rock: Add(rocks[i & 3], Mat.Rock, pos, b.Yaw, size, custom); break;
+                case BoxKind.ToriiPost: Add(post, Mat.ToriiPost, pos, b.Yaw, size, custom); break;
+                case BoxKind.Lantern: Add(lantern, kitLantern != null ? Mat.Kit : Mat.VertexColor, pos, b.Yaw, size, custom); break;
+                case BoxKind.StoneBase:
+                    // The batter runs across the wall's thin side, so its long faces lean inward.
+                    Add(b.Half.X < b.Half.Z ? batteredX : batteredZ, Mat.Ishigaki, pos, b.Yaw, size, custom);
+                    break;
+                case BoxKind.Roof:
+                    // A roof that stairs reach is a floor people stand on, so it stays a flat slab;
+                    // any other roof is an eave board under a hip roof.
+                    if (IsWalkableRoof(map, in b, ids)) Add(_cube, Mat.Flagstone, pos, b.Yaw, size, custom);
+                    else
+                    {
+                        Add(_cube, Mat.RoofFascia, pos, b.Yaw, size, custom);
+                        AddHipRoof(map, in b, hips, hipsPagoda, custom, ids);
+                    }
+                    break;
+                case BoxKind.Crate:
+                    // Supplies split by hash into wooden crates, upright barrels and straw bales
+                    // lying on their side.
+                    if (h < 0.4f) Add(_cube, Mat.Barrel, pos, b.Yaw, size, custom);
+                    else if (h < 0.7f) Add(barrel, Mat.Barrel, pos, b.Yaw, size, custom);
+                    else Add(bale, Mat.Bale, pos, b.Yaw, size, custom);
+                    break;
+                case BoxKind.Tent:
+                    // WorldGen's thin tent boxes are the camp's cloth screens (maku); the rest are
+                    // tents.
+                    if (MathF.Min(b.Half.X, b.Half.Z) < 0.2f) Add(_cube, h < 0.5f ? Mat.MakuWhite : Mat.MakuIndigo, pos, b.Yaw, size, custom);
+                    else Add(tent, Mat.TentCloth, pos, b.Yaw, size, custom);
+                    break;
+                case BoxKind.Pillar:
+                    // By girth: the camp's thin posts fly a banner, the pagoda finial is bronze,
+                    // and wells and column stumps are stone.
+                    if (b.Half.X < 0.1f) { Add(post, Mat.WoodPost, pos, b.Yaw, size, custom); AddBanner(in b, h); }
+                    else if (b.Half.X < 0.2f) Add(post, Mat.Bronze, pos, b.Yaw, size, custom);
+                    else Add(post, Mat.StonePost, pos, b.Yaw, size, custom);
+                    break;
+                case BoxKind.ToriiBeam:
+                    // The deeper top beam is the kasagi; the slim one below is the tie beam (nuki).
+                    if (b.Half.Z > 0.2f) Add(kasagi, kitKasagi != null ? Mat.Kit : Mat.VertexColor, pos, b.Yaw, size, custom);
+                    else Add(_cube, Mat.ToriiNuki, pos, b.Yaw, size, custom);
+                    break;
+            }
+        }
+        foreach (var ((mesh, mat), list) in _groups)
+        {
+            var buf = new float[list.Count * MultiMeshUtil.Stride];
+            for (int j = 0; j < list.Count; j++)
+                MultiMeshUtil.WriteYawScale(buf, j, list[j].Pos, list[j].Yaw, list[j].Scale, list[j].Custom);
+            MultiMesh mm = MultiMeshUtil.Create(mesh, list.Count);
+            mm.Buffer = buf;
+            var node = new MultiMeshInstance3D { Multimesh = mm, MaterialOverride = _materials.GetValueOrDefault(mat), Name = $"{mat}{_instances.Count}" };
+            AddChild(node);
+            _instances.Add(node);
+            InstanceCount += list.Count;
+        }
+        // The batches now live in the MultiMeshes.
+        _groups.Clear();
+    }
+
     enum Mat
     {
         Plaster, Tower, PagodaBody, Ishigaki, Flagstone, RoofFascia, Kawara, Rock, ToriiPost, ToriiNuki, VertexColor,
@@ -76,11 +180,11 @@ public partial class BoxRenderer : Node3D
         
         // The roof's height depends on what it sits on.
         BoxKind belowKind = KindBelow(map, in roof, ids);
-        // Roof height scales with the short side d: 0.40 on a Fudge, 0.22 on a CrenellationBlock,
+        // Roof height scales with the short side d: 0.40 on a Tower, 0.22 on a Pagoda storey,
         // 0.45 otherwise. The mesh is stretched by 0.5 beyond the box in width and depth to form
         // eaves.
-        float patch = belowKind == BoxKind.Fudge ? d * 0.40f : belowKind == BoxKind.CrenellationBlock ? d * 0.22f : d * 0.45f;
-        Mesh hip = belowKind == BoxKind.CrenellationBlock ? hipsPagoda[v] : hips[v];
+        float patch = belowKind == BoxKind.Tower ? d * 0.40f : belowKind == BoxKind.Pagoda ? d * 0.22f : d * 0.45f;
+        Mesh hip = belowKind == BoxKind.Pagoda ? hipsPagoda[v] : hips[v];
         Add(hip, Mat.Kawara, new Vector3(roof.Center.X, roof.MaxY - 0.05f, roof.Center.Z), yaw, new Vector3(w + 0.5f, patch, d + 0.5f), custom);
     }
 
@@ -91,11 +195,11 @@ public partial class BoxRenderer : Node3D
         int n = map.QueryBoxes(roof.Center.X - 0.5f, roof.Center.Z - 0.5f, roof.Center.X + 0.5f, roof.Center.Z + 0.5f, ids);
         for (int i = 0; i < n; i++)
         {
-            ref readonly Box b = ref map.Boxes[ids[i]];
-            if ((b.Kind == BoxKind.CrenellationBlock || b.Kind == BoxKind.Fudge) && MathF.Abs(b.MaxY - roof.MinY) < 0.2f) return b.Kind;
+            ref readonly Box b = ref System.Runtime.InteropServices.CollectionsMarshal.AsSpan(map.Boxes)[ids[i]];
+            if ((b.Kind == BoxKind.Pagoda || b.Kind == BoxKind.Tower) && MathF.Abs(b.MaxY - roof.MinY) < 0.2f) return b.Kind;
         }
         // Returns default when nothing matches, which the caller treats like any kind other than
-        // Fudge or CrenellationBlock.
+        // Tower or Pagoda.
         return default;
     }
 
@@ -107,10 +211,10 @@ public partial class BoxRenderer : Node3D
         int n = map.QueryBoxes(roof.Center.X - pad, roof.Center.Z - pad, roof.Center.X + pad, roof.Center.Z + pad, ids);
         for (int i = 0; i < n; i++)
         {
-            ref readonly Box b = ref map.Boxes[ids[i]];
+            ref readonly Box b = ref System.Runtime.InteropServices.CollectionsMarshal.AsSpan(map.Boxes)[ids[i]];
             // A ramp counts when its top lies between 0.6 below the roof's base and 0.6 above its
             // top.
-            if (b.Kind == BoxKind.StaircaseRamp && b.MaxY >= roof.MinY - 0.6f && b.MaxY <= roof.MaxY + 0.6f) return true;
+            if (b.Kind == BoxKind.Stair && b.MaxY >= roof.MinY - 0.6f && b.MaxY <= roof.MaxY + 0.6f) return true;
         }
         return false;
     }
@@ -139,9 +243,8 @@ public partial class BoxRenderer : Node3D
                 "tiles" => Mat.Kawara, "ridge" => Mat.Ridge, "under" => Mat.Under,
                 "lacquer" => Mat.ToriiNuki, "black" => Mat.KitBlack, "stone" => Mat.LanternStone, "glow" => Mat.Glow, _ => Mat.Flagstone
             };
-            // _materials must be built before Kit is called. The PBR set has no entry for several
-            // Mat values, but the names handled above all map to entries present in both sets, and
-            // an unknown name falls back to Flagstone.
+            // _materials must be built before Kit is called. Build calls it only for the realistic
+            // look, whose set holds every Mat named above; an unknown name falls back to Flagstone.
             dup.SurfaceSetMaterial(s, _materials[mat]);
         }
         return dup;

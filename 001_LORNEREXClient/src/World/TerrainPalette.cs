@@ -68,6 +68,36 @@ public sealed partial class TerrainPalette
     private static readonly Color Snow = new(0.94f, 0.95f, 0.97f);
     private static readonly Color Alpine = new(0.42f, 0.50f, 0.36f);
 
+    /// <summary>
+    /// Colour and surface of the ground at one grid point. Height bands decide first (seabed,
+    /// beach), then slope (rock), then the high ground (snow, alpine), then the
+    /// POI clearings (dirt); what is left is grass, lush or dry by a broad noise field.
+    /// </summary>
+    private static (Color, Surface) Classify(float h, float normalY, float x, float z, Poi[] pois, int seed)
+    {
+        // One broad noise field (about -1..1) moves every band edge by a few metres, so beaches
+        // and snow lines wander instead of following the contours.
+        float wander = LORNEREX.Sim.Noise.Fbm(x / 140f, z / 140f, seed + 911, 3, 2f);
+        // Under the water the ground darkens from wet sand to seabed over the first 3 m of depth.
+        if (h < WorldMap.WaterLevel) return (Sand.Lerp(Seabed, Math.Clamp(-h / 3f, 0f, 1f)), Surface.Seabed);
+        // The beach tops out between 1.0 and 2.2 m, the band the footstep sounds treat as sand.
+        if (h < 1.6f + wander * 0.6f) return (Sand, Surface.Sand);
+        // Normal Y 0.8 (about 37°) is where WorldGen stops planting trees; steeper ground is bare
+        // rock, darker the steeper it gets.
+        if (normalY < 0.8f) return (Rock.Lerp(RockDark, Math.Clamp((0.8f - normalY) / 0.25f, 0f, 1f)), Surface.Rock);
+        // Peaks top out near 85 m: snow caps the highest few metres, alpine meadow the band below.
+        if (h > 70f + wander * 6f) return (Snow, Surface.Snow);
+        if (h > 50f + wander * 6f) return (Alpine, Surface.Alpine);
+        float dirt = PoiDirt(x, z, pois, seed);
+        if (dirt > 0.55f) return (Dirt, Surface.Dirt);
+        Color grass = GrassA.Lerp(GrassB, LORNEREX.Sim.Noise.Perlin(x / 45f, z / 45f, seed + 913) * 0.5f + 0.5f);
+        // Where the broad field runs high the meadow dries out, fading in over 0.35..0.65.
+        bool dry = wander > 0.35f;
+        if (dry) grass = grass.Lerp(Dry, Math.Clamp((wander - 0.35f) / 0.3f, 0f, 1f));
+        // The rim of a clearing tints the grass toward dirt before it turns to bare dirt.
+        return (grass.Lerp(Dirt, dirt), dry ? Surface.DryGrass : Surface.Grass);
+    }
+
     public readonly float[] DirtWeight;     // same layout as Normals/Colors: n*n
 
     private static float PoiDirt(float x, float z, Poi[] pois, int seed)
