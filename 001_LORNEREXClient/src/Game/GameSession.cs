@@ -346,8 +346,8 @@ public partial class GameSession : Node3D
         while (Client.Events.TryDequeue(out var e))
         {
             _audio?.OnEvent(in e);
-            if (e.Kind is EventKind.Hit or EventKind.GuardBreak or EventKind.Parry or EventKind.ItemUsed)
-                Vfx.Spawn(_vfxRoot, e.Kind, e.Pos.ToGodot(), Godot.Vector3.Up);
+            if (e.Kind is EventKind.Hit or EventKind.Parry or EventKind.Glance or EventKind.Downed)
+                Vfx.Spawn(_vfxRoot, e.Kind, e.Pos.ToGodot(), Godot.Vector3.Up, struckLocal: e.B == Client.LocalId);
             Hud.OnEvent(in e);
         }
     }

@@ -8,10 +8,10 @@ using System.Collections.Generic;
 namespace LORNEREX.Client.Game;
 
 /// Optional, arg-driven automation for hands-off (agent) test runs. All off unless asked:
-///   --qa-duration <s>    quit cleanly after <s> seconds (0 = run until quit)
-///   --qa-shots <dir>     save the framebuffer as PNG to <dir> every --qa-shot-every s
-///   --qa-log-net         one-line JSON net/perf snapshot per second on stdout
-///   --qa-perf-out <path> while running: release the VSync/FPS caps (so the frame-time samples
+///   --duration <s>       quit cleanly after <s> seconds (0 = run until quit)
+///   --shots <dir>        save the framebuffer as PNG to <dir> every --shot-every s
+///   --log-net            one-line JSON net/perf snapshot per second on stdout
+///   --perf-out <path>    while running: release the VSync/FPS caps (so the frame-time samples
 ///                        reflect the costs, not the monitor cap), sample _Process deltas; on
 ///                        quit write avg/p50/p95/p99 + RenderingServer draw-call/primitive and
 ///                        memory counters + a network snapshot as JSON. The repeatable benchmark path.
