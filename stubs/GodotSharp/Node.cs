@@ -7,6 +7,7 @@ public class Node : GodotObject
     public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
 
     private readonly List<Node> _children = new();
+    private readonly HashSet<string> _childNames = new();
     private StringName _name = "";
     private Node? _parent;
     private bool _ready;
@@ -15,7 +16,13 @@ public class Node : GodotObject
     public StringName Name
     {
         get => _name;
-        set { _name = value; if (_parent != null) _parent.MakeUniqueName(this); }
+        set
+        {
+            if (_parent == null) { _name = value; return; }
+            _parent._childNames.Remove(_name);
+            _name = value;
+            _parent.MakeUniqueName(this);
+        }
     }
 
     public ProcessModeEnum ProcessMode { get; set; }
@@ -45,6 +52,7 @@ public class Node : GodotObject
         if (node._parent != this) return;
         if (Tree != null) node.ExitTree();
         _children.Remove(node);
+        _childNames.Remove(node._name);
         node._parent = null;
     }
 
@@ -121,8 +129,9 @@ public class Node : GodotObject
     {
         string baseName = string.IsNullOrEmpty(child._name) ? child.GetType().Name : child._name.ToString();
         string name = baseName;
-        for (int n = 2; _children.Any(c => c != child && c._name.ToString() == name); n++) name = baseName + n;
+        for (int n = 2; _childNames.Contains(name); n++) name = baseName + n;
         child._name = name;
+        _childNames.Add(name);
     }
 
     internal void EnterTree(SceneTree tree)
@@ -157,6 +166,7 @@ public class Node : GodotObject
         if (Freed || Tree == null || ProcessMode == ProcessModeEnum.Disabled) return;
         try { _Process(delta); }
         catch (Exception e) { Console.Error.WriteLine($"ERROR: {e}"); }
+        if (_children.Count == 0) return;
         foreach (var c in _children.ToArray())
             if (c._parent == this) c.PropagateProcess(delta);
     }

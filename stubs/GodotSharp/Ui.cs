@@ -60,6 +60,7 @@ public class CanvasItem : Node
                 GD.Guard(ci._Draw);
             }
         }
+        if (node.Children.Count == 0) return;
         foreach (var c in node.Children.ToArray()) DrawQueued(c);
     }
 }

@@ -106,14 +106,13 @@ internal static class Program
     private static string? FindClientDll(string projectDir, string asmName)
     {
         string file = asmName + ".dll";
-        var candidates = new List<string>();
         string beside = Path.Combine(AppContext.BaseDirectory, file);
-        if (File.Exists(beside)) candidates.Add(beside);
+        if (File.Exists(beside)) return beside;
         string bin = Path.Combine(projectDir, "bin");
-        if (Directory.Exists(bin))
-            candidates.AddRange(Directory.EnumerateFiles(bin, file, SearchOption.AllDirectories)
-                .Where(p => !p.Split(Path.DirectorySeparatorChar).Contains("ref")));
-        return candidates.OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+        if (!Directory.Exists(bin)) return null;
+        return Directory.EnumerateFiles(bin, file, SearchOption.AllDirectories)
+            .Where(p => !p.Split(Path.DirectorySeparatorChar).Contains("ref"))
+            .OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
     }
 
     /// <summary>The [autoload] entries in file order; a leading * marks a singleton node, which is all this host makes.</summary>
