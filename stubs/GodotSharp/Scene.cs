@@ -17,8 +17,8 @@ public class SceneTree : MainLoop
     /// <summary>The tree the frame loop runs; code that asks for a tree outside it gets this one.</summary>
     internal static SceneTree? Current;
 
-    /// <summary>Deferred calls and queued frees, run at the end of each frame on the frame loop's thread.</summary>
-    internal static readonly Queue<Action> Deferred = new();
+    /// <summary>Deferred calls and queued frees, run at the end of each frame on the frame loop's thread; any thread may queue, as in Godot.</summary>
+    internal static readonly System.Collections.Concurrent.ConcurrentQueue<Action> Deferred = new();
 
     private readonly List<SceneTreeTimer> _timers = new();
 
@@ -68,7 +68,7 @@ public class SceneTree : MainLoop
 
     internal static void FlushDeferred()
     {
-        for (int guard = 0; Deferred.Count > 0 && guard < 100000; guard++) GD.Guard(Deferred.Dequeue());
+        for (int guard = 0; guard < 100000 && Deferred.TryDequeue(out var call); guard++) GD.Guard(call);
     }
 }
 
