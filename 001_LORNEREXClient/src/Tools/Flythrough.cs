@@ -124,7 +124,7 @@ public sealed class Flythrough
             // does not count as blocking.
             p.Y = _map.TerrainHeight(p.X, p.Z) + 1.2f;
             q.Y = _map.TerrainHeight(q.X, q.Z) + 1.2f;
-            if (_map.SegmentBlocked(p, q, ignoreWater: false, ignoreTrees: true)) n++;
+            if (_map.SegmentBlocked(p, q, terrain: true, trees: false)) n++;
         }
         return n;
     }
@@ -206,7 +206,7 @@ public sealed class Flythrough
         int count = 0;
         foreach (var b in _map.Boxes)
         {
-            if (b.Kind == BoxKind.Torii && SimMath.HorizontalDistance(b.Center, poi.Center) < poi.Radius + 10f)
+            if (b.Kind is BoxKind.ToriiPost or BoxKind.ToriiBeam && SimMath.HorizontalDistance(b.Center, poi.Center) < poi.Radius + 10f)
             { sum += b.Center; count++; }
         }
         return count > 0 ? sum / count : null;

@@ -32,7 +32,7 @@ namespace LORNEREX.Client.Tools;
 /// </summary>
 public partial class WorldPreview : Node3D
 {
-    private CliArgs _args = null!;
+    private Args _args = null!;
     private WorldView _world = null!;
     private FlyCamera _cam = null!;
     private PerfRecorder _perf = null!;
@@ -52,13 +52,13 @@ public partial class WorldPreview : Node3D
 
     public override void _Ready()
     {
-        _args = CliArgs.FromOS();
-        int seed = _args.GetInt("seed", 1337);
+        _args = Args.FromOS();
+        int seed = _args.Int("seed", 1337);
         var quality = WorldView.ParseQuality(_args.Get("quality"));
-        _duration = _args.GetFloat("duration", 0f);
-        _perfOut = CliArgs.ResolvePath(_args.Get("perf-out"));
-        _screenshot = CliArgs.ResolvePath(_args.Get("screenshot"));
-        _shotsDir = CliArgs.ResolvePath(_args.Get("shots"));
+        _duration = _args.Float("duration", 0f);
+        _perfOut = SessionConfig.OutPath(_args.Get("perf-out"));
+        _screenshot = SessionConfig.OutPath(_args.Get("screenshot"));
+        _shotsDir = SessionConfig.OutPath(_args.Get("shots"));
         if (_shotsDir != null) Directory.CreateDirectory(_shotsDir);
 
         // Optional window size, given as WIDTHxHEIGHT.
@@ -107,8 +107,9 @@ public partial class WorldPreview : Node3D
         AddChild(_cam);
         _cam.MakeCurrent();
 
-        // Start the fly a touch low over the spawn point, facing the region.
-        var spawn = map.Pois.FirstOrDefault(p => p.Kind == PoiKind.Spawn) ?? map.Pois[0];
+        // Start the fly a touch low over the spawn point, facing the region. The spawn is the
+        // match's warmup centre: the POI nearest the world origin.
+        var spawn = map.Pois.OrderBy(p => new System.Numerics.Vector2(p.Center.X, p.Center.Z).Length()).First();
         _cam.Position = GdConv.ToGd(spawn.Center) + new Vector3(0, 40, 90);
         _cam.LookYawPitch(0f, -0.35f);
 
@@ -122,10 +123,9 @@ public partial class WorldPreview : Node3D
             var away = System.Numerics.Vector3.Normalize(
                 new System.Numerics.Vector3(-spawn.Center.X, 0, -spawn.Center.Z)
                 + new System.Numerics.Vector3(0.001f, 0, 0));
-            // The disc centre lies 365 units past the spawn towards the world centre, and its look
-            // point is 160 units further along the same line.
+            // The disc centre lies 365 units past the spawn towards the world centre; no next ring.
             var centre = spawn.Center + away * 365f;
-            _world.SetZone(centre, radius: 400f, height: 190f, look: centre + away * 160f);
+            _world.SetZone(centre, 400f, 0f, centre);
         }
 
         if (_args.Get("pose") is { } pose)

@@ -136,7 +136,7 @@ public partial class CharacterPreview : Node3D
 		_anchor = FindFlatSpot();
 		var colors = new[]
 		{
-			WeaponId.Fists, WeaponId.ChainSword, WeaponId.Halberd, WeaponId.Spear, WeaponId.Pistol, WeaponId.ChainSword
+			WeaponId.Wakizashi, WeaponId.Katana, WeaponId.Nodachi, WeaponId.Yari, WeaponId.Kanabo, WeaponId.Katana
 		};
 		int n = colors.Length;
 		// --grid N layout: ten to a row, further rows farther back
@@ -191,19 +191,19 @@ public partial class CharacterPreview : Node3D
 	{
 		_accum += dt;
 		int guard = 0;
-		while (_accum >= SimConfig.Dt && guard++ < 6)
+		while (_accum >= SimConst.Dt && guard++ < 6)
 		{
-			_accum -= SimConfig.Dt;
+			_accum -= SimConst.Dt;
 			float t = _time - (float)_accum;
 			foreach (var b in _bench)
 			{
 				float c = ((t + b.Offset) % Cycle + Cycle) % Cycle;
-				if (c < SimConfig.Dt) b.RenderPos = b.Home; // cycle restart: snap home
+				if (c < SimConst.Dt) b.RenderPos = b.Home; // cycle restart: snap home
 				var state = b.State;
 				var cmd = Script(b, c, ref state);
 				state.Pos = new System.Numerics.Vector3(_anchor.X, state.Pos.Y, _anchor.Z);
-				PlayerSim.Step(ref state, ref cmd, _map, default, SimConfig.Dt);
-				b.RenderPos += new Vector3(state.Vel.X, 0, state.Vel.Z) * SimConfig.Dt;
+				PlayerSim.Step(ref state, in cmd, _map, default, SimConst.Dt);
+				b.RenderPos += new Vector3(state.Vel.X, 0, state.Vel.Z) * SimConst.Dt;
 				b.State = state;
 			}
 		}
@@ -220,6 +220,32 @@ public partial class CharacterPreview : Node3D
 			state.Pos = new System.Numerics.Vector3(b.RenderPos.X, b.State.Pos.Y - _anchor.Y, b.RenderPos.Z - b.Approach);
 			b.View.Apply(state, (float)dt);
 		}
+	}
+
+	/// <summary>
+	/// The scripted bench fight, one pass per <see cref="Cycle"/>: step in, slash, overhead, stab,
+	/// a feinted slash, parry, kick, take a blow, plate up, jump, step back, go down and get up.
+	/// No opponent is simulated, so the blow and the fall are written into the state here.
+	/// </summary>
+	InputCmd Script(Bench b, float c, ref PlayerState s)
+	{
+		// every pass starts whole (no armor, three plates), so each cycle plays the same
+		if (c < SimConst.Dt) { s = PlayerState.Spawn(s.Pos, MathF.PI, s.Weapon); s.Plates = 3; }
+		// presses span a few ticks, and PlayerSim acts on the first; the gaps outlast the slowest weapon
+		bool At(float t) => c >= t && c < t + 0.05f;
+		var cmd = new InputCmd { Yaw = MathF.PI, MoveForward = c is >= 1f and < 2f ? 1f : c is >= 13.2f and < 14.2f ? -1f : 0f };
+		if (At(2f) || At(7.2f)) cmd.Buttons |= Buttons.Slash;
+		if (At(3.8f)) cmd.Buttons |= Buttons.Overhead;
+		if (At(5.7f)) cmd.Buttons |= Buttons.Stab;
+		if (At(7.4f)) cmd.Buttons |= Buttons.Feint;
+		if (At(8f)) cmd.Buttons |= Buttons.Parry;
+		if (At(8.9f)) cmd.Buttons |= Buttons.Kick;
+		if (At(10.6f)) cmd.Buttons |= Buttons.UsePlate;
+		if (At(12.5f)) cmd.Buttons |= Buttons.Jump;
+		if (At(10f) && s.Action != ActionState.Stagger) { PlayerSim.SetAction(ref s, ActionState.Stagger, CombatTuning.FlinchStagger); s.Health -= 30f; }
+		if (At(14.8f)) { PlayerSim.SetAction(ref s, ActionState.Idle, 0f); s.Life = Life.Downed; }
+		if (At(16.2f)) { s.Life = Life.Alive; s.Health = SimConst.ReviveHealth; }
+		return cmd;
 	}
 
 	const float CubeRadius = 4.0f;
@@ -263,16 +289,16 @@ public partial class CharacterPreview : Node3D
 		var wpn = Weapons.Get(weapon);
 		var list = new List<PlayerState>
 		{
-			Make(ActionState.Attack, AttackType.Slash, 0, _poseT, wpn.Slash.Release),
-			Make(ActionState.Attack, AttackType.Slash, 1, _poseT, wpn.Slash.Release),
-			Make(ActionState.Attack, AttackType.Overhead, 0, _poseT, wpn.Overhead.Release),
-			Make(ActionState.Attack, AttackType.Stab, 0, _poseT, wpn.Stab.Release),
-			Make(ActionState.Guard, AttackType.Slash, 0, 0.30f, 0.35f),
+			Make(ActionState.Release, AttackType.Slash, 0, _poseT, wpn.Slash.Release),
+			Make(ActionState.Release, AttackType.Slash, 1, _poseT, wpn.Slash.Release),
+			Make(ActionState.Release, AttackType.Overhead, 0, _poseT, wpn.Overhead.Release),
+			Make(ActionState.Release, AttackType.Stab, 0, _poseT, wpn.Stab.Release),
+			Make(ActionState.Parry, AttackType.Slash, 0, 0.30f, 0.35f),
 			Make(ActionState.Windup, AttackType.Slash, 0, 0.85f, wpn.Slash.Windup),
-			Make(ActionState.Hitstun, AttackType.Slash, 0, 0.3375f, 0.80f),
+			Make(ActionState.Stagger, AttackType.Slash, 0, 0.3375f, 0.80f),
 		};
 		var down = PlayerState.Spawn(default, MathF.PI, weapon);
-		down.Life = Life.Down;
+		down.Life = Life.Downed;
 		list.Add(down);
 		for (int i = 0; i < list.Count; i++)
 		{
@@ -293,13 +319,13 @@ public partial class CharacterPreview : Node3D
 		// held poses apply as they are; attacks replay their last 0.12 s at the fixed step
 		foreach (var (view, st) in _poses)
 		{
-			if (st.Action == ActionState.Attack)
+			if (st.Action == ActionState.Release)
 			{
-				for (float pre = 0.12f; pre >= 0f; pre -= SimConfig.Dt)
+				for (float pre = 0.12f; pre >= 0f; pre -= SimConst.Dt)
 				{
 					var pretime = st;
 					pretime.ActionTime = MathF.Max(0f, st.ActionTime - pre);
-					view.Apply(pretime, SimConfig.Dt);
+					view.Apply(pretime, SimConst.Dt);
 				}
 			}
 			else view.Apply(st, dt);
@@ -308,10 +334,10 @@ public partial class CharacterPreview : Node3D
 
 	void SetupCrowd()
 	{
-		var opts = new MatchOptions { Mode = MatchMode.Ffa, FillBotsTo = 60, AllowBotOnlyMatch = true, Seed = 1337, RespawnTime = 3f };
+		var opts = new MatchOptions { Mode = MatchMode.BattleRoyale, FillBotsTo = 60, AllowBotOnlyMatch = true, Seed = 1337, RespawnTime = 3f };
 		_match = new Match(_map, opts);
 		for (int i = 0; i < 60; i++)
-			_match.AddPlayer($"Bot{i:D2}");
+			_match.AddPlayer($"Bot{i:D2}", "", isBot: true);
 		// centre on the point of interest nearest the origin
 		var c = _map.Pois.OrderBy(p => new System.Numerics.Vector2(p.Center.X, p.Center.Z).Length()).First().Center;
 		_crowdCenter = Conv.ToGodot(c);
@@ -374,9 +400,9 @@ public partial class CharacterPreview : Node3D
 	{
 		_accum += dt;
 		int steps = 0;
-		while (_accum >= SimConfig.Dt && steps < 4)
+		while (_accum >= SimConst.Dt && steps < 4)
 		{
-			_accum -= SimConfig.Dt;
+			_accum -= SimConst.Dt;
 			steps++;
 			ulong t0 = Time.GetTicksUsec();
 			_match.Step();
@@ -386,16 +412,12 @@ public partial class CharacterPreview : Node3D
 			{
 				switch (ev.Kind)
 				{
-					case EventKind.Flinch: // effect plus a flash on the hit character
+					case EventKind.Hit: // effect plus a flash on the hit character
 						Vfx.Spawn(this, ev.Kind, Conv.ToGodot(ev.Pos), Vector3.Up);
 						if (_views.TryGetValue(ev.B, out var v)) v.Flash(1);
 						break;
-					case EventKind.DashBurst:
-					case EventKind.PillarSmash:
-					case EventKind.PillarDrop:
 					case EventKind.GuardBreak:
-					case EventKind.PlateSpark:
-					case EventKind.Respawn:
+					case EventKind.ItemUsed:
 						Vfx.Spawn(this, ev.Kind, Conv.ToGodot(ev.Pos), Vector3.Up); break;
 				}
 			}
@@ -466,7 +488,7 @@ public partial class CharacterPreview : Node3D
 			if (_vfxTimer <= 0)
 			{
 				_vfxTimer = 0.5f;
-				var kinds = new[] { EventKind.Flinch, EventKind.DashBurst, EventKind.PillarSmash, EventKind.PillarDrop, EventKind.GuardBreak, EventKind.PlateSpark };
+				var kinds = new[] { EventKind.Hit, EventKind.GuardBreak, EventKind.ItemUsed };
 				for (int i = 0; i < kinds.Length; i++)
 					Vfx.Spawn(this, kinds[i], new Vector3((i - 2.5f) * 1.6f, 1.3f, 2.5f), Vector3.Up);
 			}
