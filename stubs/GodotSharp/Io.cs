@@ -136,11 +136,20 @@ public class Json : Resource
     public static string Stringify(Variant data, string indent = "", bool sortKeys = true, bool fullPrecision = false)
     {
         var sb = new StringBuilder();
-        Write(sb, data.Obj, indent, "", sortKeys);
+        Write(sb, data.Obj, indent, "", sortKeys, fullPrecision);
         return sb.ToString();
     }
 
-    private static void Write(StringBuilder sb, object? value, string indent, string current, bool sortKeys)
+    /// <summary>Godot writes 14 significant digits (17 with full precision), trailing zeros dropped but one kept after the point.</summary>
+    private static string FormatNumber(double d, bool fullPrecision)
+    {
+        if (d == 0 || !double.IsFinite(d)) return d == 0 ? "0.0" : d.ToString(CultureInfo.InvariantCulture);
+        int decimals = Math.Clamp((fullPrecision ? 17 : 14) - (int)Math.Floor(Math.Log10(Math.Abs(d))), 1, 99);
+        string s = d.ToString("F" + decimals, CultureInfo.InvariantCulture).TrimEnd('0');
+        return s.EndsWith('.') ? s + "0" : s;
+    }
+
+    private static void Write(StringBuilder sb, object? value, string indent, string current, bool sortKeys, bool fullPrecision)
     {
         string nl = indent.Length > 0 ? "\n" : "";
         string colon = indent.Length > 0 ? ": " : ":";
@@ -150,7 +159,7 @@ public class Json : Resource
             case null: sb.Append("null"); break;
             case bool b: sb.Append(b ? "true" : "false"); break;
             case string s: sb.Append(ConfigFile.Quote(s)); break;
-            case double d: sb.Append(d == Math.Floor(d) && Math.Abs(d) < 1e15 ? d.ToString("0.0", CultureInfo.InvariantCulture) : d.ToString("R", CultureInfo.InvariantCulture)); break;
+            case double d: sb.Append(FormatNumber(d, fullPrecision)); break;
             case long l: sb.Append(l.ToString(CultureInfo.InvariantCulture)); break;
             case Collections.Dictionary dict:
                 var keys = dict.Keys.ToList();
@@ -159,7 +168,7 @@ public class Json : Resource
                 for (int i = 0; i < keys.Count; i++)
                 {
                     sb.Append(inner).Append(ConfigFile.Quote(keys[i].ToString())).Append(colon);
-                    Write(sb, dict[keys[i]].Obj, indent, inner, sortKeys);
+                    Write(sb, dict[keys[i]].Obj, indent, inner, sortKeys, fullPrecision);
                     if (i < keys.Count - 1) sb.Append(',');
                     sb.Append(nl);
                 }
@@ -171,7 +180,7 @@ public class Json : Resource
                 for (int i = 0; i < items.Count; i++)
                 {
                     sb.Append(inner);
-                    Write(sb, items[i], indent, inner, sortKeys);
+                    Write(sb, items[i], indent, inner, sortKeys, fullPrecision);
                     if (i < items.Count - 1) sb.Append(',');
                     sb.Append(nl);
                 }
