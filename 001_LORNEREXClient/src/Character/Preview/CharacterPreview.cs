@@ -416,6 +416,9 @@ public partial class CharacterPreview : Node3D
 						Vfx.Spawn(this, ev.Kind, Conv.ToGodot(ev.Pos), Vector3.Up);
 						if (_views.TryGetValue(ev.B, out var v)) v.Flash(1);
 						break;
+					case EventKind.Parry:
+					case EventKind.Glance:
+					case EventKind.Downed:
 					case EventKind.GuardBreak:
 					case EventKind.ItemUsed:
 						Vfx.Spawn(this, ev.Kind, Conv.ToGodot(ev.Pos), Vector3.Up); break;
@@ -488,7 +491,7 @@ public partial class CharacterPreview : Node3D
 			if (_vfxTimer <= 0)
 			{
 				_vfxTimer = 0.5f;
-				var kinds = new[] { EventKind.Hit, EventKind.GuardBreak, EventKind.ItemUsed };
+				var kinds = new[] { EventKind.Hit, EventKind.Parry, EventKind.Glance, EventKind.Downed, EventKind.GuardBreak, EventKind.ItemUsed };
 				for (int i = 0; i < kinds.Length; i++)
 					Vfx.Spawn(this, kinds[i], new Vector3((i - 2.5f) * 1.6f, 1.3f, 2.5f), Vector3.Up);
 			}
