@@ -65,14 +65,14 @@ public class Node : GodotObject
         return list;
     }
 
-    /// <summary>Finds a descendant by name pattern (* and ? wildcards); code-built nodes have no owner, so ownership is not checked.</summary>
+    /// <summary>Finds a descendant by name pattern (* and ? wildcards), depth first as Godot does; nodes here have no owner, so ownership is not checked.</summary>
     public Node FindChild(string pattern, bool recursive = true, bool owned = true)
     {
         foreach (var c in _children)
+        {
             if (Matches(c.Name.ToString(), pattern)) return c;
-        if (recursive)
-            foreach (var c in _children)
-                if (c.FindChild(pattern, true, owned) is { } found) return found;
+            if (recursive && c.FindChild(pattern, true, owned) is { } found) return found;
+        }
         return null!;
     }
 
@@ -134,13 +134,26 @@ public class Node : GodotObject
         _childNames.Add(name);
     }
 
+    /// <summary>As in Godot, the whole subtree enters the tree first, then _Ready runs children first.</summary>
     internal void EnterTree(SceneTree tree)
+    {
+        PropagateEnter(tree);
+        PropagateReady();
+    }
+
+    private void PropagateEnter(SceneTree tree)
     {
         Tree = tree;
         OnEnterTree();
         GD.Guard(() => tree.RaiseNodeAdded(this));
         foreach (var c in _children.ToArray())
-            if (c._parent == this && c.Tree == null) c.EnterTree(tree);
+            if (c._parent == this && c.Tree == null) c.PropagateEnter(tree);
+    }
+
+    private void PropagateReady()
+    {
+        foreach (var c in _children.ToArray())
+            if (c._parent == this && c.Tree != null) c.PropagateReady();
         if (!_ready && Tree != null)
         {
             _ready = true;
