@@ -163,9 +163,10 @@ public class Node : GodotObject
 
     internal virtual void OnEnterTree() { }
 
+    /// <summary>Children leave first, last child first, as in Godot.</summary>
     internal void ExitTree()
     {
-        foreach (var c in _children.ToArray())
+        foreach (var c in _children.ToArray().Reverse())
             if (c.Tree != null) c.ExitTree();
         GD.Guard(_ExitTree);
         OnExitTree();

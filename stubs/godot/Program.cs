@@ -174,7 +174,7 @@ internal static class Program
             if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
             else if (wait < -frame) next = clock.Elapsed.TotalSeconds;
         }
-        foreach (var n in tree.Root.Children.ToArray()) tree.Root.RemoveChild(n);
+        foreach (var n in tree.Root.Children.Reverse().ToArray()) tree.Root.RemoveChild(n);
         SceneTree.FlushDeferred();
         return tree.ExitCode.Value;
     }
