@@ -2,6 +2,8 @@ using Xunit;
 
 namespace LORNEREX.Tests;
 
+/// <summary>Game runs share the machine's ports and cores, so they run one at a time.</summary>
+[Collection("game")]
 public class MenuTests
 {
     [Fact]
