@@ -19,7 +19,7 @@ public sealed class DedicatedServer : IDisposable
     {
         int port = a.Int("port", Protocol.DefaultPort);
         int seed = a.Int("seed", 1337);
-        string? path = a.Has("telemetry") ? a.Str("telemetry", "") : null;
+        string? path = a.Str("telemetry", "") is { Length: > 0 } p ? p : null;
         string? yardPath = path is null ? null : Path.ChangeExtension(path, ".yard" + Path.GetExtension(path));
 
         var world = WorldMap.Generate(seed);
