@@ -33,4 +33,21 @@ public class ToolsTests
         Assert.Contains("\"mode\":\"crowd\"", run.Text);
         Assert.Contains("\"characters\":60", run.Text);
     }
+
+    [Fact]
+    public void WorldPreviewFliesTheRouteWritesShotsScreenshotAndPerfThenQuits()
+    {
+        var dir = Directory.CreateTempSubdirectory("lornerex-wp").FullName;
+        var run = new GodotRun().Run(["res://src/Tools/WorldPreview.cs"],
+            ["--seed", "5", "--flythrough", "--duration", "9", "--shots", Path.Combine(dir, "shots"),
+             "--screenshot", Path.Combine(dir, "one.png"), "--perf-out", Path.Combine(dir, "perf.csv")], []);
+        Assert.Equal(0, run.ExitCode);
+        Assert.Contains("[WorldPreview] seed=5 gen=", run.Text);
+        Assert.Contains("[WorldPreview] SUMMARY frames=", run.Text);
+        // The aerial segment's one shot falls at half its 15.6 s.
+        Assert.True(IsPng(Path.Combine(dir, "shots", "medium_aerial_50.png")));
+        Assert.True(IsPng(Path.Combine(dir, "one.png")));
+        Assert.StartsWith("t,frame_ms,gpu_ms", File.ReadAllText(Path.Combine(dir, "perf.csv")));
+        Assert.Contains("\"segments\"", File.ReadAllText(Path.Combine(dir, "perf.json")));
+    }
 }

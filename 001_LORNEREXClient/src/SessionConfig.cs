@@ -53,7 +53,7 @@ public sealed class SessionConfig
 
     /// <summary>Resolve a (possibly relative) path against the launch cwd (PWD) so relative shot/perf dirs land
     /// where the user ran from.</summary>
-    private static string? OutPath(string? p)
+    internal static string? OutPath(string? p)
     {
         // Null, empty and rooted paths are returned unchanged. Only relative paths are resolved.
         if (string.IsNullOrEmpty(p) || System.IO.Path.IsPathRooted(p)) return p;
