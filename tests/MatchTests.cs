@@ -55,6 +55,7 @@ public class MatchTests
         Assert.DoesNotContain("Exception", run.Text);
         var t = Trees(run);
         Assert.Equal(8, t.Length);
+        Assert.Contains("Audio (AudioDirector)", t[0]);
         // F3 shows the overlay; W held walks the player away from where it stood.
         Assert.NotEqual(Me(t[0]).Groups[3].Value, Me(t[1]).Groups[3].Value);
         Assert.DoesNotContain("Scoreboard (Scoreboard)", t[1]);
@@ -74,6 +75,26 @@ public class MatchTests
     }
 
     [Fact]
+    public void TheFallenWatchAnotherFighterAndLeftClickCyclesTheView()
+    {
+        // Six squads in the Dueling Yard keep the round going; walking back out of the yard lets the zone
+        // take the player down well before it ends.
+        var run = new GodotRun().Run([], ["--yard", "--port", "7862", "--warmup", "2", "--bots", "11", "--log-net", "--duration", "90"],
+        [
+            ("\"phase\":\"Live\"", "hold S"),
+            ("\"life\":\"Dead\"", "tree"),
+            ("0.1", "click left"),
+            ("0.3", "tree"),
+            ("0.1", "quit"),
+        ]);
+        Assert.Equal(0, run.ExitCode);
+        var t = Trees(run);
+        Assert.Equal(2, t.Length);
+        foreach (var tree in t)
+            Assert.Matches(@"text=""you fell — watching Bot\d+ \(LMB: next\)""", tree);
+    }
+
+    [Fact]
     public void QaFlagsWriteShotsPerfAndNetLinesThenExitAfterTheDuration()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
@@ -87,6 +108,9 @@ public class MatchTests
         using var json = JsonDocument.Parse(File.ReadAllText(perf));
         Assert.True(json.RootElement.GetProperty("frames").GetInt32() > 0);
         Assert.Equal("Warmup", json.RootElement.GetProperty("net").GetProperty("phase").GetString());
+        // Nothing but the audio director writes [audio] here: it saves the settings as the session starts.
+        Assert.Contains("[audio]", File.ReadAllText(run.Settings));
+        Assert.DoesNotContain("Exception", run.Text);
     }
 
     [Fact]
