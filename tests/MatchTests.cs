@@ -43,7 +43,10 @@ public class MatchTests
             ("0.15", "tree"),
             ("1", "key V"),
             ("0.3", "tree"),
-            ("0.1", "key Escape"),
+            ("0.5", "click right"),
+            ("0.1", "tree"),
+            ("1", "key Escape"),
+            ("0.3", "pick 0 0"),
             ("0.3", "tree"),
             ("0.1", "slide 1 0.5"),
             ("0.2", "press Resume"),
@@ -54,7 +57,7 @@ public class MatchTests
         Assert.Equal(0, run.ExitCode);
         Assert.DoesNotContain("Exception", run.Text);
         var t = Trees(run);
-        Assert.Equal(8, t.Length);
+        Assert.Equal(9, t.Length);
         Assert.Contains("Audio (AudioDirector)", t[0]);
         // F3 shows the overlay; W held walks the player away from where it stood.
         Assert.NotEqual(Me(t[0]).Groups[3].Value, Me(t[1]).Groups[3].Value);
@@ -66,9 +69,14 @@ public class MatchTests
         Assert.Matches("Alive/(Windup|Release)", Me(t[4]).Groups[2].Value);
         // V: first person hides all of the own figure but the arms.
         Assert.True(OwnMeshes(t[5]) < OwnMeshes(t[4]));
-        Assert.Contains("text=\"PAUSED\"", t[6]);
-        Assert.Contains("text=\"Master volume\"", t[6]);
-        Assert.DoesNotContain("PauseMenu (PauseMenu)", t[7]);
+        Assert.Equal("Alive/Parry", Me(t[6]).Groups[2].Value);
+        // The pause menu; Low quality drops the petals.
+        Assert.Contains("text=\"PAUSED\"", t[7]);
+        Assert.Contains("text=\"Master volume\"", t[7]);
+        Assert.Contains("OptionButton (OptionButton) text=\"Low\"", t[7]);
+        Assert.Contains("SakuraPetals (SakuraPetals)", t[6]);
+        Assert.DoesNotContain("SakuraPetals (SakuraPetals)", t[7]);
+        Assert.DoesNotContain("PauseMenu (PauseMenu)", t[8]);
         var settings = File.ReadAllText(run.Settings);
         Assert.Contains("[audio]", settings);
         Assert.Contains("master=0.5", settings);
