@@ -12,7 +12,8 @@ sealed class GodotRun
     public int ExitCode;
     public readonly StringBuilder Output = new();
     public readonly string UserDir;
-    public string Text => Output.ToString();
+    // The output is appended from the reader threads, so it is read under the same lock.
+    public string Text { get { lock (Output) return Output.ToString(); } }
 
     static readonly string Repo = FindRepo();
 
