@@ -107,9 +107,9 @@ public partial class WorldPreview : Node3D
         AddChild(_cam);
         _cam.MakeCurrent();
 
-        // Start the fly a touch low over the spawn point, facing the region. The spawn is the
-        // match's warmup centre: the POI nearest the world origin.
-        var spawn = map.Pois.OrderBy(p => new System.Numerics.Vector2(p.Center.X, p.Center.Z).Length()).First();
+        // Start the fly a touch low over the spawn point, facing the region. The world names no
+        // spawn POI, so the first one stands in.
+        var spawn = map.Pois[0];
         _cam.Position = GdConv.ToGd(spawn.Center) + new Vector3(0, 40, 90);
         _cam.LookYawPitch(0f, -0.35f);
 
