@@ -116,4 +116,42 @@ public class SimTests
         Assert.NotEqual(tipStart, tip);
         Assert.Equal(Weapons.Get(WeaponId.Katana).Length, Vector3.Distance(hilt, tip), 3);
     }
+
+    [Fact]
+    public void NoWatchtowerLootSpotIsBuriedInABox()
+    {
+        static bool Inside(in Box b, Vector3 p)
+        {
+            var l = b.ToLocal(p);
+            return MathF.Abs(l.X) < b.Half.X && MathF.Abs(l.Y) < b.Half.Y && MathF.Abs(l.Z) < b.Half.Z;
+        }
+        var towers = World.Pois.Where(p => p.Kind == PoiKind.Watchtower).ToList();
+        var spots = World.LootSpots.Where(s => towers.Any(t => Vector3.Distance(t.Center, s.Pos) < 20f)).ToList();
+        Assert.True(towers.Count > 0 && spots.Count >= 2 * towers.Count);
+        Assert.DoesNotContain(spots, s => World.Boxes.Any(b => Inside(in b, s.Pos)));
+    }
+
+    [Fact]
+    public void ABotTurnedByAWallHoldsItsHeadingWhenItStopsToHeal()
+    {
+        // A downed bot crawls toward a mate on the far side of a wall, so its probe meets the wall
+        // and it turns aside; back on its feet it stands still to put on a plate.
+        var wall = World.Boxes.First(b => b.Kind == BoxKind.Wall && b.Half.Y > 1.5f && MathF.Min(b.Half.X, b.Half.Z) < 0.3f && MathF.Max(b.Half.X, b.Half.Z) > 3f);
+        var across = wall.ToWorldDir(wall.Half.X < wall.Half.Z ? Vector3.UnitX : Vector3.UnitZ);
+        float thick = MathF.Min(wall.Half.X, wall.Half.Z);
+        var foot = new Vector3(wall.Center.X, wall.Center.Y - 0.6f, wall.Center.Z);
+        var self = PlayerState.Spawn(foot + across * (thick + 1.2f), SimMath.YawOf(-across), WeaponId.Katana);
+        var mate = PlayerState.Spawn(foot - across * (thick + 3f), 0f, WeaponId.Katana);
+        self.Life = Life.Downed;
+        var w = new BotPerception { World = World };
+        w.Players.Add(new BotPlayerInfo(0, 0, self));
+        w.Players.Add(new BotPlayerInfo(1, 0, mate));
+        var brain = new BotBrain(7, 0.5f);
+        brain.Think(w, 0, SimConst.Dt);
+        self.Life = Life.Alive; self.Armor = 0; self.Plates = 1;
+        w.Players[0] = new BotPlayerInfo(0, 0, self);
+        float yaw = brain.Think(w, 0, SimConst.Dt).Yaw;
+        for (int i = 0; i < 30; i++) Assert.Equal(yaw, brain.Think(w, 0, SimConst.Dt).Yaw, 4);
+        Assert.Equal(BotBrain.Mode.Heal, brain.Current);
+    }
 }

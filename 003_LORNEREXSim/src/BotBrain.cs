@@ -434,7 +434,8 @@ public sealed class BotBrain
             }
             else _avoidSide = 0;
         }
-        yawWant += _avoidSide;
+        // The held turn only steers a bot that is moving; one standing still keeps its heading.
+        if (wantMove) yawWant += _avoidSide;
 
         // Face the look target if there is one, else the movement heading.
         float faceYaw = lookAt is { } lf && (lf - s.Pos).LengthSquared() > 0.01f ? SimMath.YawOf(lf - s.Pos) : yawWant;

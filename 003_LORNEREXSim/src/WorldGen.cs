@@ -341,7 +341,7 @@ internal static class WorldGen
             h.Add(0f, -i * 0.36f, 0.8f, 0.18f, total - 0.5f, Math.Min(12f, total + (i + 1) * 0.4f), BoxKind.Stair);
         b.Add(0f, 0f, 3f, 3f, 12f, 12.3f, BoxKind.Roof);
         b.Loot(0f, 12.3f + 0.05f, 0.0f, 2); // the nest: armour-tier cache up top
-        b.Loot(4f, 0.05f, 4f, 1);
+        b.Loot(5.5f, 0.05f, 4f, 1);       // on the ground beside the approach stair, clear of its steps
         b.Add(-4f, 3f, 0.5f, 0.5f, -1f, 1f, BoxKind.Crate);
     }
 
