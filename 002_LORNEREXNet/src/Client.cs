@@ -369,14 +369,15 @@ public sealed class GameClient
         int seed = r.I32();
         uint tick = r.U32();
         r.U8();                       // tickHz
-        int inputHz = r.U8();
+        int snapshotInterval = r.U8();   // ticks between snapshots (GameServer's SnapshotInterval)
         Mode = (MatchMode)r.U8();
         r.F32();                      // extractTime
         // Reuse an already built world if the seed matches.
         if (World == null || World.Seed != seed) World = WorldFactory(seed);
         ServerTickEstimate = tick;   // hard-snap on join
-        // The delay only grows here; for example, inputHz = 30 raises it to at least 90 ticks.
-        InterpDelayTicks = Math.Max(InterpDelayTicks, inputHz * 3);
+        // Three snapshot intervals of delay; it only grows here, e.g. an interval of 4 raises it
+        // to 12 ticks.
+        InterpDelayTicks = Math.Max(InterpDelayTicks, snapshotInterval * 3);
         Welcomed = true;
     }
 

@@ -219,12 +219,12 @@ public sealed class GameServer
         _w.U8((byte)present.Count);
         foreach (PlayerSlot p in present)
         {
-            // Teammates and bots are flagged by this bool; the id byte limits the roster to ids
-            // below 256.
-            bool connected = _clients.Values.Any(c => c.PlayerId == p.Id && c.Hello.IsBot);
+            // The bool is the bot flag the client reads: a server bot, or a connected client whose
+            // hello says it is a bot. The id byte limits the roster to ids below 256.
+            bool botClient = _clients.Values.Any(c => c.PlayerId == p.Id && c.Hello.IsBot);
             _w.U8((byte)p.Id);
             _w.U8((byte)p.Squad);
-            _w.Bool(p.IsBot || connected);
+            _w.Bool(p.IsBot || botClient);
             _w.Str(p.Name);
         }
         foreach (Client c in _clients.Values)
