@@ -50,4 +50,14 @@ public class ToolsTests
         Assert.StartsWith("t,frame_ms,gpu_ms", File.ReadAllText(Path.Combine(dir, "perf.csv")));
         Assert.Contains("\"segments\"", File.ReadAllText(Path.Combine(dir, "perf.json")));
     }
+
+    [Fact]
+    public void TheStylizedSunDirectionPointsUpTowardTheSun()
+    {
+        // Without the world assets the atmosphere takes the stylized look, its sun 26° above the horizon.
+        var sky = new LORNEREX.Client.World.Atmosphere();
+        sky._Ready();
+        Assert.False(sky.Realistic);
+        Assert.Equal(MathF.Sin(26f * MathF.PI / 180f), sky.SunDirection.Y, 3);
+    }
 }

@@ -55,7 +55,10 @@ public partial class UiSounds : Node
         GetTree().NodeAdded += OnNodeAdded;
 
         var args = OS.GetCmdlineUserArgs();
-        if (args.Contains("--audio-check")) _ = RunCheck();
+        // A check that throws still ends the run, with exit code 1, instead of leaving it waiting.
+        if (args.Contains("--audio-check"))
+            _ = RunCheck().ContinueWith(t => { GD.PrintErr("[audio-check] " + t.Exception!.GetBaseException().Message); GetTree().Quit(1); },
+                TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
     }
 
     private void OnNodeAdded(Node n)
@@ -177,9 +180,9 @@ public partial class UiSounds : Node
             missing,
             broken,
             played,
-            // The range the mix actually has to live in: the quietest and loudest
-            // one-shot going off together at default bus volumes.
-            levelRangeDb = levels.Count > 0 ? Math.Round(levels.Min(), 1) : 0,
+            // The range the mix actually has to live in: the spread between the quietest and
+            // loudest one-shot going off together at default bus volumes.
+            levelRangeDb = levels.Count > 0 ? Math.Round(levels.Max() - levels.Min(), 1) : 0,
             levelMaxDb = levels.Count > 0 ? Math.Round(levels.Max(), 1) : 0,
             clipped = report.Values.Count(v => v.GetProperty("clipped").GetInt32() > 0),
         };

@@ -63,7 +63,7 @@ internal static class CharacterMeshes
         WeaponId.Katana => (-0.29f, Weapons.Get(id).Length),
         WeaponId.Nodachi => (-0.36f, Weapons.Get(id).Length),
         WeaponId.Yari => (-0.55f, Weapons.Get(id).Length),
-        _ => (-0.30f, Weapons.Get(id).Length),
+        _ => (-0.32f, Weapons.Get(id).Length),
     };
 
     // ---------- torso: kusazuri, waist cloth, obi, body plate (team colour), lacing, mon, sode, neck ----

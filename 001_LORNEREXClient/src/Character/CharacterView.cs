@@ -292,9 +292,10 @@ public partial class CharacterView : Node3D
         // return the target at once.
         if (_lod == Lod.Unset || target == _lod) return target;
         // The boundary between two tiers belongs to the nearer one: moving out uses the current
-        // tier's bound, moving in uses the target's. Example: Detail to Proxy at d = 62 checks |62
-        // - 60| = 2 < 3 and keeps Detail; at 63.5 it switches.
-        var own = target > _lod ? LodBound(_lod) : LodBound(target);
+        // tier's bound, moving in the bound of the tier just inside the current one, so a jump of
+        // several tiers inward is measured against the current tier's own edge. Example: Detail to
+        // Proxy at d = 62 checks |62 - 60| = 2 < 3 and keeps Detail; at 63.5 it switches.
+        var own = target > _lod ? LodBound(_lod) : LodBound(_lod - 1);
         // Hq held without an HQ figure cannot stay, so the band is skipped and the target is taken
         // directly.
         if (_lod == Lod.Hq && _hq == null) return target;

@@ -158,9 +158,9 @@ public partial class Atmosphere : Node3D
         Sun.RotationDegrees = new Vector3(-26f, -115f, 0f);
 
         // SunDirection comes from the rotation just set, not from a constant. A light shines along
-        // its -Z axis, so this gives the direction of the light's travel.
+        // its -Z axis, so +Z points back toward the sun, as in realistic mode.
         var xform = Sun.GlobalTransform;
-        SunDirection = -xform.Basis.Z;
+        SunDirection = xform.Basis.Z;
     }
 
     /// <summary>Set shadow, fog and post-processing values for a quality level. Screen-space and

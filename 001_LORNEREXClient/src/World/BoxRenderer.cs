@@ -243,9 +243,10 @@ public partial class BoxRenderer : Node3D
                 "tiles" => Mat.Kawara, "ridge" => Mat.Ridge, "under" => Mat.Under,
                 "lacquer" => Mat.ToriiNuki, "black" => Mat.KitBlack, "stone" => Mat.LanternStone, "glow" => Mat.Glow, _ => Mat.Flagstone
             };
-            // _materials must be built before Kit is called. Build calls it only for the realistic
-            // look, whose set holds every Mat named above; an unknown name falls back to Flagstone.
-            dup.SurfaceSetMaterial(s, _materials[mat]);
+            // _materials must be built before Kit is called. The flat set has no Ridge, Under,
+            // KitBlack, LanternStone or Glow, so those fall back to Flagstone there, as an unknown
+            // name does.
+            dup.SurfaceSetMaterial(s, _materials.GetValueOrDefault(mat) ?? _materials[Mat.Flagstone]);
         }
         return dup;
     }

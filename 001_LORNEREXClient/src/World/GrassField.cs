@@ -84,7 +84,9 @@ public partial class GrassField : MultiMeshInstance3D
         _capacity = Math.Max(1, (int)(side * side * 0.8f));
         Multimesh = MultiMeshUtil.Create(_mesh ?? WorldMeshes.GrassClump(), _capacity);
         Multimesh.VisibleInstanceCount = 0;
-        // Resetting the last centre forces a re-placement with the new radius and spacing.
+        // A placement still running was sized for the old capacity, so its result is dropped;
+        // resetting the last centre forces a re-placement with the new radius and spacing.
+        _pending = null;
         _lastCenter = new Vector3(float.MaxValue, 0, 0);
     }
 

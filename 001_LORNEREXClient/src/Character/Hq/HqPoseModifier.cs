@@ -53,7 +53,8 @@ public partial class HqPoseModifier : SkeletonModifier3D
         var toLocal = s.GlobalTransform.AffineInverse();
 
         // 1) body: twist around world-up and lean forward at the chest, before the arms
-        if (Mathf.Abs(Twist) > 1e-4f || Mathf.Abs(Lean) > 1e-4f)
+        // A rig without a chest bone gets no twist or lean.
+        if (_chest >= 0 && (Mathf.Abs(Twist) > 1e-4f || Mathf.Abs(Lean) > 1e-4f))
         {
             var g = s.GetBoneGlobalPose(_chest);
             // Up is applied after Right, so the lean axis turns with the twist and the chest bows

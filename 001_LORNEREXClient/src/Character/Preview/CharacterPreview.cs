@@ -156,13 +156,13 @@ public partial class CharacterPreview : Node3D
 			_bench.Add(new Bench { View = character, State = state, Home = home, RenderPos = home, Offset = i * 0.35f,
 				Approach = Has("--approach") ? 150f + (i % 7) * 9f : 0f });
 		}
+		_dist = 14; _focus = new Vector3(0, 1.0f, 0); _yawOrbit = 0.0f; _pitchOrbit = -0.18f;
 		if (n != colors.Length) // grid layouts: camera framed back
 		{
 			_dist = 22; _focus = new Vector3(0, 1.0f, -(n / 10) * 1.4f); _pitchOrbit = -0.30f;
 		}
 		if (Has("--fp") || Has("--fpcam"))
 			_bench[0].View.SetFirstPerson(true);
-		_dist = 14; _focus = new Vector3(0, 1.0f, 0); _yawOrbit = 0.0f; _pitchOrbit = -0.18f;
 	}
 
 	System.Numerics.Vector3 FindFlatSpot()
