@@ -339,7 +339,7 @@ public sealed class Match
             }
 
             if (!WeaponPose.SweepThisStep(in pre, in st,
-                    out var cEnd, out var aEnd, out var sEnd, out var half)) return;
+                    out var tipStart, out var tipMid, out var hiltEnd, out var tipEnd)) return;
 
             var def = Weapons.Get(st.Weapon).Get(st.Attack);
             uint rewindTick = RewindTick(viewTick);
@@ -361,7 +361,7 @@ public sealed class Match
                 // Coarse range check before the sweep
                 if (SimMath.HorizontalDistanceSq(pose.Pos, st.Pos) > rangeSq) continue;
 
-                var zone = Hitboxes.Sweep(cEnd, aEnd, sEnd, half, in pose, out var point);
+                var zone = Hitboxes.Sweep(tipStart, tipMid, hiltEnd, tipEnd, in pose, out var point);
 
                 if (zone == HitZone.None) continue;
 

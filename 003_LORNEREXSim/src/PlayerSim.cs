@@ -183,18 +183,18 @@ public static class PlayerSim {
 	/// </summary>
 	static void CheckGlance(ref PlayerState s, in PlayerState pre, WorldMap world,
 							ref StepResult res) {
-		if (!WeaponPose.SweepThisStep(in pre, in s, out var t0, out var tMid, out var r0, out var r1))
+		if (!WeaponPose.SweepThisStep(in pre, in s, out var tipStart, out var tipMid, out var hiltEnd, out var tipEnd))
 			return;
-		var mid = Vector3.Lerp(r0, r1, 0.4f);
+		var mid = Vector3.Lerp(hiltEnd, tipEnd, 0.4f);
 		// Either the late half of the sweep or its last 60 percent hitting solid geometry counts
 		// as a glance.
-		if (!world.SegmentBlocked(tMid, r1, false, true) && !world.SegmentBlocked(mid, r1, false, true))
+		if (!world.SegmentBlocked(tipMid, tipEnd, false, true) && !world.SegmentBlocked(mid, tipEnd, false, true))
 			return;
 		SetAction(ref s, ActionState.Recovery, 0.50f);
 		// Parried is reused here so the glance recovery cannot be chained into a new attack.
 		s.Flags |= PlayerFlags.Parried;
 		res.Glanced = true;
-		res.GlancePoint = r1;
+		res.GlancePoint = tipEnd;
 	}
 
 	public static void SetAction(ref PlayerState s, ActionState a, float dur) {
