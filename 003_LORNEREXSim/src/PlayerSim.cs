@@ -307,10 +307,10 @@ public static class PlayerSim {
 		// Diagonal input is normalised so it is not faster than straight input.
 		if (len > 1f) intendedMove /= len;
 		// Positions below -0.6 count as water: no sprint, no jump, slower movement.
-		bool lowSlot = s.Pos.Y < -0.6f;
+		bool inWater = s.Pos.Y < -0.6f;
 		bool sprint = alive && cmd.Has(Buttons.Sprint)
 			&& fwd > 0.5f && s.Action == ActionState.Idle
-			&& !lowSlot;
+			&& !inWater;
 
 		float targetSpeed = sprint ? SprintSpeed : WalkSpeed;
 		if (fwd < 0)
@@ -321,7 +321,7 @@ public static class PlayerSim {
 		// Downed players crawl at a fixed speed, overriding every scale above except wading.
 		if (s.Life == Life.Downed)
 			targetSpeed = PlayerSim.CrawlSpeed;
-		if (lowSlot)
+		if (inWater)
 			targetSpeed *= 0.55f; // wading
 
 		// Acceleration toward the target velocity.
@@ -331,7 +331,7 @@ public static class PlayerSim {
 		s.Vel.X = vel2.X;
 		s.Vel.Z = vel2.Y;
 
-		bool jump = alive && (pressed & Buttons.Jump) != 0 && s.Grounded && !lowSlot;
+		bool jump = alive && (pressed & Buttons.Jump) != 0 && s.Grounded && !inWater;
 		// The pattern binds as (jump and Idle) or Windup or Recovery, so in those two states a
 		// jump can trigger without the press, grounded or water checks.
 		if (jump && s.Action is ActionState.Idle or ActionState.Windup or ActionState.Recovery) {
@@ -388,7 +388,7 @@ public static class PlayerSim {
 
 		s.Pos = next;
 		s.Flags = (s.Flags & ~(PlayerFlags.InWater | PlayerFlags.Sprinting)) |
-			(lowSlot ? PlayerFlags.InWater : PlayerFlags.None) |
+			(inWater ? PlayerFlags.InWater : PlayerFlags.None) |
 			(sprint && len > 0.1f ? PlayerFlags.Sprinting : PlayerFlags.None);
 	}
 }
