@@ -35,13 +35,13 @@ public static class PlayerSim {
 
 		// Snapshot after the view update but before combat and movement, so the glance sweep runs
 		// from last tick's blade pose to this tick's.
-		var prevReal = s;
+		var prev = s;
 		if (s.Life == Life.Alive)
 			StepCombat(ref s, pressed, dt, ref res);
 		StepMovement(ref s, cmd, pressed, world, bodies, dt);
 		// Glance at the end of the stroke when the blade meets world geometry.
 		if (s.Life == Life.Alive)
-			CheckGlance(ref s, prevReal, world, ref res);
+			CheckGlance(ref s, prev, world, ref res);
 		StepStamina(ref s, dt);
 		res.InteractPressed = (pressed & Buttons.Interact) != 0;
 
