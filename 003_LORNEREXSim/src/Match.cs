@@ -746,19 +746,19 @@ public sealed class Match
             foreach (var p in Players)
             {
                 if (p == null || p.State.Life == Life.Dead) continue;
-                bool out_ = zoneActive && Zone.IsOutside(p.State.Pos);
+                bool outside = zoneActive && Zone.IsOutside(p.State.Pos);
 
-                if (out_) p.State.Flags |= PlayerFlags.OutOfZone;
+                if (outside) p.State.Flags |= PlayerFlags.OutOfZone;
                 else p.State.Flags &= ~PlayerFlags.OutOfZone;
 
                 if (p.State.Life == Life.Downed)
                 {
-                    float bleed = 4f + (out_ ? Zone.Dps : 0f);
+                    float bleed = 4f + (outside ? Zone.Dps : 0f);
                     // Bleed-out pauses while a revive is in progress, including the zone burn for
                     // a downed player outside.
                     if (p.State.ReviveProgress <= 0) DamageDowned(p, bleed * dt, attacker: -1);
                 }
-                else if (out_)
+                else if (outside)
                 {
                     // Zone burn ignores armor and lands on health
                     Damage(p, Zone.Dps * dt, attacker: -1, ignoreArmor: true);
