@@ -131,7 +131,7 @@ public static class PlayerSim {
 				var parried = (s.Flags & PlayerFlags.Parried) != 0;
 				// Chaining is allowed only in the first part of recovery (progress below 0.7) and
 				// never after a parry or glance, which sets the Parried flag.
-				if (attack is { } chained && !parried && progress < BodySeparation) {
+				if (attack is { } chained && !parried && progress < CombatTuning.ComboWindowFraction) {
 					StartAttack(ref s, def, chained, true);
 					res.StartedAttack = true;
 				}
@@ -265,7 +265,7 @@ public static class PlayerSim {
 		ActionState.Windup => 0.65f,
 		ActionState.Release => 0.6f,
 		ActionState.Recovery => 0.8f,
-		ActionState.Parry => BodySeparation,
+		ActionState.Parry => 0.7f,
 		ActionState.ParryRecovery => 0.8f,
 		ActionState.Kick => 0.35f,
 		ActionState.Stagger => 0.3f,
