@@ -16,7 +16,7 @@ public static class PlayerSim {
 	public const float BodySeparation = 0.7f;
 
 	/// <summary>Advance one player by <paramref name="cmd"/>.</summary>
-	public static StepResult Step(ref PlayerState s, in InputCmd cmd, WorldMap world, ReadOnlySpan<Vector3> bodies = default, float dt = 1f / 60f) {
+	public static StepResult Step(ref PlayerState s, in InputCmd cmd, WorldMap world, ReadOnlySpan<Vector3> bodies = default, float dt = SimConst.Dt) {
 		var res = new StepResult();
 		// Buttons that are down this tick but were not down last tick; the sticky state is stored
 		// before the dead check so a respawn does not fire held buttons.
@@ -28,7 +28,7 @@ public static class PlayerSim {
 		// View angles work regardless of action state.
 		float pitch = Math.Clamp(cmd.Pitch, -MaxPitch, MaxPitch);
 		if (s.Action == ActionState.Release)
-			s.Yaw = SimMath.MoveTowardsAngle(s.Yaw, cmd.Yaw, 330f * MathF.PI / 180f * dt);
+			s.Yaw = SimMath.MoveTowardsAngle(s.Yaw, cmd.Yaw, CombatTuning.AttackTurnRateDeg * MathF.PI / 180f * dt);
 		else
 			s.Yaw = SimMath.WrapAngle(cmd.Yaw);
 		s.Pitch = pitch;
@@ -79,24 +79,24 @@ public static class PlayerSim {
 				else if ((pressed & Buttons.Kick) != 0) {
 					StartKick(ref s);
 					res.StartedKick = true;
-				} else if ((pressed & Buttons.UsePlate) != 0 && s.Plates > 0 && s.Armor < 100f)
+				} else if ((pressed & Buttons.UsePlate) != 0 && s.Plates > 0 && s.Armor < SimConst.MaxArmor)
 					StartItem(ref s, ItemKind.Plate);
-				else if ((pressed & Buttons.UseBandage) != 0 && s.Bandages > 0 && s.Health < 100f)
+				else if ((pressed & Buttons.UseBandage) != 0 && s.Bandages > 0 && s.Health < SimConst.MaxHealth)
 					StartItem(ref s, ItemKind.Bandage);
 				break;
 
 			case ActionState.Windup:
-				if (parry && s.Stamina >= 15f) {
-					Spend(ref s, 15f);
+				if (parry && s.Stamina >= CombatTuning.FeintCost) {
+					Spend(ref s, CombatTuning.FeintCost);
 					StartParry(ref s);
 					res.StartedParry = true;
 					res.Feinted = true;
-				} else if ((pressed & Buttons.Feint) != 0 && s.Stamina >= 15f) {
-					Spend(ref s, 15f);
+				} else if ((pressed & Buttons.Feint) != 0 && s.Stamina >= CombatTuning.FeintCost) {
+					Spend(ref s, CombatTuning.FeintCost);
 					SetAction(ref s, ActionState.Idle, 0f);
 					res.Feinted = true;
-				} else if (attack is { } morph && morph != s.Attack && s.Stamina >= 8f) {
-					Spend(ref s, 8f);
+				} else if (attack is { } morph && morph != s.Attack && s.Stamina >= CombatTuning.MorphCost) {
+					Spend(ref s, CombatTuning.MorphCost);
 					var attackDef = def.Get(morph);
 					s.Attack = morph;
 					s.AttackSide = 0;
@@ -105,7 +105,7 @@ public static class PlayerSim {
 					// at least 0.12 s before release, e.g. windup 0.5 at time 0.4 gives time 0.25
 					// and duration 0.5.
 					s.ActionTime = MathF.Min(s.ActionTime, windup * 0.5f);
-					s.ActionDur = MathF.Max(windup, s.ActionTime + 0.12f);
+					s.ActionDur = MathF.Max(windup, s.ActionTime + CombatTuning.MorphMinWindup);
 					res.Morphed = true;
 				} else if (s.ActionTime >= s.ActionDur) {
 					// Overshoot past the windup carries into release so a long tick does not
@@ -135,7 +135,7 @@ public static class PlayerSim {
 					StartAttack(ref s, def, chained, true);
 					res.StartedAttack = true;
 				}
-				else if (parry && progress >= 0.4f) {
+				else if (parry && progress >= CombatTuning.RecoveryParryFraction) {
 					StartParry(ref s);
 					res.StartedParry = true;
 				}
@@ -146,7 +146,7 @@ public static class PlayerSim {
 
 			case ActionState.Parry:
 				if (s.ActionTime >= s.ActionDur)
-					SetAction(ref s, ActionState.ParryRecovery, 0.30f);
+					SetAction(ref s, ActionState.ParryRecovery, CombatTuning.ParryRecovery);
 				break;
 
 			case ActionState.ParryRecovery:
@@ -165,10 +165,10 @@ public static class PlayerSim {
 					// the use time.
 					if (s.UsingItem == ItemKind.Plate && s.Plates > 0) {
 						s.Plates--;
-						s.Armor = MathF.Min(100f, s.Armor + 50f);
+						s.Armor = MathF.Min(SimConst.MaxArmor, s.Armor + SimConst.PlateArmor);
 					} else if (s.UsingItem == ItemKind.Bandage && s.Bandages > 0) {
 						s.Bandages--;
-						s.Health = MathF.Min(100f, s.Health + 40f);
+						s.Health = MathF.Min(SimConst.MaxHealth, s.Health + SimConst.BandageHeal);
 					}
 					res.ItemCompleted = s.UsingItem;
 					SetAction(ref s, ActionState.Idle, 0f);
@@ -190,7 +190,7 @@ public static class PlayerSim {
 		// as a glance.
 		if (!world.SegmentBlocked(tipMid, tipEnd, false, true) && !world.SegmentBlocked(mid, tipEnd, false, true))
 			return;
-		SetAction(ref s, ActionState.Recovery, 0.50f);
+		SetAction(ref s, ActionState.Recovery, CombatTuning.GlanceRecovery);
 		// Parried is reused here so the glance recovery cannot be chained into a new attack.
 		s.Flags |= PlayerFlags.Parried;
 		res.Glanced = true;
@@ -213,7 +213,7 @@ public static class PlayerSim {
 		var flags = combo ? PlayerFlags.Combo : PlayerFlags.None;
 		// An attack inside the riposte window gets 65 percent windup and consumes the window.
 		if (s.RiposteWindow > 0f) {
-			windup *= 0.65f;
+			windup *= CombatTuning.RiposteWindupScale;
 			flags |= PlayerFlags.Riposte;
 			s.RiposteWindow = 0f;
 		}
@@ -234,30 +234,30 @@ public static class PlayerSim {
 		s.UsingItem = ItemKind.None;
 	}
 
-	static void StartParry(ref PlayerState s) => SetAction(ref s, ActionState.Parry, 0.35f);
+	static void StartParry(ref PlayerState s) => SetAction(ref s, ActionState.Parry, CombatTuning.ParryWindow);
 
 	static void StartKick(ref PlayerState s) {
-		Spend(ref s, 10f);
-		SetAction(ref s, ActionState.Kick, 0.8f);
+		Spend(ref s, CombatTuning.KickCost);
+		SetAction(ref s, ActionState.Kick, CombatTuning.KickTotal);
 		s.AttackSerial++;
 	}
 
 	static void StartItem(ref PlayerState s, ItemKind item) {
-		SetAction(ref s, ActionState.UseItem, item == ItemKind.Plate ? 1.5f : 2.5f);
+		SetAction(ref s, ActionState.UseItem, item == ItemKind.Plate ? CombatTuning.PlateUseTime : CombatTuning.BandageUseTime);
 		s.UsingItem = item;
 	}
 
 	public static void Spend(ref PlayerState s, float amount) {
 		// Stamina never goes negative, and any spend pauses regeneration for one second.
 		s.Stamina = MathF.Max(0, s.Stamina - amount);
-		s.StaminaDelay = 1.0f;
+		s.StaminaDelay = CombatTuning.StaminaRegenDelay;
 	}
 
 	static void StepStamina(ref PlayerState s, float dt) {
 		if (s.StaminaDelay > 0f)
 			s.StaminaDelay = MathF.Max(0f, s.StaminaDelay - dt);
-		else if (s.Stamina < 100f)
-			s.Stamina = MathF.Min(100f, s.Stamina + 20f * dt);
+		else if (s.Stamina < SimConst.MaxStamina)
+			s.Stamina = MathF.Min(SimConst.MaxStamina, s.Stamina + CombatTuning.StaminaRegen * dt);
 	}
 
 	/// <summary>How much of held movement survives each action state.</summary>
@@ -337,7 +337,7 @@ public static class PlayerSim {
 		if (jump && s.Action is ActionState.Idle or ActionState.Windup or ActionState.Recovery) {
 			s.Vel.Y = PlayerSim.JumpVelocity;
 			s.Grounded = false;
-			PlayerSim.Spend(ref s, 4f);
+			PlayerSim.Spend(ref s, CombatTuning.JumpCost);
 		}
 
 		s.Vel.Y -= PlayerSim.Gravity * dt;
@@ -360,14 +360,14 @@ public static class PlayerSim {
 			}
 		}
 
-		float playerHeight = s.Life == Life.Downed ? 0.6f : 1.8f;
+		float playerHeight = s.Life == Life.Downed ? 0.6f : SimConst.PlayerHeight;
 		PushOutOfBodies(ref next, bodies);
 		// The larger step-up while grounded lets players walk up small ledges.
-		world.ResolveCylinder(ref next, 0.35f, playerHeight, s.Grounded ? 0.55f : 0.15f);
-		next.X = Math.Clamp(next.X, -1016f, 1016f);
-		next.Z = Math.Clamp(next.Z, -1016f, 1016f);
+		world.ResolveCylinder(ref next, SimConst.PlayerRadius, playerHeight, s.Grounded ? SimConst.StepUp : 0.15f);
+		next.X = Math.Clamp(next.X, -WorldMap.PlayableHalf, WorldMap.PlayableHalf);
+		next.Z = Math.Clamp(next.Z, -WorldMap.PlayableHalf, WorldMap.PlayableHalf);
 
-		float floor = world.GroundHeight(next, s.Grounded ? 0.55f : 0.05f);
+		float floor = world.GroundHeight(next, s.Grounded ? SimConst.StepUp : 0.05f);
 		if (next.Y <= floor) {
 			next.Y = floor;
 			if (s.Vel.Y < 0) s.Vel.Y = 0;
