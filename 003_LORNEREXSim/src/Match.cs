@@ -385,22 +385,22 @@ public sealed class Match
             // facing; parrying with your back turned still takes the hit.
             bool effective = vs.Life == Life.Alive &&
                              vs.Action == ActionState.Parry &&
-                             InCone(vs.Pos, vs.Yaw, a.State.Pos, 80f);
+                             InCone(vs.Pos, vs.Yaw, a.State.Pos, CombatTuning.ParryConeDeg);
 
             if (effective)
             {
                 ref var atk = ref a.State;
-                PlayerSim.SetAction(ref atk, ActionState.Recovery, 0.55f);
+                PlayerSim.SetAction(ref atk, ActionState.Recovery, CombatTuning.ParriedRecovery);
                 atk.Flags |= PlayerFlags.Parried;
 
                 vs.Stamina -= def.StaminaDamage;
-                vs.StaminaDelay = 1f;
+                vs.StaminaDelay = CombatTuning.StaminaRegenDelay;
                 // The attack's stamina cost can drain the defender. At zero, the parry turns into
                 // a guard break with a one-second stagger instead of opening a riposte.
                 if (vs.Stamina <= 0f)
                 {
                     vs.Stamina = 0;
-                    PlayerSim.SetAction(ref vs, ActionState.Stagger, 1f);
+                    PlayerSim.SetAction(ref vs, ActionState.Stagger, CombatTuning.GuardBreakStagger);
                     vs.Flags |= PlayerFlags.GuardBroken;
                     Stats.GuardBreaks++;
                     Emit(EventKind.GuardBreak, a.Id, v.Id, point: point);
@@ -408,7 +408,7 @@ public sealed class Match
                 else
                 {
                     PlayerSim.SetAction(ref vs, ActionState.Idle, 0f);
-                    vs.RiposteWindow = 0.6f;
+                    vs.RiposteWindow = CombatTuning.RiposteWindow;
                     Emit(EventKind.Parry, a.Id, v.Id, def.StaminaDamage, point: point);
                 }
                 Stats.Parries++;
@@ -431,14 +431,14 @@ public sealed class Match
             if (vs.Life == Life.Downed)
             {
                 // Follow-ups on a downed player still grind the bleed-out down
-                DamageDowned(v, dmg * 1.5f, a.Id);
+                DamageDowned(v, dmg * CombatTuning.DownedDamageMult, a.Id);
             }
             else
             {
                 // Only windups and item use are interrupted by a hit; other actions carry on while
                 // damage lands.
                 if (vs.Action is ActionState.Windup or ActionState.UseItem)
-                    PlayerSim.SetAction(ref vs, ActionState.Stagger, 0.35f);
+                    PlayerSim.SetAction(ref vs, ActionState.Stagger, CombatTuning.FlinchStagger);
 
                 Damage(v, dmg, a.Id);
             }
@@ -454,11 +454,11 @@ public sealed class Match
             if (st.Action != ActionState.Kick || a.KickResolved) return;
             // The kick lands only in its 0.2 to 0.35 s active window. KickResolved limits it to
             // one victim per kick.
-            if (st.ActionTime < 0.2f || st.ActionTime > 0.2f + 0.15f) return;
+            if (st.ActionTime < CombatTuning.KickWindup || st.ActionTime > CombatTuning.KickWindup + CombatTuning.KickActive) return;
 
             uint rewindTick = RewindTick(viewTick);
             PlayerSlot? victim = null;
-            float bestDist = 1.7f;
+            float bestDist = CombatTuning.KickRange;
             foreach (var v in Players)
             {
                 if (v == null || v == a || v.State.Life != Life.Alive) continue;
@@ -467,7 +467,7 @@ public sealed class Match
                 // Keeps the nearest body within 1.7 m horizontally and 1.2 m vertically. bestDist
                 // shrinks as candidates are found, so a farther one never replaces a nearer one.
                 if (dist > bestDist || MathF.Abs(pose.Pos.Y - st.Pos.Y) > 1.2f) continue;
-                if (!InCone(st.Pos, st.Yaw, pose.Pos, 50f)) continue;
+                if (!InCone(st.Pos, st.Yaw, pose.Pos, CombatTuning.KickConeDeg)) continue;
                 victim = v;
                 bestDist = dist;
             }
@@ -484,14 +484,14 @@ public sealed class Match
             if (breaks)
             {
                 Stats.KickBreaks++;
-                vs.Stamina = MathF.Max(0, vs.Stamina - 25f);
-                vs.StaminaDelay = 1f;
-                PlayerSim.SetAction(ref vs, ActionState.Stagger, 0.9f);
+                vs.Stamina = MathF.Max(0, vs.Stamina - CombatTuning.KickStaminaDamage);
+                vs.StaminaDelay = CombatTuning.StaminaRegenDelay;
+                PlayerSim.SetAction(ref vs, ActionState.Stagger, CombatTuning.KickGuardBreakStagger);
                 vs.Flags |= PlayerFlags.GuardBroken;
             }
             else if (vs.Action != ActionState.Release)
             {
-                PlayerSim.SetAction(ref vs, ActionState.Stagger, 0.45f);
+                PlayerSim.SetAction(ref vs, ActionState.Stagger, CombatTuning.KickStagger);
             }
 
             // Shove the victim along the kicker's facing
@@ -499,10 +499,10 @@ public sealed class Match
             vs.Vel.X += push.X;
             vs.Vel.Z += push.Z;
 
-            Emit(EventKind.Kick, a.Id, victim.Id, 10f, breaks ? (byte)1 : (byte)0, vs.Pos);
+            Emit(EventKind.Kick, a.Id, victim.Id, CombatTuning.KickDamage, breaks ? (byte)1 : (byte)0, vs.Pos);
             // The kick's fixed 10 damage still goes through armor, because ignoreArmor is passed
             // as false.
-            Damage(victim, 10f, a.Id, false);
+            Damage(victim, CombatTuning.KickDamage, a.Id, false);
         }
 
         private static bool InCone(Vector3 from, float yaw, Vector3 to, float coneDeg)
@@ -592,7 +592,7 @@ public sealed class Match
 
             s.Life = Life.Downed;
             PlayerSim.SetAction(ref s, ActionState.Idle, 0f);
-            s.DownedHealth = 100f;
+            s.DownedHealth = SimConst.DownedHealthMax;
             s.ReviveProgress = 0f;
             Emit(EventKind.Downed, killer, v.Id, point: s.Pos);
         }
@@ -696,7 +696,7 @@ public sealed class Match
                 if (!s.LastCmd.Has(Buttons.Interact)) continue;
 
                 PlayerSlot? target = null;
-                float bestDist = 2.2f;
+                float bestDist = SimConst.ReviveRange;
                 foreach (int m in Squads[s.Squad].Members)
                 {
                     var o = Players[m];
@@ -711,11 +711,11 @@ public sealed class Match
                 // Progress needs 3.5 s of continuous holding. Several revivers on one target each
                 // add dt, which speeds the revive up.
                 target.State.ReviveProgress += dt;
-                if (target.State.ReviveProgress >= 3.5f)
+                if (target.State.ReviveProgress >= SimConst.ReviveTime)
                 {
                     ref var ts = ref target.State;
                     ts.Life = Life.Alive;
-                    ts.Health = 30f;
+                    ts.Health = SimConst.ReviveHealth;
                     ts.ReviveProgress = 0;
                     ts.Stamina = 50;
                     PlayerSim.SetAction(ref ts, ActionState.Idle, 0f);
@@ -753,7 +753,7 @@ public sealed class Match
 
                 if (p.State.Life == Life.Downed)
                 {
-                    float bleed = 4f + (outside ? Zone.Dps : 0f);
+                    float bleed = SimConst.BleedPerSecond + (outside ? Zone.Dps : 0f);
                     // Bleed-out pauses while a revive is in progress, including the zone burn for
                     // a downed player outside.
                     if (p.State.ReviveProgress <= 0) DamageDowned(p, bleed * dt, attacker: -1);
@@ -999,7 +999,7 @@ public sealed class Match
                 if (h < 0.5f) continue;
                 var pos = new Vector3(p.X, h, p.Y);
                 pos.Y = World.GroundHeight(pos + new Vector3(0, 0.1f, 0), 0.2f);
-                if (World.IsBlocked(pos, 0.45f, 1.8f)) continue;
+                if (World.IsBlocked(pos, 0.45f, SimConst.PlayerHeight)) continue;
                 return pos;
             }
             return new Vector3(near.X, World.TerrainHeight(near.X, near.Y), near.Y);
@@ -1049,7 +1049,7 @@ public sealed class Match
             if (s.Life != Life.Alive || s.Action != ActionState.Idle) return;
 
             int best = -1;
-            float bestDist = 2.6f * 2.6f;
+            float bestDist = SimConst.PickupRange * SimConst.PickupRange;
             for (int i = 0; i < Pickups.Count; ++i)
             {
                 var p = Pickups[i];
@@ -1080,7 +1080,7 @@ public sealed class Match
                 {
                     // Plates and bandages are capped at 5. The leftover is put back as a new
                     // pickup with a new id at the same spot.
-                    int room = 5 - s.Plates;
+                    int room = SimConst.MaxPlates - s.Plates;
                     int take = Math.Min(item.Count, room);
                     s.Plates += (byte)take;
                     RemovePickup(best);
@@ -1089,7 +1089,7 @@ public sealed class Match
                 }
                 case PickupKind.Bandage:
                 {
-                    int room = 5 - s.Bandages;
+                    int room = SimConst.MaxBandages - s.Bandages;
                     int take = Math.Min(item.Count, room);
                     s.Bandages += (byte)take;
                     RemovePickup(best);
@@ -1104,8 +1104,8 @@ public sealed class Match
         public static bool Useful(in PlayerState s, in Pickup p) => p.Kind switch
         {
             PickupKind.Weapon  => p.Weapon != s.Weapon,
-            PickupKind.Plate   => s.Plates < 5,
-            PickupKind.Bandage => s.Bandages < 5,
+            PickupKind.Plate   => s.Plates < SimConst.MaxPlates,
+            PickupKind.Bandage => s.Bandages < SimConst.MaxBandages,
             _ => false
         };
 
