@@ -179,7 +179,7 @@ public sealed class BotBrain
             // 0 that is 0.34 s, at skill 1 0.16 s.
             bool seen = ts.ActionTime >= _reaction;
             bool contested = s.Action == ActionState.Idle || s.Action == ActionState.Windup
-                             || (s.Action == ActionState.Recovery && s.ActionTime / s.ActionDur >= 0.4f);
+                             || (s.Action == ActionState.Recovery && s.ActionTime / s.ActionDur >= CombatTuning.RecoveryParryFraction);
             if (_willParry && seen && contested && rem <= _parryAtRemaining)
             {
                 press |= Buttons.Parry;
@@ -212,7 +212,7 @@ public sealed class BotBrain
             }
             else if (s.Action == ActionState.Idle && _attackCooldown <= 0 && dist <= range * 0.95f)
             {
-                if (es.Action == ActionState.Parry && dist < 1.7f && _rng.Chance(0.45f * Skill))
+                if (es.Action == ActionState.Parry && dist < CombatTuning.KickRange && _rng.Chance(0.45f * Skill))
                     press |= Buttons.Kick;
                 else
                 {

@@ -63,7 +63,7 @@ public struct PlayerState {
 	public static PlayerState Spawn(Vector3 pos, float yaw, WeaponId weapon) => new()
 	{
 		Pos = pos, Yaw = yaw, Grounded = true, Life = Life.Alive, Action = ActionState.Idle,
-		Health = 100f, Stamina = 100f, Weapon = weapon
+		Health = SimConst.MaxHealth, Stamina = SimConst.MaxStamina, Weapon = weapon
 	};
 
 	public readonly bool
@@ -74,5 +74,5 @@ public struct PlayerState {
 	/// Eye height drops from 1.62 to 0.5 while downed, matching the shorter downed collision
 	/// height.
 	/// </summary>
-	public readonly Vector3 EyePos { get => Pos + new Vector3(0f, Life == Life.Downed ? 0.5f : 1.62f, 0f); }
+	public readonly Vector3 EyePos { get => Pos + new Vector3(0f, Life == Life.Downed ? 0.5f : SimConst.EyeHeight, 0f); }
 }
