@@ -455,7 +455,7 @@ internal static class WorldGen
                     var bp = new Vector3(x + MathF.Cos(a) * d, 0, z + MathF.Sin(a) * d);
                     bp.Y = m.TerrainHeight(bp.X, bp.Z) - 0.1f;
                     if (m.IsBlockedByBoxesOnly(bp, 0.3f)) continue;
-                    m.Trees.Add(new Tree(bp, 0.07f + r0 * 0.04f, 9f + SimMath.Hash01(i, gx, seed + 457) * 5f, 2, a));
+                    m.Trees.Add(new Tree(bp, 0.07f + r0 * 0.04f, 9f + SimMath.Hash01(i, gx, seed + 457) * 5f, TreeKinds.Bamboo, a));
                 }
             }
             else
@@ -464,9 +464,9 @@ internal static class WorldGen
                 if (m.IsBlockedByBoxesOnly(pos, 1.0f)) continue;
                 // Kind 1 clusters within 70 m of PoIs; very high or low ground gets only kind 0;
                 // elsewhere region picks between kinds 3, 1 and 0.
-                byte kind = NearPoi(m, x, z, 70f) ? (r0 < 0.6f ? (byte)1 : (byte)0)
-                    : (y > 35f || y < 6f ? (byte)0 : (byte)(region > 0.3f ? (r0 < 0.35f ? 3 : 0) : (r0 < 0.2f ? 1 : r0 < 0.35f ? 3 : 0)));
-                float height = kind == 0 ? 9f + r0 * 8f : kind == 1 ? 5.5f + r0 * 3f : 7f + r0 * 5f;
+                byte kind = NearPoi(m, x, z, 70f) ? (r0 < 0.6f ? TreeKinds.Sakura : TreeKinds.Pine)
+                    : (y > 35f || y < 6f ? TreeKinds.Pine : (region > 0.3f ? (r0 < 0.35f ? TreeKinds.Maple : TreeKinds.Pine) : (r0 < 0.2f ? TreeKinds.Sakura : r0 < 0.35f ? TreeKinds.Maple : TreeKinds.Pine)));
+                float height = kind == TreeKinds.Pine ? 9f + r0 * 8f : kind == TreeKinds.Sakura ? 5.5f + r0 * 3f : 7f + r0 * 5f;
                 m.Trees.Add(new Tree(pos, 0.28f + r0 * 0.2f, height, kind, r0 * MathF.Tau));
             }
         }
