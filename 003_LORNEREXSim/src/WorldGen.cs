@@ -49,7 +49,7 @@ internal static class WorldGen
         float wz = z + Noise.Fbm(x / 320f, z / 320f, seed + 23, 3, 2f, 0.5f) * 140f;
         // Radius is measured on warped coordinates, so the coastline wobbles instead of forming a
         // perfect circle.
-        float r = MathF.Sqrt(wx * wx + wz * wz) / (1024f * 1f); // 0 centre → 1 rim
+        float r = MathF.Sqrt(wx * wx + wz * wz) / HalfSize; // 0 centre → 1 rim
         // margin is 1 inside r=0.6 and 0 beyond r=0.93; at r=0.93 of 1024 (about 952 m) the ground
         // has fully dropped to the -22 sea floor.
         float margin = 1f - SimMath.SmoothStep(0.6f, 0.93f, r);
