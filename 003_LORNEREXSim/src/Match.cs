@@ -26,14 +26,14 @@ public sealed class Match
         ? (Tick - LiveStartTick) * SimConst.Dt : 0f;
 
     internal SimRng _rng;
-    /// <summary>
-    /// Flat ring indexed as tick slot times MaxPlayers plus player id; a slot is reused every
-    /// HistoryLen ticks, so _historyTick records which tick each slot actually holds.
-    /// </summary>
     private readonly ZonePhase[] _zonePhases;
 
     // Body history per tick for swing rewind. Ring of HistoryLen ticks.
     public const int HistoryLen = 32;
+    /// <summary>
+    /// Flat ring indexed as tick slot times MaxPlayers plus player id; a slot is reused every
+    /// HistoryLen ticks, so _historyTick records which tick each slot actually holds.
+    /// </summary>
     private readonly BodyPose[] _history = new BodyPose[HistoryLen * SimConst.MaxPlayers];
     private readonly uint[] _historyTick = new uint[HistoryLen];
 
