@@ -1,12 +1,12 @@
 namespace LORNEREX.Net;
 
-/// <summary>Networking knobs. All defaults match spec §6.4.</summary>
+/// <summary>Networking knobs.</summary>
 public sealed class ServerOptions
 {
     /// <summary>
     /// A snapshot goes out every SnapshotInterval ticks; 2 at a 60 Hz tick gives 30 Hz.
     /// </summary>
-    public int SnapshotInterval = 2; // every 2nd tick → 30 Hz (spec §6.4)
+    public int SnapshotInterval = 2; // every 2nd tick → 30 Hz
     public float NearRadius = 160f;
     public float FarRadius = 420f;
     public int FarEvery = 3;
