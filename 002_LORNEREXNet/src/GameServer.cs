@@ -126,11 +126,11 @@ public sealed class GameServer
     {
         _w.Reset();
         _w.U8((byte)MsgType.Welcome);
-        _w.U8(2);                               // protocol version
+        _w.U8(Protocol.Version);
         _w.U8((byte)c.PlayerId);
         _w.I32(Match.World.Seed);
         _w.U32(Match.Tick);
-        _w.U8(60);
+        _w.U8(Protocol.TickRate);
         _w.U8((byte)Options.SnapshotInterval);
         _w.U8((byte)Match.Options.Mode);
         _w.F32(Match.Options.FriendlyFireMult);
