@@ -375,7 +375,7 @@ public sealed class GameServer
             _w.U8(0);
             int n = 0;
             while (idx < _interest.Count
-                   && _w.Length + RemoteEntryBytes <= 1000
+                   && _w.Length + RemoteEntryBytes <= Protocol.MaxPacketBytes
                    && n < 255)
             {
                 PlayerSlot p = Match.Players[_interest[idx].id];
