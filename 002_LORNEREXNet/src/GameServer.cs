@@ -186,7 +186,7 @@ public sealed class GameServer
         _tickMsMax = Math.Max(_tickMsMax, ms);
         _tickCount++;
         // Stats roll every 60 ticks; the byte and packet deltas below are taken over that window.
-        if (Match.Tick % 60 == 0) RollStats();
+        if (Match.Tick % Protocol.TickRate == 0) RollStats();
     }
 
     private void RollStats()

@@ -53,7 +53,7 @@ public sealed class ServerHost : IDisposable
     {
         var sw = Stopwatch.StartNew();
         // A 60 Hz period gives about 16.67 ms per tick.
-        double period = 1.0 / 60;
+        double period = 1.0 / Protocol.TickRate;
         double next = sw.Elapsed.TotalSeconds;
         while (_running)
         {
