@@ -321,7 +321,7 @@ public sealed class GameClient
         _w.U8((byte)MsgType.Input);
         // For example, with _seq = 10 and _lastAck = 8 the range is 9..10; with nothing acked it
         // is the last 4 inputs, 7..10.
-        uint first = Math.Max(_lastAck + 1, _seq >= 4 ? _seq - 4 + 1 : 1);
+        uint first = Math.Max(_lastAck + 1, _seq >= Protocol.InputRedundancy ? _seq - Protocol.InputRedundancy + 1 : 1);
         if (_seq - first >= HistorySize) first = _seq - HistorySize + 1;   // hard cap
         // The count fits in one byte because at most 4 inputs are sent.
         _w.U8((byte)(_seq - first + 1));
