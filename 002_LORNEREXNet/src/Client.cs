@@ -424,10 +424,10 @@ public sealed class GameClient
     {
         uint tick = r.U32();
         uint ack = r.U32();
-        byte stateId = r.U8();   // 0 ⇒ our own full state follows
+        byte packet = r.U8();   // 0 ⇒ our own full state follows
         Stats.ServerInputQueue = r.U8();
 
-        if (stateId == 0)
+        if (packet == 0)
         {
             // A snapshot at or before the last one is dropped whole once a state exists, including
             // the remotes it carries.
@@ -447,13 +447,13 @@ public sealed class GameClient
             int id = r.U8();
             var rs = Protocol.ReadRemoteState(ref r);
             // An entry for our own id is skipped, so the local player never gets a RemoteEntity.
-            if (id == LocalId) continue;   // our own state comes via stateId 0
+            if (id == LocalId) continue;   // our own state comes via packet 0
             if (!Remotes.TryGetValue(id, out var e))
                 Remotes[id] = e = new RemoteEntity(id);
             e.Push(tick, rs);
         }
 
-        if (stateId == 0)
+        if (packet == 0)
         {
             // Clean up remotes not updated in a while.
             foreach (int id in Remotes.Where(kv => tick - kv.Value.LastTick > 90 && kv.Value.LastTick < tick).Select(kv => kv.Key).ToList())
