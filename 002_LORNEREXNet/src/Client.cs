@@ -371,7 +371,7 @@ public sealed class GameClient
         r.U8();                       // tickHz
         int snapshotInterval = r.U8();   // ticks between snapshots (GameServer's SnapshotInterval)
         Mode = (MatchMode)r.U8();
-        r.F32();                      // extractTime
+        r.F32();                      // friendly fire multiplier
         // Reuse an already built world if the seed matches.
         if (World == null || World.Seed != seed) World = WorldFactory(seed);
         ServerTickEstimate = tick;   // hard-snap on join

@@ -4,7 +4,7 @@ using LORNEREX.Sim;
 
 namespace LORNEREX.Net;
 
-/// <summary>Authoritative game server. Owns a ServerMatch, accepts connections, and drives the
+/// <summary>Authoritative game server. Owns a Match, accepts connections, and drives the
 /// fixed-step sim. Per-client snapshot pacing implements interest management: near players and
 /// teammates every tick, far players at a fraction of the rate, all over an unreliable channel
 /// (loss tolerance without head-of-line blocking — staleness is naturally superseded).</summary>
