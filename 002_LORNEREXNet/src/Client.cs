@@ -498,7 +498,7 @@ public sealed class GameClient
         float measured = Vector3.Distance(ackSim.Pos, server.Pos);
         // A mismatch in action or life state still counts as a correction when the position
         // agrees.
-        bool fsm = ackSim.Action != server.Action || ackSim.Life != server.Life;
+        bool stateMismatch = ackSim.Action != server.Action || ackSim.Life != server.Life;
 
         // Major divergence (> 5 m) is treated as a teleport, not reported as a correction.
         bool major = measured > 5f;
@@ -515,7 +515,7 @@ public sealed class GameClient
             _predictedAt[(int)(s % HistorySize)] = Predicted;
         }
 
-        if (!major && (measured > 0.01f || fsm))
+        if (!major && (measured > 0.01f || stateMismatch))
         {
             OnCorrection?.Invoke(ackSim, server, ack);
             _corrThisSec++; Stats.TotalCorrections++;
