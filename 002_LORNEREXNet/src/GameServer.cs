@@ -152,15 +152,13 @@ public sealed class GameServer
             Protocol.WriteEvent(_ev, marker);
             count++;
         }
-        foreach (Pickup p in Match.Pickups)
+        foreach (Pickup pickup in Match.Pickups)
         {
-            // Copied to a local because PackPickup takes it by ref.
-            Pickup pickup = p;
             if (!pickup.Active) continue;
             var e = new GameEvent
             {
                 Kind = EventKind.PickupSpawned, Tick = Match.Tick,
-                A = pickup.Id, B = Match.PackPickup(ref pickup), Pos = pickup.Pos,
+                A = pickup.Id, B = Match.PackPickup(in pickup), Pos = pickup.Pos,
             };
             Protocol.WriteEvent(_ev, e);
             count++;
