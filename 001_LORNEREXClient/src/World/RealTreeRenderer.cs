@@ -63,7 +63,7 @@ public partial class RealTreeRenderer : Node3D
 			int sz = Mathf.Clamp((int)((wz - bz * BlockSize) / SubSize), 0, SubPerBlock - 1);
 			// Out-of-range kinds are clamped to 0..3, so they draw with the nearest species'
 			// meshes and are counted there.
-			int k = Mathf.Clamp((int)tr.Kind, 0, Kinds - 1);
+			int k = Mathf.Clamp(tr.Kind, 0, Kinds - 1);
 			CountByKind[k]++;
 			int bi = bz * BlocksPerSide + bx;
 			int si = sz * SubPerBlock + sx;
@@ -269,14 +269,14 @@ public partial class RealTreeRenderer : Node3D
 			float jitter = Hash(ids[i]);
 			Godot.Color custom = kind switch
 			{
-				0 => new Color(0.9f + (float)jitter * 0.2f, 0.92f + (float)jitter * 0.15f, 0.88f + (float)jitter * 0.12f, (float)jitter), // pine
-				1 => new Color(0.97f + (float)jitter * 0.05f, 0.94f + (float)jitter * 0.08f, 0.96f + (float)jitter * 0.06f, (float)jitter), // sakura
-				2 => new Color(0.9f + (float)jitter * 0.2f, 0.94f + (float)jitter * 0.12f, 0.88f + (float)jitter * 0.15f, (float)jitter), // bamboo
-				_ => new Color(0.92f + (float)jitter * 0.12f, 0.75f + (float)jitter * 0.4f, 0.85f + (float)jitter * 0.2f, (float)jitter), // maple
+				0 => new Color(0.9f + jitter * 0.2f, 0.92f + jitter * 0.15f, 0.88f + jitter * 0.12f, jitter), // pine
+				1 => new Color(0.97f + jitter * 0.05f, 0.94f + jitter * 0.08f, 0.96f + jitter * 0.06f, jitter), // sakura
+				2 => new Color(0.9f + jitter * 0.2f, 0.94f + jitter * 0.12f, 0.88f + jitter * 0.15f, jitter), // bamboo
+				_ => new Color(0.92f + jitter * 0.12f, 0.75f + jitter * 0.4f, 0.85f + jitter * 0.2f, jitter), // maple
 			};
 			// Uniform scale relative to the species reference height; a 9 m pine gives 9 / 12 =
 			// 0.75.
-			float uni = (float)tr.Height / RefHeight[kind];
+			float uni = tr.Height / RefHeight[kind];
 			var scale = Vector3.One * uni;
 			// Positions are stored relative to center because the instance node itself is placed
 			// at center.

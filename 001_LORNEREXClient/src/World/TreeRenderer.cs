@@ -68,7 +68,7 @@ public partial class TreeRenderer : Node3D {
                 // The near node gets no visibility range of its own. Godot's visibility parenting
                 // ties it to the far node's range, so the near and far versions swap around
                 // DetailRange.
-                m.VisibilityParent = m.GetPathTo(farNode) as NodePath;
+                m.VisibilityParent = m.GetPathTo(farNode);
                 (k == 2 ? _nearBamboo : _near).Add(m);
             }
         }

@@ -91,7 +91,7 @@ public static class WorldAssets {
     private static Mesh Find(Node n, string name) {
         // Depth-first search where the first match wins. A match is either the node name or the
         // mesh's resource name.
-        if (n is MeshInstance3D mi && (name == null || n.Name.ToString() == name || ((string)mi.Mesh?.ResourceName) == name)) return mi.Mesh;
+        if (n is MeshInstance3D mi && (name == null || n.Name.ToString() == name || mi.Mesh?.ResourceName == name)) return mi.Mesh;
         foreach (var c in n.GetChildren()) { var found = Find(c, name); if (found != null) return found; }
         return null;
     }
@@ -99,7 +99,7 @@ public static class WorldAssets {
     /// <summary>
     /// Returns "" when the surface has no material.
     /// </summary>
-    public static string SurfaceMaterialName(Mesh mesh, int surface) => ((Material)mesh.SurfaceGetMaterial(surface))?.ResourceName ?? "";
+    public static string SurfaceMaterialName(Mesh mesh, int surface) => mesh.SurfaceGetMaterial(surface)?.ResourceName ?? "";
 
     /// Approximate sun direction from an equirect panorama: the brightest (luminance) pixel of the upper half,
     /// sampled every other pixel and row.
