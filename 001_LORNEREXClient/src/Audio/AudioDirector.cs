@@ -294,7 +294,7 @@ public partial class AudioDirector : Node3D
             {
                 Play3D(TellId(s.Attack), head, relGain);
                 Play3D("tell.cloth", head, relGain - 2);
-                if (((int)s.Flags & 1) != 0) Play3D("riposte", head, relGain);
+                if ((s.Flags & PlayerFlags.Riposte) != 0) Play3D("riposte", head, relGain);
             }
             else if (s.Action == ActionState.Windup && p.Action == ActionState.Windup && !newAttack && s.Attack != p.Attack)
             {
@@ -352,8 +352,8 @@ public partial class AudioDirector : Node3D
         float g = isLocal ? -2f : 0f;
         if (s.Life == Life.Downed) { Play3D("crawl", feet, g); return; }
         // Below -1.1 height the player counts as swimming rather than wading.
-        if (((int)s.Flags & 32) != 0) { Play3D(s.Pos.Y < -1.1f ? "swim" : "step.water", feet, g); return; }
-        bool heavy = ((int)s.Flags & 64) != 0;
+        if ((s.Flags & PlayerFlags.InWater) != 0) { Play3D(s.Pos.Y < -1.1f ? "swim" : "step.water", feet, g); return; }
+        bool heavy = (s.Flags & PlayerFlags.Sprinting) != 0;
         Play3D(Surface(s.Pos), feet, g + (heavy ? 2f : 0f), heavy ? 1.05f : 1f);
         if (heavy && t.StepCount % 3 == 0) Play3D("armor.rattle", feet + new Vector3(0, 1f, 0), g);
     }
@@ -518,7 +518,7 @@ public partial class AudioDirector : Node3D
             relief = s.ReviveProgress;
             helping = true;
         }
-        else if (((int)s.Flags & 8) != 0)
+        else if ((s.Flags & PlayerFlags.Reviving) != 0)
         {
             helping = true;
             foreach (var re in c.Remotes.Values)
@@ -531,7 +531,7 @@ public partial class AudioDirector : Node3D
         SetLoop(_revive, helping, 0f, dt);
         // Revive pitch rises from 0.8 to 1.5 as progress reaches 3.5.
         if (_revive != null) _revive.PitchScale = 0.8f + 0.7f * Mathf.Clamp(relief / 3.5f, 0f, 1f);
-        SetLoop(_crackle, ((int)s.Flags & 16) != 0 && s.Life != Life.Dead, 0f, dt);
+        SetLoop(_crackle, (s.Flags & PlayerFlags.OutOfZone) != 0 && s.Life != Life.Dead, 0f, dt);
     }
 
     private void UpdateZone(float dt, GameClient c)
