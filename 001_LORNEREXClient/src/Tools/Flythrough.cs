@@ -58,12 +58,12 @@ public sealed class Flythrough
             Segments.Add(WalkThrough("village", village, 55.0f, new[] { 0.2f, 0.5f }));
 
 
-        var bambooAt = FindDensest(cultivar: 2);
+        var bambooAt = FindDensest(cultivar: TreeKinds.Bamboo);
         Segments.Add(new Segment("bamboo",
             bambooAt - new Vector3(25, 0, 8), bambooAt + new Vector3(25, 0, 8),
             Speed: 5f, Ground: true, Pitch: 0.12f, ShotsAt: new[] { 0.5f }));
 
-        var sakura = FindDensest(cultivar: 1);
+        var sakura = FindDensest(cultivar: TreeKinds.Sakura);
         Segments.Add(new Segment("sakura",
             sakura - new Vector3(22, 0, 14), sakura + new Vector3(8, 0, 4),
             Speed: 4f, Ground: true, Pitch: 0.02f, ShotsAt: new[] { 0.6f }));

@@ -145,7 +145,7 @@ public partial class RealTreeRenderer : Node3D
 		foreach (var (inst, kind) in _shadowCasters)
 		{
 			// Kind 2 is bamboo, which casts shadows only when both flags are set.
-			bool cast = castShadows && (kind != 2 || bambooShadows);
+			bool cast = castShadows && (kind != TreeKinds.Bamboo || bambooShadows);
 			inst.CastShadow = cast ? GeometryInstance3D.ShadowCastingSetting.On : GeometryInstance3D.ShadowCastingSetting.Off;
 		}
 		ApplyRanges();
@@ -269,9 +269,9 @@ public partial class RealTreeRenderer : Node3D
 			float jitter = Hash(ids[i]);
 			Godot.Color custom = kind switch
 			{
-				0 => new Color(0.9f + jitter * 0.2f, 0.92f + jitter * 0.15f, 0.88f + jitter * 0.12f, jitter), // pine
-				1 => new Color(0.97f + jitter * 0.05f, 0.94f + jitter * 0.08f, 0.96f + jitter * 0.06f, jitter), // sakura
-				2 => new Color(0.9f + jitter * 0.2f, 0.94f + jitter * 0.12f, 0.88f + jitter * 0.15f, jitter), // bamboo
+				TreeKinds.Pine => new Color(0.9f + jitter * 0.2f, 0.92f + jitter * 0.15f, 0.88f + jitter * 0.12f, jitter), // pine
+				TreeKinds.Sakura => new Color(0.97f + jitter * 0.05f, 0.94f + jitter * 0.08f, 0.96f + jitter * 0.06f, jitter), // sakura
+				TreeKinds.Bamboo => new Color(0.9f + jitter * 0.2f, 0.94f + jitter * 0.12f, 0.88f + jitter * 0.15f, jitter), // bamboo
 				_ => new Color(0.92f + jitter * 0.12f, 0.75f + jitter * 0.4f, 0.85f + jitter * 0.2f, jitter), // maple
 			};
 			// Uniform scale relative to the species reference height; a 9 m pine gives 9 / 12 =

@@ -93,7 +93,7 @@ public partial class SakuraPetals : GpuParticles3D
             var tr = _map.Trees[idx[i]];
             // Kind 1 counts as a blossoming tree. Trees more than 30 m above or below the camera
             // are ignored.
-            if (tr.Kind == 1 && MathF.Abs(tr.Pos.Y - camPos.Y) < 30f) petalTrees++;
+            if (tr.Kind == TreeKinds.Sakura && MathF.Abs(tr.Pos.Y - camPos.Y) < 30f) petalTrees++;
         }
         // Ten or more blossoming trees give the full 600 petals, and four give 240. Lowering the
         // ratio leaves petals already in the air to finish their 9 s lifetime.

@@ -139,7 +139,7 @@ public sealed partial class TerrainPalette
 
         // Forest density: each tree stamps a soft disc.
         foreach (var tr in map.Trees)
-            StampDisc(forest, tr.Pos.X, tr.Pos.Z, tr.Kind == 2 ? 2.5f : 5f, tr.Kind == 2 ? 0.12f : 0.30f);
+            StampDisc(forest, tr.Pos.X, tr.Pos.Z, tr.Kind == TreeKinds.Bamboo ? 2.5f : 5f, tr.Kind == TreeKinds.Bamboo ? 0.12f : 0.30f);
 
         // Trail network: a minimum spanning tree over the POIs (grown by
         // nearest horizontal distance), each edge laid as a gently

@@ -50,7 +50,7 @@ public partial class TreeRenderer : Node3D {
                 if (all.Count == 0) continue;
                 // Bamboo (kind 2) gets its own material so its wind strength can differ from the
                 // other kinds.
-                var f = Make(map, all, far[k], k == 2 ? bambooMat : mat, blockCenter, $"TreesFar{block}_{k}");
+                var f = Make(map, all, far[k], k == TreeKinds.Bamboo ? bambooMat : mat, blockCenter, $"TreesFar{block}_{k}");
                 f.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;     // far versions never cast shadows
                 _far.Add(f);
                 // Only the block's first far node is kept. It serves as visibility parent for
@@ -64,12 +64,12 @@ public partial class TreeRenderer : Node3D {
                 // Subblock centres sit ±64 from the block centre: sx = 0 gives -64, sx = 1 gives
                 // +64.
                 var center = blockCenter + new Vector3((sx + 0.5f) * SubSize - SubSize, 0, (sz + 0.5f) * SubSize - SubSize);
-                var m = Make(map, ids, meshes[k], k == 2 ? bambooMat : mat, center, $"Trees{block}_{sz * 2 + sx}_{k}");
+                var m = Make(map, ids, meshes[k], k == TreeKinds.Bamboo ? bambooMat : mat, center, $"Trees{block}_{sz * 2 + sx}_{k}");
                 // The near node gets no visibility range of its own. Godot's visibility parenting
                 // ties it to the far node's range, so the near and far versions swap around
                 // DetailRange.
                 m.VisibilityParent = m.GetPathTo(farNode);
-                (k == 2 ? _nearBamboo : _near).Add(m);
+                (k == TreeKinds.Bamboo ? _nearBamboo : _near).Add(m);
             }
         }
         // This runs after all far nodes exist, so the initial ranges reach every one of them.
@@ -104,9 +104,9 @@ public partial class TreeRenderer : Node3D {
             // The hash is keyed by tree index, so the same tree gets the same tint on every
             // rebuild. h lies in 0..1 and is also passed through as alpha.
             float h = Hash(ids[j]);
-            var tint = t.Kind switch { 0 => new Color(0.85f + h * 0.25f, 0.9f + h * 0.2f, 0.85f + h * 0.15f, h),    // green crowns
-                1 => new Color(0.95f + h * 0.08f, 0.92f + h * 0.1f, 0.95f + h * 0.08f, h),                           // sakura pink
-                2 => new Color(0.88f + h * 0.2f, 0.92f + h * 0.12f, 0.85f + h * 0.15f, h),                           // bamboo greens
+            var tint = t.Kind switch { TreeKinds.Pine => new Color(0.85f + h * 0.25f, 0.9f + h * 0.2f, 0.85f + h * 0.15f, h),    // green crowns
+                TreeKinds.Sakura => new Color(0.95f + h * 0.08f, 0.92f + h * 0.1f, 0.95f + h * 0.08f, h),                           // sakura pink
+                TreeKinds.Bamboo => new Color(0.88f + h * 0.2f, 0.92f + h * 0.12f, 0.85f + h * 0.15f, h),                           // bamboo greens
                 _ => new Color(0.9f + h * 0.15f, 0.8f + h * 0.35f, 0.85f + h * 0.2f, h) };                           // maple autumn ramp
             // Positions are stored relative to the node centre, because the node itself is placed
             // at that centre.

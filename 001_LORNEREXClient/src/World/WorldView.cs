@@ -113,8 +113,8 @@ public partial class WorldView : Node3D
         // petals, boxes and water, all of which must already exist.
         SetQuality(quality);
         BuildReport = $"palette {tPalette} ms, terrain {tTerrain} ms, boxes {tBoxes} ms " +
-                      $"({_boxes.InstanceCount} inst), trees {tTrees} ms ({map.Trees.Count}: pine {TreeCounts[0]}, " +
-                      $"sakura {TreeCounts[1]}, bamboo {TreeCounts[2]}, maple {TreeCounts[3]}), mode {(Realistic ? "realistic" : "stylized")}";
+                      $"({_boxes.InstanceCount} inst), trees {tTrees} ms ({map.Trees.Count}: pine {TreeCounts[TreeKinds.Pine]}, " +
+                      $"sakura {TreeCounts[TreeKinds.Sakura]}, bamboo {TreeCounts[TreeKinds.Bamboo]}, maple {TreeCounts[TreeKinds.Maple]}), mode {(Realistic ? "realistic" : "stylized")}";
     }
 
     // The PBR set, one per control-map layer: grass / forest floor / dirt path /
