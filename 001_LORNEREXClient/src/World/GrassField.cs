@@ -121,7 +121,7 @@ public partial class GrassField : MultiMeshInstance3D
         var map = _map!; var palette = _palette!;
         // Each instance takes 16 floats: a 3x4 transform (12) plus a colour (4), matching a
         // multimesh with colours. Placement stops at cap so the buffer never overflows.
-        var buf = new float[cap * 16]; int count = 0;
+        var buf = new float[cap * MultiMeshUtil.Stride]; int count = 0;
         int i0 = (int)MathF.Floor((cx - radius) / spacing), i1 = (int)MathF.Ceiling((cx + radius) / spacing);
         int j0 = (int)MathF.Floor((cz - radius) / spacing), j1 = (int)MathF.Ceiling((cz + radius) / spacing);
         float r2 = radius * radius;

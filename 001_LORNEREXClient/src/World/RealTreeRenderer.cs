@@ -46,7 +46,6 @@ public partial class RealTreeRenderer : Node3D
 		}
 
 		long loadMs = sw.ElapsedMilliseconds;
-		const int hex = 16;
 		// buckets[block, sub, kind] = tree indices
 		var buckets = new List<int>[BlocksPerSide * BlocksPerSide, SubPerBlock * SubPerBlock, Kinds];
 		for (int ti = 0; ti < map.Trees.Count; ti++)
@@ -83,8 +82,7 @@ public partial class RealTreeRenderer : Node3D
 			for (int k = 0; k < Kinds; k++)
 			{
 				var allIds = new List<int>();
-				// hex equals SubPerBlock squared (16), so this walks every sub-grid of the block.
-				for (int si = 0; si < hex; si++)
+				for (int si = 0; si < SubPerBlock * SubPerBlock; si++)
 				{
 					if (buckets[bi, si, k] != null)
 						allIds.AddRange(buckets[bi, si, k]);
@@ -97,13 +95,13 @@ public partial class RealTreeRenderer : Node3D
 				if (impAnchor == null)
 					impAnchor = impInst;
 			}
-			// LOD buckets: hex 4×4 = 16 sub-grids per block.
+			// LOD buckets: 4×4 = 16 sub-grids per block.
 			if (impAnchor == null)
 				continue;
-			for (int si = 0; si < hex; si++)
+			for (int si = 0; si < SubPerBlock * SubPerBlock; si++)
 			{
-				int sx = si % 4;
-				int sz = si / 4;
+				int sx = si % SubPerBlock;
+				int sz = si / SubPerBlock;
 				Vector3 subCenter = blockCenter + new Vector3((sx + 0.5f) * SubSize - BlockSize / 2f, 0f,
 					(sz + 0.5f) * SubSize - BlockSize / 2f);
 				for (int k = 0; k < Kinds; k++)

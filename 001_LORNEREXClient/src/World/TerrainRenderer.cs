@@ -82,7 +82,7 @@ public partial class TerrainRenderer : Node3D
 
         // Sized for the 64 blocks. Each block spec is added before its chunks, so the entry is set
         // by the time the chunks look it up.
-        var blockInstances = new MeshInstance3D[64];
+        var blockInstances = new MeshInstance3D[BlocksPerSide * BlocksPerSide];
         for (int i = 0; i < specs.Count; i++)
         {
             var s = specs[i];

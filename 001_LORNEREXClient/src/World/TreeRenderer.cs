@@ -29,22 +29,20 @@ public partial class TreeRenderer : Node3D {
             // 24, which is block 0, subblock 0. Trees outside the world are clamped into the edge
             // blocks.
             float x = t.Pos.X + 1024f, z = t.Pos.Z + 1024f;
-            int bx = Mathf.Clamp((int)(x / BlockSize), 0, 7), bz = Mathf.Clamp((int)(z / BlockSize), 0, 7);
-            int sx = Mathf.Clamp((int)((x - bx * BlockSize) / SubSize), 0, 1), sz = Mathf.Clamp((int)((z - bz * BlockSize) / SubSize), 0, 1);
+            int bx = Mathf.Clamp((int)(x / BlockSize), 0, BlocksPerSide - 1), bz = Mathf.Clamp((int)(z / BlockSize), 0, BlocksPerSide - 1);
+            int sx = Mathf.Clamp((int)((x - bx * BlockSize) / SubSize), 0, SubPerBlock - 1), sz = Mathf.Clamp((int)((z - bz * BlockSize) / SubSize), 0, SubPerBlock - 1);
             // Kinds outside 0..3 are folded into 0 or 3 and counted there.
-            int k = Mathf.Clamp(t.Kind, 0, 3);
+            int k = Mathf.Clamp(t.Kind, 0, Kinds - 1);
             CountByKind[k]++;
-            (groups[bz * 8 + bx, sz * 2 + sx, k] ??= new()).Add(i);
+            (groups[bz * BlocksPerSide + bx, sz * SubPerBlock + sx, k] ??= new()).Add(i);
         }
-        // 64, 8, 2 and 4 here repeat BlocksPerSide, SubPerBlock and Kinds as literals, so they
-        // must change together with the constants.
-        for (int block = 0; block < 64; block++) {
-            int bx = block % 8, bz = block / 8;
+        for (int block = 0; block < BlocksPerSide * BlocksPerSide; block++) {
+            int bx = block % BlocksPerSide, bz = block / BlocksPerSide;
             // For example, bx = 0 gives 128 - 1024 = -896.
             var blockCenter = new Vector3((bx + 0.5f) * BlockSize - 1024f, 0, (bz + 0.5f) * BlockSize - 1024f);
             // far silhouette: one node per block and kind, shown between the detail and far ranges.
             MultiMeshInstance3D farNode = null;
-            for (int k = 0; k < 4; k++) {
+            for (int k = 0; k < Kinds; k++) {
                 var all = new List<int>();
                 for (int j = 0; j < SubPerBlock * SubPerBlock; j++) if (groups[block, j, k] != null) all.AddRange(groups[block, j, k]);
                 if (all.Count == 0) continue;
@@ -59,12 +57,12 @@ public partial class TreeRenderer : Node3D {
             }
             // near detail per subblock and kind, gated by the block's first far node as visibility parent.
             if (farNode != null)
-            for (int sz = 0; sz < SubPerBlock; sz++) for (int sx = 0; sx < SubPerBlock; sx++) for (int k = 0; k < 4; k++) {
-                var ids = groups[block, sz * 2 + sx, k]; if (ids == null) continue;
+            for (int sz = 0; sz < SubPerBlock; sz++) for (int sx = 0; sx < SubPerBlock; sx++) for (int k = 0; k < Kinds; k++) {
+                var ids = groups[block, sz * SubPerBlock + sx, k]; if (ids == null) continue;
                 // Subblock centres sit ±64 from the block centre: sx = 0 gives -64, sx = 1 gives
                 // +64.
                 var center = blockCenter + new Vector3((sx + 0.5f) * SubSize - SubSize, 0, (sz + 0.5f) * SubSize - SubSize);
-                var m = Make(map, ids, meshes[k], k == TreeKinds.Bamboo ? bambooMat : mat, center, $"Trees{block}_{sz * 2 + sx}_{k}");
+                var m = Make(map, ids, meshes[k], k == TreeKinds.Bamboo ? bambooMat : mat, center, $"Trees{block}_{sz * SubPerBlock + sx}_{k}");
                 // The near node gets no visibility range of its own. Godot's visibility parenting
                 // ties it to the far node's range, so the near and far versions swap around
                 // DetailRange.
@@ -98,7 +96,7 @@ public partial class TreeRenderer : Node3D {
 
     private MultiMeshInstance3D Make(WorldMap map, List<int> ids, Mesh mesh, Material mat, Vector3 center, string name) {
         // Each instance takes 16 floats: 12 for the 3×4 transform and 4 for the colour.
-        var buf = new float[ids.Count * 16];
+        var buf = new float[ids.Count * MultiMeshUtil.Stride];
         for (int j = 0; j < ids.Count; j++) {
             var t = map.Trees[ids[j]];
             // The hash is keyed by tree index, so the same tree gets the same tint on every
