@@ -140,9 +140,9 @@ public partial class GrassField : MultiMeshInstance3D
             if (!WorldMap.InBounds(x, z)) continue;
             // This maps world coordinates to a 1025x1025 surface grid with 2 m cells covering
             // -1024..1024. For x = 0: (0+1024)/2 = 512.
-            int gi = Math.Clamp((int)MathF.Round((x + 1024f) / 2f), 0, 1024);
-            int gj = Math.Clamp((int)MathF.Round((z + 1024f) / 2f), 0, 1024);
-            int idx = gj * 1025 + gi;
+            int gi = Math.Clamp((int)MathF.Round((x + WorldMap.Half) / WorldMap.Cell), 0, WorldMap.Verts - 1);
+            int gj = Math.Clamp((int)MathF.Round((z + WorldMap.Half) / WorldMap.Cell), 0, WorldMap.Verts - 1);
+            int idx = gj * WorldMap.Verts + gi;
             var surface = palette.Surfaces[idx];
             float hash = SimMath.Hash01(i, j, 133 + seedA);
             // A palette with no forest weights is treated as zero forest everywhere.

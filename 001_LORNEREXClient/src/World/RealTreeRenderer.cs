@@ -53,8 +53,8 @@ public partial class RealTreeRenderer : Node3D
 			LORNEREX.Sim.Tree tr = map.Trees[ti];
 			// Shift by half the 2048 m world so positions from -1024 to 1024 map onto 0..2048 for
 			// grid indexing.
-			float wx = tr.Pos.X + 1024f;
-			float wz = tr.Pos.Z + 1024f;
+			float wx = tr.Pos.X + WorldMap.Half;
+			float wz = tr.Pos.Z + WorldMap.Half;
 			// Trees outside the world extent are clamped into the edge block rather than dropped.
 			int bx = Mathf.Clamp((int)(wx / BlockSize), 0, BlocksPerSide - 1);
 			int bz = Mathf.Clamp((int)(wz / BlockSize), 0, BlocksPerSide - 1);
@@ -75,7 +75,7 @@ public partial class RealTreeRenderer : Node3D
 		{
 			int bx = bi % BlocksPerSide;
 			int bz = bi / BlocksPerSide;
-			Vector3 blockCenter = new((bx + 0.5f) * BlockSize - 1024f, 0f, (bz + 0.5f) * BlockSize - 1024f);
+			Vector3 blockCenter = new((bx + 0.5f) * BlockSize - WorldMap.Half, 0f, (bz + 0.5f) * BlockSize - WorldMap.Half);
 			// The first impostor made for a block becomes the visibility parent of all its
 			// sub-grid LODs.
 			MultiMeshInstance3D impAnchor = null;

@@ -19,7 +19,7 @@ public sealed partial class TerrainPalette
     {
         // The grid has 1025 points per side at 2 m spacing, covering -1024..1024 m on both axes.
         // Index i = iz * 1025 + ix matches map.Heights.
-        int n = 1025;
+        int n = WorldMap.Verts;
         Normals = new Vector3[n * n];
         Colors = new Color[n * n];
         Surfaces = new Surface[n * n];
@@ -45,8 +45,8 @@ public sealed partial class TerrainPalette
                 // Central differences across two cells (4 m). The Y term of 4 matches that span,
                 // so a 4 m rise across it gives a 45 degree normal.
                 var nrm = new Vector3(cL - cR, 4f, cD - cU).Normalized();
-                float x = ix * 2f - 1024f;
-                float z = iz * 2f - 1024f;
+                float x = ix * WorldMap.Cell - WorldMap.Half;
+                float z = iz * WorldMap.Cell - WorldMap.Half;
 
                 Normals[i] = nrm;
                 (Colors[i], Surfaces[i]) = Classify(h[i], nrm.Y, x, z, pois, seed);
@@ -131,7 +131,7 @@ public sealed partial class TerrainPalette
 
     public Image BuildControlImage(WorldMap map)
     {
-        int n = 1025;
+        int n = WorldMap.Verts;
         // Works on a copy so trails can be stamped on top of the clearings, then copies the result
         // back. Calling this twice stamps trails over trails that are already there.
         var dirt = (float[])DirtWeight.Clone();
@@ -196,8 +196,8 @@ public sealed partial class TerrainPalette
             for (int ix = 0; ix < n; ix++)
             {
                 int i = iz * n + ix;
-                float x = ix * 2f - 1024f;
-                float z = iz * 2f - 1024f;
+                float x = ix * WorldMap.Cell - WorldMap.Half;
+                float z = iz * WorldMap.Cell - WorldMap.Half;
                 // Maps noise fBm (about -1..1) to 0..1, subtracts 0.5 and scales by 3, so only the
                 // top third of the range reaches full shoreline weight.
                 float shore = Math.Clamp((LORNEREX.Sim.Noise.Fbm(x / 90f, z / 90f, seed + 901, 3, 2f) * 0.5f + 0.5f - 0.5f) * 3f, 0f, 1f);
@@ -213,8 +213,8 @@ public sealed partial class TerrainPalette
         {
             // Converts world metres to grid indices. The 2 m spacing also halves the radius, so a
             // 5 m disc spans 2.5 cells.
-            float cx = (x + 1024f) / 2f, cz = (z + 1024f) / 2f;
-            float r = radius / 2f;
+            float cx = (x + WorldMap.Half) / WorldMap.Cell, cz = (z + WorldMap.Half) / WorldMap.Cell;
+            float r = radius / WorldMap.Cell;
             int minX = Math.Max(0, (int)(cx - r)), maxX = Math.Min(n - 1, (int)(cx + r) + 1);
             int minZ = Math.Max(0, (int)(cz - r)), maxZ = Math.Min(n - 1, (int)(cz + r) + 1);
             for (int iz = minZ; iz <= maxZ; iz++)

@@ -86,10 +86,10 @@ public partial class TerrainRenderer : Node3D
         for (int i = 0; i < specs.Count; i++)
         {
             var s = specs[i];
-            float h = s.cells * 2f * 0.5f;
+            float h = s.cells * WorldMap.Cell * 0.5f;
             // The node sits at the tile's centre and the vertices are relative to it, so
             // visibility ranges are measured from the tile's middle.
-            var origin = new Vector3(s.ix0 * 2f - 1024f + h, 0f, s.iz0 * 2f - 1024f + h);
+            var origin = new Vector3(s.ix0 * WorldMap.Cell - WorldMap.Half + h, 0f, s.iz0 * WorldMap.Cell - WorldMap.Half + h);
             var mi = new MeshInstance3D { Mesh = ToMesh(data[i]), MaterialOverride = material, Position = origin };
             mi.Name = s.band switch { 0 => $"Block{s.block}", 1 => $"L0_{i}", _ => $"L1_{i}" };
             AddChild(mi);
@@ -150,8 +150,8 @@ public partial class TerrainRenderer : Node3D
     {
         // Cells snapped to whatever node spacing is being asked for.
         int n = cells / step + 1;
-        float half = cells * 2f * 0.5f;
-        float cx = ix0 * 2f - 1024f + half, cz = iz0 * 2f - 1024f + half;
+        float half = cells * WorldMap.Cell * 0.5f;
+        float cx = ix0 * WorldMap.Cell - WorldMap.Half + half, cz = iz0 * WorldMap.Cell - WorldMap.Half + half;
 
         // 4*n skirt vertices appended after the grid (see the skirt built
         // below) so each tile forms a solid terrain block, not a flat
@@ -166,9 +166,9 @@ public partial class TerrainRenderer : Node3D
                 int gx = ix0 + ix * step, gz = iz0 + iz * step;
                 // Indexes the full 1025-wide grid, so normals and colours come from the palette,
                 // not recomputed per tile. Tiles that share an edge get the same shading there.
-                int gi = gz * 1025 + gx;
+                int gi = gz * WorldMap.Verts + gx;
                 int vi = iz * n + ix;
-                pos[vi] = new Vector3(gx * 2f - 1024f - cx, map.Heights[gi], gz * 2f - 1024f - cz);
+                pos[vi] = new Vector3(gx * WorldMap.Cell - WorldMap.Half - cx, map.Heights[gi], gz * WorldMap.Cell - WorldMap.Half - cz);
                 nrm[vi] = pal.Normals[gi];
                 col[vi] = pal.Colors[gi];
             }

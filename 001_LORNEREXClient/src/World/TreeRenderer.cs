@@ -28,7 +28,7 @@ public partial class TreeRenderer : Node3D {
             // This shifts positions from -1024..1024 into 0..2048. For example, x = -1000 becomes
             // 24, which is block 0, subblock 0. Trees outside the world are clamped into the edge
             // blocks.
-            float x = t.Pos.X + 1024f, z = t.Pos.Z + 1024f;
+            float x = t.Pos.X + WorldMap.Half, z = t.Pos.Z + WorldMap.Half;
             int bx = Mathf.Clamp((int)(x / BlockSize), 0, BlocksPerSide - 1), bz = Mathf.Clamp((int)(z / BlockSize), 0, BlocksPerSide - 1);
             int sx = Mathf.Clamp((int)((x - bx * BlockSize) / SubSize), 0, SubPerBlock - 1), sz = Mathf.Clamp((int)((z - bz * BlockSize) / SubSize), 0, SubPerBlock - 1);
             // Kinds outside 0..3 are folded into 0 or 3 and counted there.
@@ -39,7 +39,7 @@ public partial class TreeRenderer : Node3D {
         for (int block = 0; block < BlocksPerSide * BlocksPerSide; block++) {
             int bx = block % BlocksPerSide, bz = block / BlocksPerSide;
             // For example, bx = 0 gives 128 - 1024 = -896.
-            var blockCenter = new Vector3((bx + 0.5f) * BlockSize - 1024f, 0, (bz + 0.5f) * BlockSize - 1024f);
+            var blockCenter = new Vector3((bx + 0.5f) * BlockSize - WorldMap.Half, 0, (bz + 0.5f) * BlockSize - WorldMap.Half);
             // far silhouette: one node per block and kind, shown between the detail and far ranges.
             MultiMeshInstance3D farNode = null;
             for (int k = 0; k < Kinds; k++) {
