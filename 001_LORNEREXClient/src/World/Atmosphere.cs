@@ -159,8 +159,7 @@ public partial class Atmosphere : Node3D
 
         // SunDirection comes from the rotation just set, not from a constant. A light shines along
         // its -Z axis, so +Z points back toward the sun, as in realistic mode.
-        var xform = Sun.GlobalTransform;
-        SunDirection = xform.Basis.Z;
+        SunDirection = Sun.GlobalTransform.Basis.Z;
     }
 
     /// <summary>Set shadow, fog and post-processing values for a quality level. Screen-space and

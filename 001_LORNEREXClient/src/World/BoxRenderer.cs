@@ -226,8 +226,7 @@ public partial class BoxRenderer : Node3D
         // reaches exactly 0 and 1.
         uint h = (uint)i * 0x9E3779B1u;
         h = (h ^ (h >> 15)) * 0x85EBCA77u;
-        uint x = (h ^ (h >> 13)) & 0xffff;
-        return x / 65535f;
+        return ((h ^ (h >> 13)) & 0xffff) / 65535f;
     }
 
     Mesh Kit(string name)

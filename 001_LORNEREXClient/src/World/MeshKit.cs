@@ -122,12 +122,10 @@ public sealed class FlatMeshBuilder
             }
             faces = next;
         }
-        int n = 0;
         foreach (var (a, b, c) in faces)
         {
             var col = altColor.HasValue && Hash(a + b + c, seed + 7) > 0.55f ? altColor.Value : color;
             Tri(Map(a), Map(b), Map(c), col, center);
-            n++;
         }
     }
 

@@ -66,9 +66,8 @@ public partial class RealTreeRenderer : Node3D
 			CountByKind[k]++;
 			int bi = bz * BlocksPerSide + bx;
 			int si = sz * SubPerBlock + sx;
-			int kk = k;
-			buckets[bi, si, kk] ??= new List<int>();
-			buckets[bi, si, kk].Add(ti);
+			buckets[bi, si, k] ??= new List<int>();
+			buckets[bi, si, k].Add(ti);
 		}
 
 		for (int bi = 0; bi < BlocksPerSide * BlocksPerSide; bi++)
@@ -256,9 +255,8 @@ public partial class RealTreeRenderer : Node3D
 	private MultiMeshInstance3D Make(WorldMap map, List<int> ids, Godot.Mesh mesh, int kind,
 		Vector3 center, string name)
 	{
-		const int stride = MultiMeshUtil.Stride;
 		// Sized for exactly ids.Count instances of Stride floats each.
-		var buf = new float[ids.Count * stride];
+		var buf = new float[ids.Count * MultiMeshUtil.Stride];
 		for (int i = 0; i < ids.Count; i++)
 		{
 			LORNEREX.Sim.Tree tr = map.Trees[ids[i]];
