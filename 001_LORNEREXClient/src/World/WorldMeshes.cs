@@ -51,13 +51,13 @@ public static class WorldMeshes
 
         // The last argument to Quad is a reference point shared by every face. Here it is the box
         // centre.
-        Vector3 up = Vector3.Zero;
-        mb.Quad(T(-1, -1), T(1, -1), T(1, 1), T(-1, 1), White, up);
-        mb.Quad(B(-1, -1), B(1, -1), B(1, 1), B(-1, 1), White, up);
-        mb.Quad(B(-1, 1), B(1, 1), T(1, 1), T(-1, 1), White, up);
-        mb.Quad(B(-1, -1), B(1, -1), T(1, -1), T(-1, -1), White, up);
-        mb.Quad(B(1, -1), B(1, 1), T(1, 1), T(1, -1), White, up);
-        mb.Quad(B(-1, -1), B(-1, 1), T(-1, 1), T(-1, -1), White, up);
+        Vector3 interior = Vector3.Zero;
+        mb.Quad(T(-1, -1), T(1, -1), T(1, 1), T(-1, 1), White, interior);
+        mb.Quad(B(-1, -1), B(1, -1), B(1, 1), B(-1, 1), White, interior);
+        mb.Quad(B(-1, 1), B(1, 1), T(1, 1), T(-1, 1), White, interior);
+        mb.Quad(B(-1, -1), B(1, -1), T(1, -1), T(-1, -1), White, interior);
+        mb.Quad(B(1, -1), B(1, 1), T(1, 1), T(1, -1), White, interior);
+        mb.Quad(B(-1, -1), B(-1, 1), T(-1, 1), T(-1, -1), White, interior);
 
         return mb.Commit();
         }
@@ -71,17 +71,17 @@ public static class WorldMeshes
         var mb = new FlatMeshBuilder();
         // Reference point sits inside the prism, 30% of the way from eave to ridge. With y0 0 and
         // y1 1 it is at height 0.3.
-        Vector3 up = new(0, y0 + (y1 - y0) * 0.3f, 0);
+        Vector3 interior = new(0, y0 + (y1 - y0) * 0.3f, 0);
         Vector3 a = new(-.5f, y0, -.5f), b = new(-.5f, y0, .5f),
                 c = new(.5f, y0, -.5f), d = new(.5f, y0, .5f);
         Vector3 r1 = new(0, y1, -.5f), r2 = new(0, y1, .5f);
         // Two sloped faces meet at the ridge (r1, r2). The two triangles close the gable ends and
         // the final quad is the flat underside.
-        mb.Quad(a, b, r2, r1, White, up);
-        mb.Quad(c, d, r2, r1, White, up);
-        mb.Tri(a, c, r1, White, up);
-        mb.Tri(b, d, r2, White, up);
-        mb.Quad(a, c, d, b, White, up);
+        mb.Quad(a, b, r2, r1, White, interior);
+        mb.Quad(c, d, r2, r1, White, interior);
+        mb.Tri(a, c, r1, White, interior);
+        mb.Tri(b, d, r2, White, interior);
+        mb.Quad(a, c, d, b, White, interior);
         return mb.Commit();
         }
 
@@ -113,7 +113,7 @@ public static class WorldMeshes
             }
 
         var mb = new FlatMeshBuilder();
-        Vector3 up = new(0, .25f, 0);
+        Vector3 interior = new(0, .25f, 0);
         Vector3[] prev = Ring(0);
         // Each pass joins the previous ring to the next one. At the top ring its depth is 0, so
         // edges along X collapse.
@@ -128,9 +128,9 @@ public static class WorldMeshes
                 // and every edge collapses when ridgeHalf is 0. A triangle then replaces the
                 // degenerate quad.
                 if (r1.DistanceSquaredTo(r0) < 1e-8f)
-                    mb.Tri(p0, p1, r1, White, up);
+                    mb.Tri(p0, p1, r1, White, interior);
                 else
-                    mb.Quad(p0, p1, r1, r0, White, up);
+                    mb.Quad(p0, p1, r1, r0, White, interior);
                 }
             prev = ring;
             }
@@ -196,22 +196,22 @@ public static class WorldMeshes
                 float ac = Curve(ax), cc = Curve(cx);
                 // The reference point follows the slice's mid-curve height, keeping it inside each
                 // bent slice rather than at one fixed centre.
-                Vector3 up = new((ax + cx) / 2f, (y0 + y1) / 2f + (ac + cc) / 2f, 0f);
+                Vector3 interior = new((ax + cx) / 2f, (y0 + y1) / 2f + (ac + cc) / 2f, 0f);
                 mb.Quad(V(ax, ac, y1, -zHalf), V(cx, cc, y1, -zHalf),
-                    V(cx, cc, y1, zHalf), V(ax, ac, y1, zHalf), col, up);
+                    V(cx, cc, y1, zHalf), V(ax, ac, y1, zHalf), col, interior);
                 mb.Quad(V(ax, ac, y0, -zHalf), V(cx, cc, y0, -zHalf),
-                    V(cx, cc, y0, zHalf), V(ax, ac, y0, zHalf), col, up);
+                    V(cx, cc, y0, zHalf), V(ax, ac, y0, zHalf), col, interior);
                 mb.Quad(V(ax, ac, y0, zHalf), V(cx, cc, y0, zHalf),
-                    V(cx, cc, y1, zHalf), V(ax, ac, y1, zHalf), col, up);
+                    V(cx, cc, y1, zHalf), V(ax, ac, y1, zHalf), col, interior);
                 mb.Quad(V(ax, ac, y0, -zHalf), V(cx, cc, y0, -zHalf),
-                    V(cx, cc, y1, -zHalf), V(ax, ac, y1, -zHalf), col, up);
+                    V(cx, cc, y1, -zHalf), V(ax, ac, y1, -zHalf), col, interior);
                 // End caps are added only on the outermost slices. Interior slice boundaries are
                 // shared and need no face.
                 if (st == 0 || st == 9)
                     {
                     float ex = st == 0 ? ax : cx, ec = st == 0 ? ac : cc;
                     mb.Quad(V(ex, ec, y0, -zHalf), V(ex, ec, y0, zHalf),
-                        V(ex, ec, y1, zHalf), V(ex, ec, y1, -zHalf), col, up);
+                        V(ex, ec, y1, zHalf), V(ex, ec, y1, -zHalf), col, interior);
                     }
                 }
             }
