@@ -136,9 +136,9 @@ public static class WorldMeshes
             }
 
         // Underside cap across the eave ring.
-        Vector3[] apex = Ring(0);
+        Vector3[] eave = Ring(0);
         // The reference point is raised to 0.6 for the cap only, above the eave ring.
-        mb.Quad(apex[0], apex[1], apex[2], apex[3], White, new Vector3(0, .6f, 0));
+        mb.Quad(eave[0], eave[1], eave[2], eave[3], White, new Vector3(0, .6f, 0));
         return mb.Commit();
         }
 
@@ -281,8 +281,8 @@ public static class WorldMeshes
             {
             // Each branch starts part-way between the trunk axis just below the pad and the upper
             // trunk joint j2. The point is 30% toward j2.
-            Vector3 tipOfBranch = new Vector3(0, at.Y - .04f, 0).Lerp(j2, 0.3f);
-            mb.Tube(tipOfBranch, at, 0.012f, 0.007f, 4, Bark, false);
+            Vector3 branchBase = new Vector3(0, at.Y - .04f, 0).Lerp(j2, 0.3f);
+            mb.Tube(branchBase, at, 0.012f, 0.007f, 4, Bark, false);
             mb.Blob(at, size, 1, PineA, seed++, 0.12f, PineB);
             }
         return mb.Commit();
@@ -309,11 +309,11 @@ public static class WorldMeshes
         {
         var mb = new FlatMeshBuilder();
 
-        var withSun = new Vector3(.02f, .38f, 0f);
-        mb.Tube(Vector3.Zero, withSun, .05f, .04f, 6, BarkDark, false);
-        mb.Tube(withSun, new Vector3(.26f, .60f, .08f), .030f, .015f, 5, BarkDark, false);
-        mb.Tube(withSun, new Vector3(-.24f, .62f, -.10f), .030f, .015f, 5, BarkDark, false);
-        mb.Tube(withSun, new Vector3(.02f, .74f, .12f), .030f, .015f, 5, BarkDark, false);
+        var fork = new Vector3(.02f, .38f, 0f);
+        mb.Tube(Vector3.Zero, fork, .05f, .04f, 6, BarkDark, false);
+        mb.Tube(fork, new Vector3(.26f, .60f, .08f), .030f, .015f, 5, BarkDark, false);
+        mb.Tube(fork, new Vector3(-.24f, .62f, -.10f), .030f, .015f, 5, BarkDark, false);
+        mb.Tube(fork, new Vector3(.02f, .74f, .12f), .030f, .015f, 5, BarkDark, false);
 
         // The crown is built first and overlaps the three branch ends. The last arguments are the
         // seed, a jitter amount and an optional second colour.
