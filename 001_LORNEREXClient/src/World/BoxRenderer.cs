@@ -183,9 +183,9 @@ public partial class BoxRenderer : Node3D
         // Roof height scales with the short side d: 0.40 on a Tower, 0.22 on a Pagoda storey,
         // 0.45 otherwise. The mesh is stretched by 0.5 beyond the box in width and depth to form
         // eaves.
-        float patch = belowKind == BoxKind.Tower ? d * 0.40f : belowKind == BoxKind.Pagoda ? d * 0.22f : d * 0.45f;
+        float height = belowKind == BoxKind.Tower ? d * 0.40f : belowKind == BoxKind.Pagoda ? d * 0.22f : d * 0.45f;
         Mesh hip = belowKind == BoxKind.Pagoda ? hipsPagoda[v] : hips[v];
-        Add(hip, Mat.Kawara, new Vector3(roof.Center.X, roof.MaxY - 0.05f, roof.Center.Z), yaw, new Vector3(w + 0.5f, patch, d + 0.5f), custom);
+        Add(hip, Mat.Kawara, new Vector3(roof.Center.X, roof.MaxY - 0.05f, roof.Center.Z), yaw, new Vector3(w + 0.5f, height, d + 0.5f), custom);
     }
 
     static BoxKind KindBelow(WorldMap map, in Box roof, Span<int> ids)

@@ -126,8 +126,8 @@ public partial class RealTreeRenderer : Node3D
 		ApplyRanges();
 
 		// Time spent building instances, excluding mesh and material loading.
-		long haul = sw.ElapsedMilliseconds - loadMs;
-		Timing = $"load {loadMs} ms, instances {haul} ms, nodes {_imp.Count + _lod0.Count + _lod1.Count}";
+		long instanceMs = sw.ElapsedMilliseconds - loadMs;
+		Timing = $"load {loadMs} ms, instances {instanceMs} ms, nodes {_imp.Count + _lod0.Count + _lod1.Count}";
 		GD.Print("[RealTrees] " + Timing);
 	}
 
@@ -278,9 +278,9 @@ public partial class RealTreeRenderer : Node3D
 			// at center.
 			MultiMeshUtil.WriteYawScale(buf, i, GdConv.ToGd(tr.Pos) - center, tr.Yaw, scale, custom);
 		}
-		var map2 = MultiMeshUtil.Create(mesh, ids.Count);
-		map2.Buffer = buf;
-		var inst = new MultiMeshInstance3D { Multimesh = map2 };
+		var multimesh = MultiMeshUtil.Create(mesh, ids.Count);
+		multimesh.Buffer = buf;
+		var inst = new MultiMeshInstance3D { Multimesh = multimesh };
 		inst.Position = center;
 		inst.Name = name;
 		AddChild(inst);

@@ -53,17 +53,17 @@ public partial class TerrainRenderer : Node3D
         var specs = new List<(int ix0, int iz0, int cells, int step, float skirt, int band, int block)>();
         // 8x8 blocks, each split into 4x4 chunks at two detail levels:
         // 64 + 2,048 tiles in total.
-        for (int b0 = 0; b0 < BlocksPerSide; b0++)
-            for (int b1 = 0; b1 < BlocksPerSide; b1++)
+        for (int bz = 0; bz < BlocksPerSide; bz++)
+            for (int bx = 0; bx < BlocksPerSide; bx++)
             {
-                int block = b0 * BlocksPerSide + b1;
+                int block = bz * BlocksPerSide + bx;
                 // Blocks sample every 4th point (33 per side) with a 24 m skirt, deep enough to
                 // hide gaps against finer neighbours.
-                specs.Add((b1 * BlockCells, b0 * BlockCells, BlockCells, 4, 24f, 0, block));
+                specs.Add((bx * BlockCells, bz * BlockCells, BlockCells, 4, 24f, 0, block));
                 for (int z = 0; z < ChunksPerBlock; z++)
                     for (int x = 0; x < ChunksPerBlock; x++)
                     {
-                        int ix0 = b1 * BlockCells + x * ChunkCells, iz0 = b0 * BlockCells + z * ChunkCells;
+                        int ix0 = bx * BlockCells + x * ChunkCells, iz0 = bz * BlockCells + z * ChunkCells;
                         // Each chunk is built twice: full detail (step 1, 33 points per side) and
                         // half detail (step 2, 17 points), each with a smaller skirt.
                         specs.Add((ix0, iz0, ChunkCells, 1, 2.5f, 1, block));
