@@ -40,18 +40,18 @@ public sealed class Flythrough
             // Starts 14 m beyond the gate on its far side and ends 8 m past the centre, so the
             // walk passes through the gate.
             var reach = SimMath.HorizontalDistance(tgate, temple.Center) + 14f;
-            var cs = V3.Normalize(new V3(tgate.X - temple.Center.X, 0, tgate.Z - temple.Center.Z));
-            Segments.Add(Walk("temple", temple.Center + cs * reach, temple.Center - cs * 8f, 0.04f, new[] { 0.15f, 0.55f, 0.95f }));
+            var toGate = V3.Normalize(new V3(tgate.X - temple.Center.X, 0, tgate.Z - temple.Center.Z));
+            Segments.Add(Walk("temple", temple.Center + toGate * reach, temple.Center - toGate * 8f, 0.04f, new[] { 0.15f, 0.55f, 0.95f }));
         }
 
         // And past the village, through its gate, across the square.
         var village = FindPoi(PoiKind.Village);
         if (village is not null && FindTorii(village) is { } vgate)
         {
-            var cs = V3.Normalize(new V3(vgate.X - village.Center.X, 0, vgate.Z - village.Center.Z));
+            var toGate = V3.Normalize(new V3(vgate.X - village.Center.X, 0, vgate.Z - village.Center.Z));
             // The walk runs the other way here: from 32 m opposite the gate, across the square, to
             // 6.5 m before the centre on the gate side.
-            Segments.Add(Walk("village", village.Center - cs * 32f, village.Center + cs * 6.5f, -0.02f, new[] { 0.30f, 0.97f }));
+            Segments.Add(Walk("village", village.Center - toGate * 32f, village.Center + toGate * 6.5f, -0.02f, new[] { 0.30f, 0.97f }));
         }
         else if (village is not null)
             // No gate in this map — walk straight through instead.
@@ -156,10 +156,10 @@ public sealed class Flythrough
         // there is no cliff worth the flight.
         if (bestNormal > 0.85f) return null; // the map has no cliffs worth the flight.
 
-        var n2 = _map.TerrainNormal(best.X, best.Z);
+        var normal = _map.TerrainNormal(best.X, best.Z);
         // The horizontal part of the normal points down the slope, away from the face, so from and
         // to both stand in front of it.
-        var outward = V3.Normalize(new V3(n2.X, 0, n2.Z));
+        var outward = V3.Normalize(new V3(normal.X, 0, normal.Z));
 
         // From 45 m out in to 12 m from the face.
         var from = best + outward * 45f;

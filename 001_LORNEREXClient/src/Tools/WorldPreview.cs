@@ -118,13 +118,12 @@ public partial class WorldPreview : Node3D
         if (!_args.Has("no-zone"))
         {
             // The small X offset keeps the vector non-zero when the spawn sits exactly at the
-            // world centre, since normalising a zero vector gives NaN. Despite the name, this
-            // points from the spawn towards the centre.
-            var away = System.Numerics.Vector3.Normalize(
+            // world centre, since normalising a zero vector gives NaN.
+            var towardCentre = System.Numerics.Vector3.Normalize(
                 new System.Numerics.Vector3(-spawn.Center.X, 0, -spawn.Center.Z)
                 + new System.Numerics.Vector3(0.001f, 0, 0));
             // The disc centre lies 365 units past the spawn towards the world centre; no next ring.
-            var centre = spawn.Center + away * 365f;
+            var centre = spawn.Center + towardCentre * 365f;
             _world.SetZone(centre, 400f, 0f, centre);
         }
 
