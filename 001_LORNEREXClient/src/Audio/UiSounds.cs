@@ -123,9 +123,9 @@ public partial class UiSounds : Node
 
         var all = new List<object>();
         var levels = new List<double>();
-        int ok = 0, missing = 0, broken = 0, played = 0;
-        var playerP = new AudioStreamPlayer { Bus = "UI", VolumeDb = -30 };
-        AddChild(playerP);
+        int fileCount = 0, missing = 0, broken = 0, played = 0;
+        var checkPlayer = new AudioStreamPlayer { Bus = "UI", VolumeDb = -30 };
+        AddChild(checkPlayer);
 
         foreach (var def in AudioBank.All.OrderBy(d => d.Id))
         {
@@ -144,8 +144,8 @@ public partial class UiSounds : Node
                     if (st is null || seconds <= 0) { broken++; }
                     else
                     {
-                        playerP.Stream = st;
-                        playerP.Play();
+                        checkPlayer.Stream = st;
+                        checkPlayer.Play();
                         played++;
                         // 30 ms per file is enough to start playback without making the run slow.
                         await ToSignal(GetTree().CreateTimer(0.03), SceneTreeTimer.SignalName.Timeout);
@@ -154,7 +154,7 @@ public partial class UiSounds : Node
                 else missing++;
                 // Counts every registered file, including missing and broken ones, not only good
                 // ones.
-                ok++;
+                fileCount++;
                 report.TryGetValue(f + ".ogg", out var rep);
                 // Looping entries are left out of the level range; rmsDb plus the entry's gain
                 // gives its effective level.
@@ -176,7 +176,7 @@ public partial class UiSounds : Node
         var summary = new
         {
             events = all.Count,
-            files = ok,
+            files = fileCount,
             missing,
             broken,
             played,
