@@ -397,11 +397,11 @@ void fragment() {
         {
             // A revive prompt for a downed squadmate takes priority over any pickup prompt.
             if (_s.RelationOf(r.Id) != Relation.Squad || r.Render.Life != Life.Downed) continue;
-            if (System.Numerics.Vector3.Distance(r.Render.Pos, me.Pos) > 2.2f) continue;
+            if (System.Numerics.Vector3.Distance(r.Render.Pos, me.Pos) > SimConst.ReviveRange) continue;
             // Revive progress is divided by 3.5 and shown as a percentage. For example, progress
             // of 1.75 gives 50%. A value of 0 means the revive has not started, so the hold hint
             // is shown instead.
-            int pc = Mathf.RoundToInt(r.Render.ReviveProgress / 3.5f * 100);
+            int pc = Mathf.RoundToInt(r.Render.ReviveProgress / SimConst.ReviveTime * 100);
             _prompt.Text = pc > 0 ? $"Reviving {_s.NameOf(r.Id)}… {pc}%" : $"[Hold E] Revive {_s.NameOf(r.Id)}";
             return;
         }
@@ -409,7 +409,7 @@ void fragment() {
         if (me.Action != ActionState.Idle) return;
         // Distances are compared squared to avoid a square root. A threshold of 2.6 m becomes
         // 6.76.
-        Pickup best = default; float bestD = 2.6f * 2.6f; bool found = false;
+        Pickup best = default; float bestD = SimConst.PickupRange * SimConst.PickupRange; bool found = false;
         foreach (var p in _s.Client.Pickups)
         {
             // Pickups more than 2 m above or below the player are skipped, so items on another

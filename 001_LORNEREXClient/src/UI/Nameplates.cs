@@ -35,13 +35,13 @@ public partial class Nameplates : HudWidget
             Text(sp + new Vector2(-150, -8), label, 15, c, HorizontalAlignment.Center, 300);
             if (st.Life == Life.Alive)
             {
-                Bar(new Rect2(sp + new Vector2(-30, -2), new Vector2(60, 4)), st.Health / 100f, Ui.Health);
-                if (st.Armor > 0) Bar(new Rect2(sp + new Vector2(-30, 3), new Vector2(60, 3)), st.Armor / 100f, Ui.Armor);
+                Bar(new Rect2(sp + new Vector2(-30, -2), new Vector2(60, 4)), st.Health / SimConst.MaxHealth, Ui.Health);
+                if (st.Armor > 0) Bar(new Rect2(sp + new Vector2(-30, 3), new Vector2(60, 3)), st.Armor / SimConst.MaxArmor, Ui.Armor);
             }
             else if (st.ReviveProgress > 0f)
             {
                 // A full revive bar means 3.5 of progress, so 1.75 fills half.
-                Bar(new Rect2(sp + new Vector2(-30, -2), new Vector2(60, 5)), st.ReviveProgress / 3.5f, Ui.SquadColor);
+                Bar(new Rect2(sp + new Vector2(-30, -2), new Vector2(60, 5)), st.ReviveProgress / SimConst.ReviveTime, Ui.SquadColor);
             }
         }
     }

@@ -33,14 +33,14 @@ public partial class SquadPanel : HudWidget
             else if (st.Life == Life.Downed)
             {
                 Ink(new Vector2(0, y + 18), "DOWNED", 13, Ui.Vermilion, HorizontalAlignment.Right, 232);
-                Bar(new Rect2(8, y + 26, 224, 6), st.DownedHealth / 100f, Ui.Vermilion);
+                Bar(new Rect2(8, y + 26, 224, 6), st.DownedHealth / SimConst.DownedHealthMax, Ui.Vermilion);
                 if (st.ReviveProgress > 0f)
-                    Bar(new Rect2(8, y + 35, 224, 5), st.ReviveProgress / 3.5f, Ui.Indigo);
+                    Bar(new Rect2(8, y + 35, 224, 5), st.ReviveProgress / SimConst.ReviveTime, Ui.Indigo);
             }
             else
             {
-                Bar(new Rect2(8, y + 26, 224, 7), st.Health / 100f, Ui.Health);
-                Bar(new Rect2(8, y + 36, 224, 4), st.Armor / 100f, Ui.Armor);
+                Bar(new Rect2(8, y + 26, 224, 7), st.Health / SimConst.MaxHealth, Ui.Health);
+                Bar(new Rect2(8, y + 36, 224, 4), st.Armor / SimConst.MaxArmor, Ui.Armor);
                 Ink(new Vector2(0, y + 18), Weapons.Get(st.Weapon).Name, 12, Ui.SumiDim, HorizontalAlignment.Right, 232);
             }
             // Rows are 46 tall with a 6 px gap, so row two starts at y 80.

@@ -35,13 +35,13 @@ public partial class StatusPanel : HudWidget
         {
             // Each plate fills from its own 50-point share; armor 70 gives the first plate 1.0 and
             // the second (70-50)/50 = 0.4.
-            float armorPart = Mathf.Clamp((me.Armor - h * 50f) / 50f, 0f, 1f);
+            float armorPart = Mathf.Clamp((me.Armor - h * Sim.SimConst.PlateArmor) / Sim.SimConst.PlateArmor, 0f, 1f);
             Bar(new Rect2(x + h * (halfW + 6), y0, halfW, 10), armorPart, Ui.Armor);
         }
-        Bar(new Rect2(x, y0 + 16, barW, 18), me.Health / 100f, Ui.Health);
+        Bar(new Rect2(x, y0 + 16, barW, 18), me.Health / Sim.SimConst.MaxHealth, Ui.Health);
         // Rounding up keeps a fractional remainder such as 0.3 showing as 1, not 0.
         Text(new Vector2(x + 6, y0 + 16 + 15), $"{Mathf.CeilToInt(me.Health)}", 15, Ui.Paper);
-        Bar(new Rect2(x, y0 + 40, barW, 8), me.Stamina / 100f, me.Stamina < 20 ? Ui.Vermilion : Ui.Stamina);
+        Bar(new Rect2(x, y0 + 40, barW, 8), me.Stamina / Sim.SimConst.MaxStamina, me.Stamina < 20 ? Ui.Vermilion : Ui.Stamina);
         Ink(new Vector2(x, y0 + 74), $"[4] Armor plates {me.Plates}     [5] Bandages {me.Bandages}", 14);
     }
 }
