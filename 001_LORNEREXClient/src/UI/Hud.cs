@@ -69,7 +69,7 @@ void fragment() {
         _status = new StatusPanel(_s);
         _status.SetAnchorsPreset(Control.LayoutPreset.BottomLeft);
         _status.Position = new Vector2(24, -156);
-        _status.Size = new Vector2(360, 132);
+        _status.Size = new Vector2(StatusPanel.W, StatusPanel.H);
         _root.AddChild(_status);
 
         _squad = new SquadPanel(_s);
