@@ -263,7 +263,7 @@ public partial class CharacterView : Node3D
     /// Rotates the weapon down about the eye and shifts it by FirstPersonOffset.
     private void ViewModelDrop(in PlayerState s, ref Vector3 hilt, ref Vector3 tip)
     {
-        var eye = Position + new Vector3(0, 1.62f, 0);
+        var eye = Position + new Vector3(0, SimConst.EyeHeight, 0);
         var right = Conv.ToGodot(SimMath.Right(s.Yaw));
         var fwd = Conv.ToGodot(SimMath.Forward(s.Yaw));
         var drop = new Basis(right, -FirstPersonDrop);
@@ -276,7 +276,7 @@ public partial class CharacterView : Node3D
     /// out of which the next tier takes over.</summary>
     private static float LodBound(Lod l) => l switch
     {
-        Lod.Hq => 35, Lod.Detail => DetailRange, Lod.Proxy => ProxyRange, _ => float.MaxValue,
+        Lod.Hq => HqCharacter.Range, Lod.Detail => DetailRange, Lod.Proxy => ProxyRange, _ => float.MaxValue,
     };
 
     /// Picks the representation for distance d. Hysteresis is a LodMargin band around
@@ -284,7 +284,7 @@ public partial class CharacterView : Node3D
     /// tier is kept.
     private Lod PickLod(float d)
     {
-        var target = _hq != null && d <= 35f ? Lod.Hq
+        var target = _hq != null && d <= HqCharacter.Range ? Lod.Hq
             : d <= DetailRange ? Lod.Detail
             : d <= ProxyRange ? Lod.Proxy
             : Lod.Hidden;
@@ -338,7 +338,7 @@ public partial class CharacterView : Node3D
         var twist = 0f;
         if (s.Life == Life.Alive && s.Action is ActionState.Windup or ActionState.Release or ActionState.Recovery)
         {
-            var toHilt = hilt - (Position + new Vector3(0, 0.88f, 0));
+            var toHilt = hilt - (Position + new Vector3(0, CharacterMeshes.HipHeight, 0));
             // Twist turns the torso 35% of the horizontal angle to the hilt, held within ±0.55
             // rad.
             twist = Math.Clamp(-F.Atan2(toHilt.Dot(right), toHilt.Dot(fwd)) * 0.35f, -0.55f, 0.55f);
@@ -392,7 +392,7 @@ public partial class CharacterView : Node3D
         // Stride amplitude saturates at 1.5 × 0.3 = 0.45 m once speed reaches 6.9 m/s.
         var stride = Math.Clamp(speed / 4.6f, 0f, 1.5f) * 0.3f;
 
-        var hipY = 0.88f - F.Abs(F.Sin(_gait)) * 0.035f * F.Min(1f, speed / 3f) * _moveAmt;
+        var hipY = CharacterMeshes.HipHeight - F.Abs(F.Sin(_gait)) * 0.035f * F.Min(1f, speed / 3f) * _moveAmt;
         if (crouch) hipY = 0.58f;
         else if (s.Action == ActionState.Parry) hipY -= 0.05f;
 
@@ -542,16 +542,16 @@ public partial class CharacterView : Node3D
 
     private void PoseArm(MeshInstance3D upper, MeshInstance3D fore, Vector3 shoulder, Vector3 hand, Vector3 pole, Vector3 fwd, Vector3 origin)
     {
-        var (elbow, wrist) = Ik(shoulder, hand, 0.3f, 0.3f, pole, 1.35f);
-        upper.Transform = Seg(shoulder, elbow, 0.3f, fwd, origin);
-        fore.Transform = Seg(elbow, wrist, 0.3f, fwd, origin);
+        var (elbow, wrist) = Ik(shoulder, hand, CharacterMeshes.UpperArm, CharacterMeshes.ForeArm, pole, 1.35f);
+        upper.Transform = Seg(shoulder, elbow, CharacterMeshes.UpperArm, fwd, origin);
+        fore.Transform = Seg(elbow, wrist, CharacterMeshes.ForeArm, fwd, origin);
     }
 
     private void PoseLeg(MeshInstance3D thigh, MeshInstance3D shin, Vector3 hip, Vector3 foot, Vector3 pole, Vector3 fwd, Vector3 origin)
     {
-        var (knee, ankle) = Ik(hip, foot, 0.46f, 0.44f, pole, 1.08f);
-        thigh.Transform = Seg(hip, knee, 0.46f, fwd, origin);
-        shin.Transform = Seg(knee, ankle, 0.44f, fwd, origin);
+        var (knee, ankle) = Ik(hip, foot, CharacterMeshes.Thigh, CharacterMeshes.Shin, pole, 1.08f);
+        thigh.Transform = Seg(hip, knee, CharacterMeshes.Thigh, fwd, origin);
+        shin.Transform = Seg(knee, ankle, CharacterMeshes.Shin, fwd, origin);
     }
 
     /// Two-bone IK toward a pole. Out-of-reach targets stretch the limb up to maxStretch.

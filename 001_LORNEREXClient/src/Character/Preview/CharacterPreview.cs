@@ -510,7 +510,7 @@ public partial class CharacterPreview : Node3D
 		{
 			// first-person check: a camera at the eye, looking along the player's yaw, slightly down
 			var b = _bench[0];
-			var eyes = b.View.GlobalPosition + new Vector3(0, 1.62f, 0);
+			var eyes = b.View.GlobalPosition + new Vector3(0, SimConst.EyeHeight, 0);
 			var fwd = Conv.ToGodot(SimMath.Forward(b.State.Yaw));
 			_cam.Position = eyes;
 			_cam.LookAt(eyes + fwd + new Vector3(0, -0.35f, 0));
