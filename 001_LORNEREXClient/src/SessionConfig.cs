@@ -1,4 +1,5 @@
 using LORNEREX.Client.World;
+using LORNEREX.Net;
 
 namespace LORNEREX.Client;
 
@@ -7,7 +8,7 @@ public sealed class SessionConfig
 {
     public SessionMode Mode;
     public string Address = "127.0.0.1";
-    public int Port = 7777;
+    public int Port = Protocol.DefaultPort;
     public string Name = "Knight";
     public string Squad = "alpha";
     public int Seed = 1337, Bots = 59;
@@ -29,7 +30,7 @@ public sealed class SessionConfig
         var c = new SessionConfig
         {
             Mode = a.Has("connect") ? SessionMode.Join : a.Has("sandbox") ? SessionMode.Sandbox : a.Has("yard") ? SessionMode.Yard : SessionMode.Host,
-            Port = a.Int("port", 7777), Name = a.Get("name", "Knight"), Squad = a.Get("squad", "alpha"),
+            Port = a.Int("port", Protocol.DefaultPort), Name = a.Get("name", "Knight"), Squad = a.Get("squad", "alpha"),
             Seed = a.Int("seed", 1337), Bots = a.Int("bots", (a.Has("sandbox") || a.Has("yard")) ? 3 : 59),
             Warmup = a.Float("warmup", 30f), ZoneScale = a.Float("zone-scale", 1f),
             Autoplay = a.Has("autoplay"), Quality = WorldView.ParseQuality(a.Get("quality")), FirstPerson = a.Has("fp"),
