@@ -129,10 +129,10 @@ public partial class HqCharacter : Node3D
 
         // hand positions along the blade axis
         Vector3 bladeAxis = (tip - hilt).Normalized();
-        bool dead = s.Life == Life.Downed;
+        bool downed = s.Life == Life.Downed;
         // A downed body turns off arm IK and zeroes twist, lean and head pitch, leaving the down
         // animation in charge.
-        _pose.ArmsIk = !dead;
+        _pose.ArmsIk = !downed;
         _pose.HandR = hilt + bladeAxis * grip.R;
         // While staggered the left hand is kept off the grip.
         _pose.LeftOnGrip = grip.LeftOnGrip && s.Action != ActionState.Stagger;
@@ -141,9 +141,9 @@ public partial class HqCharacter : Node3D
         Vector3 chest = feet + new Vector3(0, 1.15f, 0);
         _pose.PoleR = chest + right * 0.7f - fwd * 0.35f + Vector3.Down * 0.3f;
         _pose.PoleL = chest - right * 0.7f - fwd * 0.35f + Vector3.Down * 0.3f;
-        _pose.Twist = dead ? 0f : twist;
-        _pose.Lean = dead ? 0f : -lean;
-        _pose.HeadPitch = dead ? 0f : Math.Clamp(s.Pitch * 0.5f, -0.5f, 0.5f);
+        _pose.Twist = downed ? 0f : twist;
+        _pose.Lean = downed ? 0f : -lean;
+        _pose.HeadPitch = downed ? 0f : Math.Clamp(s.Pitch * 0.5f, -0.5f, 0.5f);
         _pose.Kick = kick;
         _pose.KickTarget = feet + fwd * 0.75f + new Vector3(0, 0.66f, 0);
 
@@ -166,10 +166,10 @@ public partial class HqCharacter : Node3D
         _anim.Set(PLoco, _loco);
         _anim.Set(PLocoTs, LocoTimeScale(_loco));
 
-        Approach(ref _down, dead ? 1 : 0, advance, 6f);
+        Approach(ref _down, downed ? 1 : 0, advance, 6f);
         // A reviver kneels by the downed mate (the sim has no crouch).
-        Approach(ref _kneel, !dead && (s.Flags & PlayerFlags.Reviving) != 0 ? 1 : 0, advance, 5f);
-        Approach(ref _air, !dead && !s.Grounded ? 1 : 0, advance, 10f);
+        Approach(ref _kneel, !downed && (s.Flags & PlayerFlags.Reviving) != 0 ? 1 : 0, advance, 5f);
+        Approach(ref _air, !downed && !s.Grounded ? 1 : 0, advance, 10f);
         _anim.Set(PDown, _down);
         _anim.Set(PKneel, _kneel);
         _anim.Set(PAir, _air);
