@@ -134,11 +134,11 @@ public partial class CharacterPreview : Node3D
 		// the simulation runs at a deterministic flat spot of the generated terrain
 		AddFlatGround();
 		_anchor = FindFlatSpot();
-		var colors = new[]
+		var weapons = new[]
 		{
 			WeaponId.Wakizashi, WeaponId.Katana, WeaponId.Nodachi, WeaponId.Yari, WeaponId.Kanabo, WeaponId.Katana
 		};
-		int n = colors.Length;
+		int n = weapons.Length;
 		// --grid N layout: ten to a row, further rows farther back
 		if (int.TryParse(Arg("--grid", "0"), out var grid) && grid > 0)
 			n = grid;
@@ -146,18 +146,18 @@ public partial class CharacterPreview : Node3D
 		{
 			var character = new CharacterView();
 			AddChild(character);
-			int c = i % colors.Length;
+			int c = i % weapons.Length;
 			character.Setup(i, i == 0 ? Relation.Self : i < 4 ? Relation.Squad : Relation.Enemy, i / 4);
-			Vector3 home = n == colors.Length
+			Vector3 home = n == weapons.Length
 				? new Vector3((i - 2.5f) * 3.2f, 0, 0)
 				: new Vector3((i % 10 - 4.5f) * 2.6f, 0, -(i / 10) * 2.8f);
-			var state = PlayerState.Spawn(_anchor, MathF.PI, colors[c]);
+			var state = PlayerState.Spawn(_anchor, MathF.PI, weapons[c]);
 			state.Plates = 3;
 			_bench.Add(new Bench { View = character, State = state, Home = home, RenderPos = home, Offset = i * 0.35f,
 				Approach = Has("--approach") ? 150f + (i % 7) * 9f : 0f });
 		}
 		_dist = 14; _focus = new Vector3(0, 1.0f, 0); _yawOrbit = 0.0f; _pitchOrbit = -0.18f;
-		if (n != colors.Length) // grid layouts: camera framed back
+		if (n != weapons.Length) // grid layouts: camera framed back
 		{
 			_dist = 22; _focus = new Vector3(0, 1.0f, -(n / 10) * 1.4f); _pitchOrbit = -0.30f;
 		}
