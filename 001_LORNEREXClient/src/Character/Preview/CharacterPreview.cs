@@ -175,7 +175,7 @@ public partial class CharacterPreview : Node3D
 				if (y >= 3f && _map.TerrainNormal(x, z).Y >= 0.995f)
 				{
 					var p = new System.Numerics.Vector3(x, y, z);
-					if (!_map.IsBlocked(p, CubeRadius, 2f))
+					if (!_map.IsBlocked(p, ClearRadius, 2f))
 					{
 						// stand on the ground height just above the spot
 						var g = p;
@@ -248,7 +248,7 @@ public partial class CharacterPreview : Node3D
 		return cmd;
 	}
 
-	const float CubeRadius = 4.0f;
+	const float ClearRadius = 4.0f;
 
 	float _lodCheckTimer;
 	void CheckLods(float dt)
