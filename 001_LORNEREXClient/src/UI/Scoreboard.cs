@@ -41,14 +41,14 @@ public partial class Scoreboard : HudWidget
             foreach (var r in squads[i].OrderBy(r => r.Id))
             {
                 string tag = "";
-                var col2 = Ui.Sumi;
+                var nameColor = Ui.Sumi;
                 // Members with no known state get no tag.
                 if (_s.TryGetState(r.Id, out var ps))
                 {
                     tag = ps.Life switch { LORNEREX.Sim.Life.Downed => "downed", LORNEREX.Sim.Life.Dead => "fallen", _ => Mathf.CeilToInt(ps.Health) + " hp" };
-                    if (ps.Life == LORNEREX.Sim.Life.Dead) col2 = Ui.SumiDim;
+                    if (ps.Life == LORNEREX.Sim.Life.Dead) nameColor = Ui.SumiDim;
                 }
-                Ink(new Vector2(pos.X + 8, y), (r.Id == c.LocalId ? "▸ " : "") + r.Name + (r.IsBot ? " ·bot" : ""), 14, col2);
+                Ink(new Vector2(pos.X + 8, y), (r.Id == c.LocalId ? "▸ " : "") + r.Name + (r.IsBot ? " ·bot" : ""), 14, nameColor);
                 Ink(new Vector2(pos.X, y), tag, 13, Ui.SumiDim, HorizontalAlignment.Right, 300 - 30);
                 y += 20;
             }
