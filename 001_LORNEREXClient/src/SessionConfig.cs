@@ -40,14 +40,14 @@ public sealed class SessionConfig
         };
         // A value after "--connect" overrides "--port" when it carries a port. A port that fails
         // to parse keeps the "--port" value.
-        var c2 = a.Get("connect");                       // `host:port` (or just host)
-        if (c2 is { Length: > 0 })
+        var connect = a.Get("connect");                  // `host:port` (or just host)
+        if (connect is { Length: > 0 })
         {
-            var i = c2.LastIndexOf(':');
+            var i = connect.LastIndexOf(':');
             // When i is 0, as in ":9000", the check fails and the whole string becomes the
             // address.
-            if (i > 0) { c.Address = c2[..i]; c.Port = int.TryParse(c2[(i + 1)..], out var p) ? p : c.Port; }
-            else c.Address = c2;
+            if (i > 0) { c.Address = connect[..i]; c.Port = int.TryParse(connect[(i + 1)..], out var p) ? p : c.Port; }
+            else c.Address = connect;
         }
         return c;
     }
