@@ -260,19 +260,19 @@ void fragment() {
         UpdatePhase(c, me);
         UpdatePrompt(me);
 
-        bool injured = (me.Flags & PlayerFlags.OutOfZone) != 0;
+        bool outOfZone = (me.Flags & PlayerFlags.OutOfZone) != 0;
         // While the OutOfZone flag is set (the zone is hurting us), strength pulses between 0.35
         // and 0.85. The sine input advances one radian every 180 ms, so one full pulse takes about
         // 1.13 s.
-        float want = injured ? 0.6f + 0.25f * Mathf.Sin(Time.GetTicksMsec() / 180f) : 0f;
+        float zonePulse = outOfZone ? 0.6f + 0.25f * Mathf.Sin(Time.GetTicksMsec() / 180f) : 0f;
         // Below 40 health the tint ramps up linearly. At 20 health it is (1 − 0.5) × 0.5 = 0.25,
         // and at 0 health it is 0.5. At 40 health or more it is 0. A downed player gets a fixed
         // 0.55, and an eliminated player gets none.
-        float downedA = me.Life == Life.Alive ? Mathf.Clamp(1f - me.Health / 40f, 0f, 1f) * 0.5f
+        float healthTint = me.Life == Life.Alive ? Mathf.Clamp(1f - me.Health / 40f, 0f, 1f) * 0.5f
                       : me.Life == Life.Downed ? 0.55f : 0f;
         // The stronger of the damage pulse and the health tint wins, so the two never add
         // together.
-        _vignetteMat.SetShaderParameter("strength", Mathf.Max(want, downedA));
+        _vignetteMat.SetShaderParameter("strength", Mathf.Max(zonePulse, healthTint));
 
         _status.Visible = me.Life != Life.Dead;
         if (_net.Visible) _net.Text = NetText();
