@@ -497,7 +497,7 @@ public partial class CharacterPreview : Node3D
 			}
 		}
 		UpdateCamera();
-		Record((double)delta);
+		Record(delta);
 		Shots(dt);
 		// --duration: print the statistics and quit after the given time
 		if (float.TryParse(Arg("--duration", "-1"), NumberStyles.Float, CultureInfo.InvariantCulture, out var dur) && dur > 0 && _time >= dur)
