@@ -60,7 +60,7 @@ internal static class CharacterMaterials
 
     private static StandardMaterial3D MakeParticle(BaseMaterial3D.BlendModeEnum blend)
     {
-        var m = new StandardMaterial3D
+        return new StandardMaterial3D
         {
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
             VertexColorUseAsAlbedo = true,
@@ -83,7 +83,6 @@ internal static class CharacterMaterials
                 },
             },
         };
-        return m;
     }
 
     private static ShaderMaterial Load(string name) => new()
