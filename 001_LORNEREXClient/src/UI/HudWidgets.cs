@@ -75,7 +75,7 @@ public partial class MapView : Control
         foreach (var t in map.Trees)
         {
             // World to pixel: (x + 1024) / 2048 × 512, e.g. x = 0 lands on pixel 256.
-            int c = (int)((t.Pos.X + 1024f) / 2048f * TexSize), r = (int)((t.Pos.Z + 1024f) / 2048f * TexSize);
+            int c = (int)((t.Pos.X + WorldMap.Half) / WorldMap.Size * TexSize), r = (int)((t.Pos.Z + WorldMap.Half) / WorldMap.Size * TexSize);
             if (c < 0 || r < 0 || c >= TexSize || r >= TexSize) continue;
             var tc = t.Kind switch { 1 => new Color(0.90f, 0.62f, 0.68f, 1f), 3 => new Color(0.78f, 0.35f, 0.22f, 1f), 2 => new Color(0.5f, 0.6f, 0.4f, 1f), _ => new Color(0.3f, 0.36f, 0.3f, 1f) };
             // Blends 45% toward the tree colour instead of overwriting, so several trees on one
@@ -87,7 +87,7 @@ public partial class MapView : Control
         {
             // Props (rocks, crates, lanterns) are left off so only structures mark named places.
             if (bx.Kind is BoxKind.Rock or BoxKind.Crate or BoxKind.Lantern) continue;
-            int c = (int)((bx.Center.X + 1024f) / 2048f * TexSize), r = (int)((bx.Center.Z + 1024f) / 2048f * TexSize);
+            int c = (int)((bx.Center.X + WorldMap.Half) / WorldMap.Size * TexSize), r = (int)((bx.Center.Z + WorldMap.Half) / WorldMap.Size * TexSize);
             if (c < 0 || r < 0 || c >= TexSize || r >= TexSize) continue;
             img.SetPixel(c, r, new Color(0.62f, 0.20f, 0.15f, 1f));
         }
@@ -114,16 +114,16 @@ public partial class MapView : Control
         // The inset follows the player; the big view is fixed on the world origin showing the full
         // 2048 m.
         Vector2 center = _big ? Vector2.Zero : new Vector2(me.Pos.X, me.Pos.Z);
-        float window = _big ? 2048f : MiniWindow;
+        float window = _big ? WorldMap.Size : MiniWindow;
         // E.g. a 200 px inset over 520 m is about 0.38 px per metre.
         float scale = Size.X / window;                 // pixels per metre
         var toScreen = (float x, float z) =>
             Size / 2f + (new Vector2(x, z) - center) * scale;
 
         // source rect in texture space
-        var srcRect = new Rect2((center.X - window / 2f + 1024f) / 2048f * TexSize,
-                                (center.Y - window / 2f + 1024f) / 2048f * TexSize,
-                                window / 2048f * TexSize, window / 2048f * TexSize);
+        var srcRect = new Rect2((center.X - window / 2f + WorldMap.Half) / WorldMap.Size * TexSize,
+                                (center.Y - window / 2f + WorldMap.Half) / WorldMap.Size * TexSize,
+                                window / WorldMap.Size * TexSize, window / WorldMap.Size * TexSize);
         // Ocean fill first, so where the inset's source rect runs past the texture edge the
         // uncovered area reads as sea.
         DrawRect(new Rect2(Vector2.Zero, Size), new Color(0.36f, 0.44f, 0.52f, 1f));   // ocean
