@@ -19,7 +19,7 @@ public partial class PlayerInput : Node
     public float Yaw;
     public float Pitch;
 
-    /// True while playing back a recorded demo: LMB asks for the next POV instead of firing.
+    /// True while the local player is dead and spectates: LMB asks for the next POV instead of firing.
     public bool Spectating;
 
     /// Spectator-mode ask for the next-pov control; the client applies it on its fixed tick.
