@@ -168,11 +168,10 @@ public partial class Atmosphere : Node3D
     {
         // Stylized mode never turns on SSAO, SSIL or volumetric fog. On Low it also turns off the
         // sun's shadows.
-        bool pro = Realistic;
         switch (q)
         {
             case WorldView.QualityLevel.Low:
-                Sun.ShadowEnabled = pro;
+                Sun.ShadowEnabled = Realistic;
                 Sun.DirectionalShadowMode = DirectionalLight3D.ShadowMode.Orthogonal;
                 Sun.DirectionalShadowMaxDistance = 45f;
                 // These RenderingServer calls change the directional shadow settings for the whole
@@ -181,7 +180,7 @@ public partial class Atmosphere : Node3D
                 RenderingServer.DirectionalSoftShadowFilterSetQuality(RenderingServer.ShadowQuality.Hard);
                 // Stylized mode gets denser fog at every level. Realistic mode stays thinner so
                 // the panorama is not washed out.
-                Env.FogDensity = pro ? 0.0009f : 0.0016f;
+                Env.FogDensity = Realistic ? 0.0009f : 0.0016f;
                 Env.GlowEnabled = false;
                 Env.SsaoEnabled = Env.SsilEnabled = Env.VolumetricFogEnabled = false;
                 break;
@@ -194,10 +193,10 @@ public partial class Atmosphere : Node3D
                 Sun.DirectionalShadowSplit1 = 0.25f;
                 RenderingServer.DirectionalShadowAtlasSetSize(2048, true);
                 RenderingServer.DirectionalSoftShadowFilterSetQuality(RenderingServer.ShadowQuality.SoftLow);
-                Env.FogDensity = pro ? 0.00045f : 0.001f;
+                Env.FogDensity = Realistic ? 0.00045f : 0.001f;
                 Env.GlowEnabled = false;
-                Env.SsaoEnabled = pro;
-                Env.SsilEnabled = pro;
+                Env.SsaoEnabled = Realistic;
+                Env.SsilEnabled = Realistic;
                 Env.VolumetricFogEnabled = false;
                 break;
             case WorldView.QualityLevel.High:
@@ -211,13 +210,13 @@ public partial class Atmosphere : Node3D
                 Sun.DirectionalShadowSplit3 = 0.5f;
                 RenderingServer.DirectionalShadowAtlasSetSize(4096, true);
                 RenderingServer.DirectionalSoftShadowFilterSetQuality(RenderingServer.ShadowQuality.SoftMedium);
-                Env.FogDensity = pro ? 0.0005f : 0.0008f;
+                Env.FogDensity = Realistic ? 0.0005f : 0.0008f;
                 Env.GlowEnabled = true;
                 Env.GlowIntensity = 0.30f;
                 Env.GlowBloom = 0.03f;
                 // The volumetric fog values below are set at every High call, even when the fog
                 // itself is turned off.
-                Env.SsaoEnabled = pro; Env.SsilEnabled = pro; Env.VolumetricFogEnabled = pro;
+                Env.SsaoEnabled = Realistic; Env.SsilEnabled = Realistic; Env.VolumetricFogEnabled = Realistic;
                 Env.VolumetricFogDensity = 0.004f;
                 Env.VolumetricFogAlbedo = new Color(0.9f, 0.9f, 0.92f);
                 Env.VolumetricFogAnisotropy = 0.6f;
