@@ -70,7 +70,7 @@ public sealed class Telemetry : IDisposable
 
     public object Summary(Match m)
     {
-        var sq = m.Stats;
+        var stats = m.Stats;
         var players = m.Players.Where(p => p is not null).Select(p => p!).ToList();
         var obj = new
         {
@@ -82,19 +82,19 @@ public sealed class Telemetry : IDisposable
             winner_names = players.Where(p => p.Squad == m.WinnerSquad).Select(p => p.Name).ToArray(),
             participants = players.Count,
             humans = players.Count(p => !p.IsBot),
-            attacks = sq.Attacks, hits = sq.Hits, head_hits = sq.HeadHits,
-            parries = sq.Parries,
-            parry_ratio = sq.Hits + sq.Parries > 0
-                ? Math.Round(sq.Parries / (double)(sq.Hits + sq.Parries), 3) : 0,
-            feints = sq.Feints, morphs = sq.Morphs,
-            kicks = sq.Kicks, kick_breaks = sq.KickBreaks,
-            glances = sq.Glances, guard_breaks = sq.GuardBreaks,
-            friendly_hits = sq.FriendlyHits,
-            downs = sq.Downs, kills = sq.Kills, revives = sq.Revives,
-            pickups = sq.Pickups, items_used = sq.ItemsUsed,
-            avg_ttk_s = Math.Round(sq.AvgTtk, 2),
-            inputs_dropped = sq.InputsDropped,
-            starved_ticks = sq.StarvedTicks,
+            attacks = stats.Attacks, hits = stats.Hits, head_hits = stats.HeadHits,
+            parries = stats.Parries,
+            parry_ratio = stats.Hits + stats.Parries > 0
+                ? Math.Round(stats.Parries / (double)(stats.Hits + stats.Parries), 3) : 0,
+            feints = stats.Feints, morphs = stats.Morphs,
+            kicks = stats.Kicks, kick_breaks = stats.KickBreaks,
+            glances = stats.Glances, guard_breaks = stats.GuardBreaks,
+            friendly_hits = stats.FriendlyHits,
+            downs = stats.Downs, kills = stats.Kills, revives = stats.Revives,
+            pickups = stats.Pickups, items_used = stats.ItemsUsed,
+            avg_ttk_s = Math.Round(stats.AvgTtk, 2),
+            inputs_dropped = stats.InputsDropped,
+            starved_ticks = stats.StarvedTicks,
             bot_stuck_events = players.Sum(p => p.Brain?.StuckEvents ?? 0),
             weapon_usage = _weaponKills.ToDictionary(kv => kv.Key.ToString(),
                 kv => new { kills = kv.Value.Kills, downs = kv.Value.Downed }),
