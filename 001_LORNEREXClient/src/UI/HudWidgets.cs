@@ -77,7 +77,7 @@ public partial class MapView : Control
             // World to pixel: (x + 1024) / 2048 × 512, e.g. x = 0 lands on pixel 256.
             int c = (int)((t.Pos.X + WorldMap.Half) / WorldMap.Size * TexSize), r = (int)((t.Pos.Z + WorldMap.Half) / WorldMap.Size * TexSize);
             if (c < 0 || r < 0 || c >= TexSize || r >= TexSize) continue;
-            var tc = t.Kind switch { 1 => new Color(0.90f, 0.62f, 0.68f, 1f), 3 => new Color(0.78f, 0.35f, 0.22f, 1f), 2 => new Color(0.5f, 0.6f, 0.4f, 1f), _ => new Color(0.3f, 0.36f, 0.3f, 1f) };
+            var tc = t.Kind switch { TreeKinds.Sakura => new Color(0.90f, 0.62f, 0.68f, 1f), TreeKinds.Maple => new Color(0.78f, 0.35f, 0.22f, 1f), TreeKinds.Bamboo => new Color(0.5f, 0.6f, 0.4f, 1f), _ => new Color(0.3f, 0.36f, 0.3f, 1f) };
             // Blends 45% toward the tree colour instead of overwriting, so several trees on one
             // pixel build up gradually.
             img.SetPixel(c, r, img.GetPixel(c, r).Lerp(tc, 0.45f));
